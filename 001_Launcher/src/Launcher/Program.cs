@@ -18,6 +18,8 @@ internal class Program
     {
         string installDir = AppDomain.CurrentDomain.BaseDirectory;
         string tempZip = Path.Combine(Path.GetTempPath(), "alvatro_updater.zip");
+        string updateZipUrl = args.Length > 0 ? args[0] : UpdateZipUrl;
+        string updateZipSha256Url = args.Length > 0 ? args[0] + ".sha256" : UpdateZipSha256Url;
 
         try
         {
@@ -29,7 +31,7 @@ internal class Program
 
             using HttpClient http = new HttpClient();
 
-            using HttpResponseMessage response = await http.GetAsync(UpdateZipUrl, HttpCompletionOption.ResponseHeadersRead);
+            using HttpResponseMessage response = await http.GetAsync(updateZipUrl, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
 
             await using (FileStream fs = File.Create(tempZip))
@@ -40,7 +42,7 @@ internal class Program
             // Optional integrity check
             try
             {
-                string shaText = (await http.GetStringAsync(UpdateZipSha256Url)).Trim().ToLowerInvariant();
+                string shaText = (await http.GetStringAsync(updateZipSha256Url)).Trim().ToLowerInvariant();
                 if (shaText.Length == 64)
                 {
                     using SHA256 sha = SHA256.Create();
