@@ -9,16 +9,9 @@ using System.Linq;
 using System.Collections.Concurrent;
 
 using TheGame.Game;
-using TheGame.NPCS;
-using TheGame.NPCS.Environment;
-using TheGame.GameInput.MouseInput;
-using TheGame.GameInput;
-using TheGame.Combat.Skills;
 using Newtonsoft.Json;
-using TheGame.GameState;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
-using GameDevelopment;
 using TheGame.GameFolder;
 namespace TheGame.UI
 {

@@ -12,8 +12,8 @@ using IOPath = System.IO.Path;
 using TheGame.GameFolder;
 using TheGame.Game;
 using TheGame.Protocol;
-using TheGame.Systems;
 using TheGame.Client;
+using TheGame.Network;
 
 
 namespace TheGame.UI

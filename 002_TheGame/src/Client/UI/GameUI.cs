@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using TheGame.Game;
 using TheGame.GameFolder;
-using TheGame.Insight;
 using TheGame.Protocol;
 using Newtonsoft.Json;
 using TheGame.Client;

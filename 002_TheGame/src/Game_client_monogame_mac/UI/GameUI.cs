@@ -10,7 +10,6 @@ using TheGame.Game;
 using TheGame.GameFolder;
 using TheGame.Protocol;
 using TheGame.UI.Framework;
-using TheGame.Utils;
 using Color = Microsoft.Xna.Framework.Color;
 using Point = Microsoft.Xna.Framework.Point;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System;
 using System.Linq;
-using System.Runtime.Caching;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace TheGame.UI;

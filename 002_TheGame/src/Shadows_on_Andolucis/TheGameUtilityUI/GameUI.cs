@@ -12,7 +12,6 @@ using System.Linq;
 using XnaColor = Microsoft.Xna.Framework.Color;
 using XnaRectangle = Microsoft.Xna.Framework.Rectangle;
 using XnaVector2 = Microsoft.Xna.Framework.Vector2;
-using TheGame.Audio;
 
 
 namespace TheGame.UI

@@ -3,20 +3,15 @@ using System.Linq;
 using TheGame.Client;
 using TheGame.Game;
 using TheGame.GameFolder;
-using TheGame.Magic;
 using TheGame.Network;
 using TheGame.Protocol;
-using TheGame.ProtocolHandler;
 using TheGame.UI.Framework;
 using CTC;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using DiscordRPC;
-using FixedWidthText = TheGame.UI.Framework.FixedWidthText;
 using GameSprite = CTC.GameSprite;
-using Button = TheGame.UI.Framework.Button;
 
 namespace TheGame.UI
 {
@@ -113,7 +108,7 @@ namespace TheGame.UI
         /// item at (wx,wy,wz) is not <see cref="InventoryItem.ItemId"/> alone — a single <c>0x3c</c> click
         /// can map to a whole stack, and the selected visual is not in <see cref="PlayerInventory"/>.
         /// </summary>
-        private (int X, int Y, int Z, int StackPos)? _useWithFromMap;
+        private (int tileX, int tileY, int tileZ, int itemId)? _useWithFromMap;
 
         private bool isMovingItem;
         private int movingItemId;

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TheGame.Game;
 using TheGame.GameFolder;
+using TheGame.Network;
 using static System.Net.Mime.MediaTypeNames;
 
 

@@ -1,6 +1,7 @@
 using CTC;
 using Microsoft.Xna.Framework;
 using Newtonsoft.Json;
+using TheGame.Network;
 
 namespace TheGame.Protocol
 {

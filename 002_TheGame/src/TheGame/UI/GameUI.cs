@@ -499,7 +499,7 @@ namespace TheGame.UI
                     }
                     if (!clickedInsideWindow)
                     {
-                        Player currentPlayer = _networkManager.contentLoader._player;
+                        PlayerData currentPlayer = _networkManager.contentLoader._player;
                         int playerFloor = currentPlayer.PosZ;
                         TileRenderManager? renderManager = _networkManager.contentLoader.Renderer?.TileRenderManager;
                         int currentViewBottom = renderManager?.FirstVisibleFloor ?? playerFloor;

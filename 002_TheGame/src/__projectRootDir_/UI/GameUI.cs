@@ -13,6 +13,7 @@ using TheGame.GameFolder;
 using TheGame.Protocol;
 using TheGame.UI.Framework;
 using CTC;
+using TheGame.Network;
 using Color = Microsoft.Xna.Framework.Color;
 using DateTime = System.DateTime;
 using Keyboard = Microsoft.Xna.Framework.Input.Keyboard;

@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DiscordRPC;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using TheGame.Client;
 using TheGame.GameFolder;
-using TheGame.Grid;
 using TheGame.Protocol;
-using static TheGame.GameFolder.SpellInfo;
+using TheGame.Network;
 
 namespace TheGame.UI
 {

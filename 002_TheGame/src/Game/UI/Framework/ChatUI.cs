@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using TheGame.Protocol;
 using TheGame.Client;
+using TheGame.Network;
 
 namespace TheGame.UI.Framework
 {

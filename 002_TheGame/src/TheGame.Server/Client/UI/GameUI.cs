@@ -1,5 +1,4 @@
 using CTC;
-using DiscordRPC;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -13,10 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using TheGame.GameFolder;
-using static TheGame.GameFolder.GameClient;
-using static TheGame.GameFolder.NPC;
-using static Windows.Win32.System.Threading.ITimerManager;
-using AnimationProccessor = global::TheGame.GameFolder.AnimationProccessor;
 using File = System.IO.File;
 using Path = System.IO.Path;
 

@@ -1,0 +1,10 @@
+namespace TheGame.GameFolder
+{
+    public enum TileStackOrder
+    {
+        Border,
+        Bottom,
+        Common,
+        Top
+    }
+}
