@@ -23,15 +23,15 @@ namespace TheGame
 
         private readonly GraphicsDeviceManager _graphics;
         private SpriteBatch _spriteBatch;
-        private ContentLoader contentLoader;
-        private NetworkManager networkManager;
-        private GameSettings settings;
-        private PlayerInput playerInput;
-        private GameUI gameUI;
-        private ChatUI chatUI;
-        private AnimationManager animationManager;
-        private CreatureHealthTracker healthTracker;
-        private Renderer renderer;
+        internal ContentLoader contentLoader;
+        internal NetworkManager networkManager;
+        internal GameSettings settings;
+        internal PlayerInput playerInput;
+        internal GameUI gameUI;
+        internal ChatUI chatUI;
+        internal AnimationManager animationManager;
+        internal CreatureHealthTracker healthTracker;
+        internal Renderer renderer;
         private Task _connecting = Task.CompletedTask;
         private double _nextConnectMs;
 

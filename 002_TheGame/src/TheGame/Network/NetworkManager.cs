@@ -18,7 +18,8 @@ namespace TheGame.Network
 {
     /// <summary>
     /// TCP connection to the game server: one line of JSON a message each way.
-    /// The README lists every message Type, its payload and the method it reaches.
+    /// The README lists every message Type, its payload and the method it reaches; the receive loop
+    /// parses each line and queues its handler for the game thread (ProcessPendingActions).
     /// </summary>
     public class NetworkManager
     {
@@ -159,43 +160,53 @@ namespace TheGame.Network
             switch (type)
             {
                 case "MapDescription":
-                    contentLoader.QueueLoadTilesFromJson(data);
+                    OnGameThread(() => contentLoader.QueueLoadTilesFromJson(data));
                     break;
                 case "AddTiles":
-                    contentLoader.QueueAddTilesFromJson(data);
+                    OnGameThread(() => contentLoader.QueueAddTilesFromJson(data));
                     break;
                 case "RemoveTiles":
-                    contentLoader.RemoveTiles(JsonConvert.DeserializeObject<MapDescription>(data));
+                    var removed = JsonConvert.DeserializeObject<MapDescription>(data);
+                    OnGameThread(() => contentLoader.RemoveTiles(removed));
                     break;
                 case "Creature":
                     var creature = JsonConvert.DeserializeObject<Creature>(data);
-                    contentLoader.LoadCreactureFromJson(data);
-                    var player = contentLoader._player;
-                    if (player != null && creature.Location != null && contentLoader.IsLocalPlayerCreature(creature))
+                    OnGameThread(() =>
                     {
-                        player.PosX = player.X = creature.Location.X;
-                        player.PosY = player.Y = creature.Location.Y;
-                        player.PosZ = player.Z = creature.Location.Z;
-                    }
-                    OnGameThread(() => healthTracker?.CheckAndRecordHealthChange(creature.id, creature.HealthNow));
+                        contentLoader.LoadCreactureFromJson(data);
+                        var player = contentLoader._player;
+                        if (player != null && creature.Location != null && contentLoader.IsLocalPlayerCreature(creature))
+                        {
+                            player.PosX = player.X = creature.Location.X;
+                            player.PosY = player.Y = creature.Location.Y;
+                            player.PosZ = player.Z = creature.Location.Z;
+                        }
+                        healthTracker?.CheckAndRecordHealthChange(creature.id, creature.HealthNow);
+                    });
                     break;
                 case "RemoveCreature":
-                    contentLoader.RemoveCreature(JsonConvert.DeserializeObject<Creature>(data).id);
+                    string creatureId = JsonConvert.DeserializeObject<Creature>(data).id;
+                    OnGameThread(() => contentLoader.RemoveCreature(creatureId));
                     break;
                 case "PlayerData":
-                    contentLoader.LoadPlayerFromJson(JsonConvert.DeserializeObject<PlayerData>(data));
+                    var playerData = JsonConvert.DeserializeObject<PlayerData>(data);
+                    OnGameThread(() => contentLoader.LoadPlayerFromJson(playerData));
                     break;
                 case "PlayerStatus":
-                    contentLoader.UpdatePlayerStatus(JsonConvert.DeserializeObject<PlayerData>(data));
+                    var status = JsonConvert.DeserializeObject<PlayerData>(data);
+                    OnGameThread(() => contentLoader.UpdatePlayerStatus(status));
                     break;
                 case "PlayerHealth":
-                    contentLoader.UpdatePlayerHealth(JsonConvert.DeserializeObject<PlayerData>(data).Health);
+                    int health = JsonConvert.DeserializeObject<PlayerData>(data).Health;
+                    OnGameThread(() => contentLoader.UpdatePlayerHealth(health));
                     break;
                 case "Experience":
-                    contentLoader.LoadExperienceFromJson(JsonConvert.DeserializeObject<PlayerData>(data));
+                    var experience = JsonConvert.DeserializeObject<PlayerData>(data);
+                    OnGameThread(() => contentLoader.LoadExperienceFromJson(experience));
                     break;
                 case "Inventory":
-                    contentLoader.LoadInventoryFromJson(JsonConvert.DeserializeObject<InventoryData>(data));
+                    var inventory = JsonConvert.DeserializeObject<InventoryData>(data);
+                    OnGameThread(() => contentLoader.LoadInventoryFromJson(inventory));
                     break;
                 case "ChatChannels":
                     var channels = JsonConvert.DeserializeObject<List<ChatChannel>>(data);

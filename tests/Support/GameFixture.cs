@@ -1,0 +1,109 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
+using Microsoft.Xna.Framework.Graphics;
+using Newtonsoft.Json;
+using TheGame;
+using TheGame.Client;
+using Xunit;
+
+namespace Alvatro.Tests.Support
+{
+    /// <summary>
+    /// One hidden Game1 for the test run, on a thread of its own (MonoGame's graphics work stays on the thread
+    /// that made the device). Its settings live in a temp folder and point at <see cref="Server"/>, a TcpListener
+    /// standing for the game server.
+    /// </summary>
+    public sealed class GameFixture : IDisposable
+    {
+        private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
+
+        public string ConfigFolder { get; }
+        public TcpListener Server { get; } = new TcpListener(IPAddress.Loopback, 0);
+        public Game1 Game { get; private set; }
+        public GraphicsDevice GraphicsDevice => Game.GraphicsDevice;
+
+        public GameFixture()
+        {
+            ConfigFolder = Directory.CreateTempSubdirectory("alvatro-config-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigFolder);
+            Server.Start();
+            new GameSettings { ServerPort = ((IPEndPoint)Server.LocalEndpoint).Port, CharacterName = "Tester" }.Save();
+            new Thread(() =>
+            {
+                foreach (var action in _work.GetConsumingEnumerable())
+                    action();
+            }) { IsBackground = true }.Start();
+            Run(() =>
+            {
+                Game = new Game1();
+                Game.RunOneFrame();
+            });
+        }
+
+        public T Run<T>(Func<T> function)
+        {
+            T result = default;
+            Exception error = null;
+            using var done = new ManualResetEventSlim();
+            _work.Add(() =>
+            {
+                try
+                {
+                    result = function();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                done.Set();
+            });
+            done.Wait();
+            if (error != null)
+                ExceptionDispatchInfo.Throw(error);
+            return result;
+        }
+
+        public void Run(Action action)
+        {
+            Run(() =>
+            {
+                action();
+                return true;
+            });
+        }
+
+        /// <summary>Runs game frames until the condition (checked on the game thread) holds.</summary>
+        public void RunFramesUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!Run(condition))
+            {
+                if (clock.Elapsed > TimeSpan.FromSeconds(15))
+                    throw new TimeoutException("condition not met");
+                Run(() => Game.RunOneFrame());
+                Thread.Sleep(5);
+            }
+        }
+
+        /// <summary>A server line: a ServerMessage whose Data is the payload's JSON.</summary>
+        public static string ServerLine(string type, object payload)
+        {
+            return JsonConvert.SerializeObject(new { Type = type, Data = JsonConvert.SerializeObject(payload) });
+        }
+
+        public void Dispose()
+        {
+            Run(() => Game.Dispose());
+            _work.CompleteAdding();
+            Server.Stop();
+        }
+    }
+
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture>
+    {
+    }
+}
