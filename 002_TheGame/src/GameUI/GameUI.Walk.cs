@@ -7,7 +7,7 @@ namespace TheGame.UI
     public partial class GameUI
     {
         // Hunter's Mark is ended by the server (SpellDeactivation), not by its clock.
-        private const int HunterMarkDurationMs = 20000;
+        private const int HunterMarkDurationMs = 10000;
 
         /// <summary>With Map Click on, walks to a clicked tile of a visible floor along a path from Pathfinder.</summary>
         private bool TrySendSpellBarPathfind(int x, int y, int z, int firstVisibleFloor, int lastVisibleFloor, bool showAllFloors, bool transparentFloors)
