@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using Alvatro.Tests.Support;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -21,32 +20,14 @@ namespace Alvatro.Tests.Game
         public void StartConnectsLogsInShowsTheWorldAndWalks()
         {
             var game = _fixture.Game;
-            var accept = _fixture.Server.AcceptTcpClientAsync();
-            _fixture.RunFramesUntil(() => accept.IsCompleted);
-            using TcpClient peer = accept.Result;
-            var reader = new StreamReader(peer.GetStream());
-            var writer = new StreamWriter(peer.GetStream()) { AutoFlush = true, NewLine = "\n" };
-            _fixture.RunFramesUntil(() => game.networkManager.loginRequestSent);
-            Assert.Equal("{\"command\":\"login\",\"name\":\"Tester\"}", reader.ReadLine());
-
-            writer.WriteLine(GameFixture.ServerLine("PlayerData", new
-            {
-                PlayerId = 1, Name = "Tester", PosX = 100, PosY = 100, PosZ = 7, Health = 90, HealthMax = 100, Mana = 40, ManaMax = 50,
-                LookType = 128, Level = new { Value = 3, Percent = 40, LongName = "Level 3" }
-            }));
-            writer.WriteLine(GameFixture.ServerLine("MapDescription", new
-            {
-                Tiles = new[]
-                {
-                    new { Location = new { X = 100, Y = 100, Z = 7 }, Ground = new { Id = 101 }, Items = new object[0] },
-                    new { Location = new { X = 101, Y = 100, Z = 7 }, Ground = new { Id = 101 }, Items = new object[] { new { Id = 1100 } } }
-                }
-            }));
-            _fixture.RunFramesUntil(() => game.contentLoader._player?.Name == "Tester" && game.contentLoader.GetTileCount() == 3);
+            _fixture.LogIn();
+            Assert.Equal("{\"command\":\"login\",\"name\":\"Tester\"}", _fixture.LoginLine);
+            Assert.Equal(100, game.contentLoader._player.PosX);
             _fixture.Run(() => game.RunOneFrame());
 
             _fixture.Run(() => game.playerInput.Update(new GameTime(), new KeyboardState(Keys.Up), new MouseState()));
-            Assert.Equal("{\"command\":\"move\",\"dir\":\"North\"}", reader.ReadLine());
+            _fixture.Run(() => game.playerInput.Update(new GameTime(), new KeyboardState(), new MouseState()));
+            Assert.Equal("{\"command\":\"move\",\"dir\":\"North\"}", _fixture.PeerReader.ReadLine());
         }
 
         [Fact]

@@ -25,6 +25,11 @@ namespace Alvatro.Tests.Support
         public Game1 Game { get; private set; }
         public GraphicsDevice GraphicsDevice => Game.GraphicsDevice;
 
+        /// <summary>The game's connection as the server sees it, after <see cref="LogIn"/>.</summary>
+        public StreamReader PeerReader { get; private set; }
+        public StreamWriter PeerWriter { get; private set; }
+        public string LoginLine { get; private set; }
+
         public GameFixture()
         {
             ConfigFolder = Directory.CreateTempSubdirectory("alvatro-config-").FullName;
@@ -86,6 +91,37 @@ namespace Alvatro.Tests.Support
                 Run(() => Game.RunOneFrame());
                 Thread.Sleep(5);
             }
+        }
+
+        /// <summary>
+        /// Once: accepts the game's connection, reads its login and answers with the player "Tester" at (100, 100, 7)
+        /// and a 9x7 grass map around it, then runs frames until the game holds them.
+        /// </summary>
+        public void LogIn()
+        {
+            if (LoginLine != null)
+                return;
+            var accept = Server.AcceptTcpClientAsync();
+            RunFramesUntil(() => accept.IsCompleted);
+            var stream = accept.Result.GetStream();
+            PeerReader = new StreamReader(stream);
+            PeerWriter = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
+            RunFramesUntil(() => Game.networkManager.loginRequestSent);
+            LoginLine = PeerReader.ReadLine();
+
+            PeerWriter.WriteLine(ServerLine("PlayerData", new
+            {
+                PlayerId = 1, Name = "Tester", PosX = 100, PosY = 100, PosZ = 7, Health = 90, HealthMax = 100, Mana = 40, ManaMax = 50,
+                LookType = 128, Level = new { Value = 3, Percent = 40, LongName = "Level 3" }
+            }));
+            var tiles = new List<object>();
+            for (int x = 96; x <= 104; x++)
+            {
+                for (int y = 97; y <= 103; y++)
+                    tiles.Add(new { Location = new { X = x, Y = y, Z = 7 }, Ground = new { Id = 101 }, Items = new object[0] });
+            }
+            PeerWriter.WriteLine(ServerLine("MapDescription", new { Tiles = tiles }));
+            RunFramesUntil(() => Game.contentLoader._player?.Name == "Tester" && Game.contentLoader.GetTileCount() == tiles.Count);
         }
 
         /// <summary>A server line: a ServerMessage whose Data is the payload's JSON.</summary>
