@@ -49,8 +49,8 @@ namespace TheGame.UI
 
             _NpcInteraction = npcInteraction;
             DrawNpcinteraction = _NpcInteraction != null;
-            npcScrollOffset = 0;
-            _prevScrollValue = Mouse.GetState().ScrollWheelValue;
+            _npcScroll = 0;
+            _prevWheel = Mouse.GetState().ScrollWheelValue;
         }
 
         public void UpdateQuestLog(List<Quest> newQuests)

@@ -76,7 +76,7 @@ namespace TheGame.UI
             }
         }
 
-        private bool IsChangingAnyKeyBinding()
+        internal bool IsChangingAnyKeyBinding()
         {
             return isChangingOpenSpellsHotkey 
                 || isChangingOpenInventoryHotkey

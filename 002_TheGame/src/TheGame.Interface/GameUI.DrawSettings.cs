@@ -381,7 +381,7 @@ namespace TheGame.UI
         /// Checks if the loot button is pressed, based on settings.LootButton.
         private bool IsLootButtonPressed(MouseState mouseState)
         {
-            if (_settings.LootButton == "Right")
+            if (_settings.LootButton == "Left")
             {
                 return mouseState.LeftButton == ButtonState.Pressed;
             }
@@ -394,7 +394,7 @@ namespace TheGame.UI
         /// Checks if the use button is pressed, based on settings.LootButton.
         private bool IsUseButtonPressed(MouseState mouseState)
         {
-            if (_settings.LootButton == "Right")
+            if (_settings.LootButton == "Left")
             {
                 return mouseState.RightButton == ButtonState.Pressed;
             }

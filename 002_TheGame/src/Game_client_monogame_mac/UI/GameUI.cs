@@ -156,7 +156,7 @@ namespace TheGame.UI
                     return true;
             }
 
-            if (equipmentSlotRectangles != null)
+            if (Drawequipment && equipmentSlotRectangles != null)
             {
                 foreach (var slotRect in equipmentSlotRectangles.Values)
                 {

@@ -521,12 +521,12 @@ namespace TheGame.UI
                 {VendorSlot.One, letterTexturePosition + new Vector2(42, 150)},
                 {VendorSlot.Three, letterTexturePosition + new Vector2(42, 210)},
                 {VendorSlot.Five, letterTexturePosition + new Vector2(42, 270)},
-                {VendorSlot.Seven, letterTexturePosition + new Vector2(42, 300)},
+                {VendorSlot.Seven, letterTexturePosition + new Vector2(42, 330)},
                 {VendorSlot.Nine, letterTexturePosition + new Vector2(42, 360)},
                 {VendorSlot.Two, letterTexturePosition + new Vector2(225, 150)},
                 {VendorSlot.Four, letterTexturePosition + new Vector2(225, 210)},
                 {VendorSlot.Six, letterTexturePosition + new Vector2(225, 270)},
-                {VendorSlot.Eight, letterTexturePosition + new Vector2(225, 300)},
+                {VendorSlot.Eight, letterTexturePosition + new Vector2(225, 330)},
                 {VendorSlot.Ten, letterTexturePosition + new Vector2(225, 360)}
             };
             var optColor = isLetter ? XnaColor.Black : XnaColor.White;

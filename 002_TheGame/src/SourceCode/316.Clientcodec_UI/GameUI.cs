@@ -214,7 +214,7 @@ namespace TheGame.UI
 
         public bool IsHandlingItemOrDrag =>
             isDragging || isMovingItem || isThrowingItem || isUsingWith;
-        private bool isMouseSettingsOpen;
+        internal bool isMouseSettingsOpen;
         internal Texture2D LetterTexture;
         private Point lootContainerPosition;
         private float friendsListScrollOffset = 0f;
@@ -283,7 +283,7 @@ namespace TheGame.UI
         private Rectangle moveRightKeyRect;
         private Rectangle moveRightKeySecondaryRect;
         
-        private Rectangle lootButtonRect;
+        internal Rectangle lootButtonRect;
         internal Texture2D newuipanel;
 
         // Taskbar window buttons (quest log, equipment, spells).

@@ -247,7 +247,7 @@ namespace TheGame.UI
 
             if (Drawlootopen && IsLootButtonPressed(mouseState))
             {
-                var container = _networkManager.containers.FirstOrDefault(c => c.Location.Z == -20);
+                var container = _networkManager.UpdateContainers.FirstOrDefault(c => c.Location != null && c.Location.X == lootContainerPosition.X && c.Location.Y == lootContainerPosition.Y);
                 List<(ContainerItem Slot, LootItem Item)>? containerLootFlat = null;
                 if (container != null)
                 {
@@ -280,7 +280,7 @@ namespace TheGame.UI
 
             if (Drawlootopen && IsUseButtonPressed(mouseState))
             {
-                var container = _networkManager.containers.FirstOrDefault(c => c.Location.Z == -20);
+                var container = _networkManager.UpdateContainers.FirstOrDefault(c => c.Location != null && c.Location.X == lootContainerPosition.X && c.Location.Y == lootContainerPosition.Y);
                 List<(ContainerItem Slot, LootItem Item)>? containerLootFlat = null;
                 if (container != null)
                 {
@@ -738,7 +738,7 @@ namespace TheGame.UI
                     {
                         if (i < nonCompletedQuests.Count)
                         {
-                            var quest = nonCompletedQuests[i];
+                            var quest = questRectangles[i].Quest;
                             if (!(quest.IsCompleted && quest.IsRewarded))
                             {
                                 showQuestRemoveConfirmation = true;

@@ -494,6 +494,7 @@ namespace TheGame.UI
 
 
             assignedIcons.Remove(slotIndex);
+            assignedSpellNames.Remove(slotIndex);
             assignedHotkeys.Remove(slotIndex);
 
             // Reset the action bar key setting in the properties file.

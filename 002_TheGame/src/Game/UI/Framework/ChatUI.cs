@@ -759,7 +759,7 @@ namespace TheGame.UI.Framework
             showCursor = true;
             blinkTimer = 0;
             PlayerInput.chatActive = true;
-            ignoreNextTextInput = true;
+            ignoreNextTextInput = false;
         }
 
         public void AddMessage(string sender, string message)
