@@ -27,7 +27,8 @@ namespace Alvatro.Tests.Game
 
             _fixture.Run(() => game.playerInput.Update(new GameTime(), new KeyboardState(Keys.Up), new MouseState()));
             _fixture.Run(() => game.playerInput.Update(new GameTime(), new KeyboardState(), new MouseState()));
-            Assert.Equal("{\"command\":\"move\",\"dir\":\"North\"}", _fixture.PeerReader.ReadLine());
+            Assert.True(_fixture.SentLines.TryTake(out string sent, TimeSpan.FromSeconds(5)));
+            Assert.Equal("{\"command\":\"move\",\"dir\":\"North\"}", sent);
         }
 
         [Fact]

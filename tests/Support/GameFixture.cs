@@ -30,6 +30,9 @@ namespace Alvatro.Tests.Support
         public StreamWriter PeerWriter { get; private set; }
         public string LoginLine { get; private set; }
 
+        /// <summary>Every line the game sends after its login, in order.</summary>
+        public BlockingCollection<string> SentLines { get; } = new BlockingCollection<string>();
+
         public GameFixture()
         {
             ConfigFolder = Directory.CreateTempSubdirectory("alvatro-config-").FullName;
@@ -108,11 +111,18 @@ namespace Alvatro.Tests.Support
             PeerWriter = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
             RunFramesUntil(() => Game.networkManager.loginRequestSent);
             LoginLine = PeerReader.ReadLine();
+            Task.Run(() =>
+            {
+                string line;
+                while ((line = PeerReader.ReadLine()) != null)
+                    SentLines.Add(line);
+            });
 
             PeerWriter.WriteLine(ServerLine("PlayerData", new
             {
                 PlayerId = 1, Name = "Tester", PosX = 100, PosY = 100, PosZ = 7, Health = 90, HealthMax = 100, Mana = 40, ManaMax = 50,
-                LookType = 128, Level = new { Value = 3, Percent = 40, LongName = "Level 3" }
+                LookType = 128, Level = new { Value = 3, Percent = 40, LongName = "Level 3" },
+                Spells = new[] { new { SpellName = "Fire Ball", Level = 1, Mana = 10, ChargeUp = "00:00:00" } }
             }));
             var tiles = new List<object>();
             for (int x = 96; x <= 104; x++)

@@ -1,0 +1,251 @@
+using System.Reflection;
+using Alvatro.Tests.Support;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using TheGame;
+using TheGame.Protocol;
+using TheGame.UI;
+using Xunit;
+
+namespace Alvatro.Tests.Game
+{
+    /// <summary>The input joins of the running game: PlayerInput and GameUI as Game1 wires them, the peer recording what is sent.</summary>
+    [Collection("Game")]
+    public class GameInputTests
+    {
+        private readonly GameFixture _fixture;
+        private readonly Game1 _game;
+        private GameUI UI => _game.gameUI;
+
+        public GameInputTests(GameFixture fixture)
+        {
+            _fixture = fixture;
+            _game = fixture.Game;
+            fixture.LogIn();
+            fixture.Run(() =>
+            {
+                GameUI.DrawOpenSpellsbool = GameUI.Drawequipment = GameUI.DrawQuestLog = GameUI.DrawFriendsList = false;
+                UI.IsMenuOpen = false;
+                UI.showContextMenu = UI.showPartyContextMenu = false;
+                GameUI.DrawNpcinteraction = false;
+                UI.Drawlootopen = false;
+                UI.isMouseSettingsOpen = false;
+                _game.RunOneFrame();
+            });
+            Input(new KeyboardState(), new MouseState());
+        }
+
+        [Fact]
+        public void EscOpensAndClosesTheGameMenu()
+        {
+            Press(Keys.Escape);
+            Assert.True(UI.IsMenuOpen);
+            Press(Keys.Escape);
+            Assert.False(UI.IsMenuOpen);
+        }
+
+        [Fact]
+        public void WindowHotkeysToggleTheirWindowsButNotWhileTheChatHasTheKeys()
+        {
+            Serve("Equipment", new[] { new { EquipmentSlot = "Backpack1", Sid = 2382, Name = "backpack", ContainerSize = 8 } },
+                () => UI.playerEquipmentSlots.Count > 0);
+            Press(Keys.P);
+            Press(Keys.C);
+            Press(Keys.L);
+            Press(Keys.I);
+            Press(Keys.O);
+            Assert.True(GameUI.DrawOpenSpellsbool && GameUI.Drawequipment && GameUI.DrawQuestLog && GameUI.DrawFriendsList);
+            Assert.True(UI.DrawInventory);
+            Assert.Contains("\"Action\":\"list\"", Sent("friends"));
+
+            TheGame.Client.PlayerInput.chatActive = true;
+            Press(Keys.P);
+            TheGame.Client.PlayerInput.chatActive = false;
+            Input(new KeyboardState(), new MouseState());
+            Assert.True(GameUI.DrawOpenSpellsbool);
+            Press(Keys.I);
+            Assert.False(UI.DrawInventory);
+        }
+
+        [Fact]
+        public void ActionBarKeyCastsTheSlotsSpell()
+        {
+            _fixture.Run(() => UI.assignedSpellNames[0] = "Fire Ball");
+            Press(Keys.D1);
+            Assert.Contains("\"spellName\":\"Fire Ball\"", Sent("castSpell"));
+        }
+
+        [Fact]
+        public void ActionBarMenuAssignsAHotkeyAndClearsTheSlot()
+        {
+            _fixture.Run(() =>
+            {
+                UI.spellIcons["Fire Ball"] = UI.assignedIcons[3] = new Microsoft.Xna.Framework.Graphics.Texture2D(_fixture.GraphicsDevice, 1, 1);
+                UI.assignedSpellNames[3] = "Fire Ball";
+            });
+            Point slot = UI.spellSlotRectangles[3].Center;
+
+            Click(slot, right: true);
+            Assert.True(UI.showContextMenu);
+            Click(new Point(UI.contextMenuRectangle.X + 5, UI.contextMenuRectangle.Y + 30));
+            Assert.True(UI.isAssigningHotkey);
+            Press(Keys.G);
+            Assert.False(UI.isAssigningHotkey);
+            Assert.Equal(Keys.G, _game.settings.ActionbarKey4);
+            Assert.Equal("Fire Ball", _game.settings.AssignedSpells[4]);
+
+            Click(slot, right: true);
+            Click(new Point(UI.contextMenuRectangle.X + 5, UI.contextMenuRectangle.Y + 10));
+            Assert.False(UI.assignedIcons.ContainsKey(3));
+            Assert.False(UI.assignedSpellNames.ContainsKey(3));
+            Assert.False(_game.settings.AssignedSpells.ContainsKey(4));
+            Assert.Equal(Keys.None, _game.settings.ActionbarKey4);
+        }
+
+        [Fact]
+        public void RightClickOnAnotherPlayerOpensThePartyMenu()
+        {
+            Serve("Creature", new { id = "p2", name = "Bob", looktype = 129, IsPlayer = true, Location = new { X = 99, Y = 99, Z = 7 }, HealthNow = 50, HealthMax = 50 },
+                () => _game.contentLoader.GetCreature("p2") != null);
+            Point at = Tile(-1, -1);
+            Click(at, right: true);
+            Assert.True(UI.showPartyContextMenu);
+            Assert.Equal("Bob", UI._contextMenuTargetPlayer.name);
+            Assert.Equal(at, UI.partyMenuRect.Location);
+
+            Click(new Point(at.X + 5, at.Y + 5));
+            Assert.Contains("\"target_name\":\"Bob\"", Sent("\"action\":\"invite\""));
+        }
+
+        [Fact]
+        public void LeftClickOnAMonsterTargetsIt()
+        {
+            Serve("Creature", new { id = "3001", name = "Rat", looktype = 21, Location = new { X = 101, Y = 100, Z = 7 }, HealthNow = 20, HealthMax = 20 },
+                () => _game.contentLoader.GetCreature("3001") != null);
+            Click(Tile(1, 0));
+            Assert.Equal(3001u, Renderer.targetid);
+            Assert.Equal("3001", UI.SelectedCreatureForProfile.id);
+            Assert.Contains("\"targetId\":3001", Sent("\"attack\""));
+        }
+
+        [Fact]
+        public void DraggingAGroundItemStartsMovingIt()
+        {
+            Serve("AddTiles", new { Tiles = new[] { new { Location = new { X = 102, Y = 102, Z = 7 }, Ground = new { Id = 101 }, Items = new[] { new { Id = 2376, IsMoveable = true, IsPickupable = true } } } } },
+                () => _game.contentLoader.GetTopMoveableItemInLocation(102, 102, 7) == 2376);
+            Point at = Tile(2, 2);
+            Input(new KeyboardState(), Mouse(at));
+            Input(new KeyboardState(), Mouse(at, left: true));
+            Assert.False(UI.IsHandlingItemOrDrag);
+            Input(new KeyboardState(), Mouse(at + new Point(12, 0), left: true));
+            Assert.True(UI.IsHandlingItemOrDrag);
+            Assert.Equal(2376, Get<int>(UI, "movingItemId"));
+            _fixture.Run(() => UI.SetMoveItemMode(false));
+        }
+
+        [Fact]
+        public void AClickOnTheMinimapWalksThere()
+        {
+            Point? onMinimap = _fixture.Run(() =>
+            {
+                for (int x = 0; x < 1280; x += 2)
+                {
+                    for (int y = 0; y < 720; y += 2)
+                    {
+                        if (UI.TryGetMinimapWalkTarget(new Point(x, y), out Point tile) && tile == new Point(100, 102))
+                            return (Point?)new Point(x, y);
+                    }
+                }
+                return null;
+            });
+            Assert.NotNull(onMinimap);
+            Click(onMinimap.Value);
+            Assert.Equal("{\"command\":\"move\",\"dir\":\"South\"}", Sent("\"move\""));
+        }
+
+        [Fact]
+        public void EveryFrameEndsASpellDragWhenTheButtonIsUp()
+        {
+            _fixture.Run(() =>
+            {
+                Set(UI, "draggedIcon", new Microsoft.Xna.Framework.Graphics.Texture2D(_fixture.GraphicsDevice, 1, 1));
+                Set(UI, "isDragging", true);
+                _game.RunOneFrame();
+            });
+            Assert.False(Get<bool>(UI, "isDragging"));
+        }
+
+        [Fact]
+        public void MouseSettingsLootButtonLineTogglesAndSaves()
+        {
+            _fixture.Run(() =>
+            {
+                UI.isMouseSettingsOpen = true;
+                _game.RunOneFrame();
+            });
+            string before = _game.settings.LootButton;
+            Click(UI.lootButtonRect.Center);
+            Assert.NotEqual(before, _game.settings.LootButton);
+            Assert.Equal(_game.settings.LootButton, TheGame.Client.GameSettings.Load().LootButton);
+        }
+
+        internal static T Get<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+        }
+
+        internal static void Set(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        }
+
+        private void Input(KeyboardState keyboard, MouseState mouse)
+        {
+            _fixture.Run(() => _game.playerInput.Update(new GameTime(TimeSpan.FromMinutes(1), TimeSpan.FromMilliseconds(16)), keyboard, mouse));
+        }
+
+        private void Press(Keys key)
+        {
+            Input(new KeyboardState(key), new MouseState());
+            Input(new KeyboardState(), new MouseState());
+        }
+
+        private static MouseState Mouse(Point at, bool left = false, bool right = false)
+        {
+            return new MouseState(at.X, at.Y, 0, left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released,
+                right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        }
+
+        private void Click(Point at, bool right = false)
+        {
+            Input(new KeyboardState(), Mouse(at));
+            Input(new KeyboardState(), Mouse(at, !right, right));
+            Input(new KeyboardState(), Mouse(at));
+        }
+
+        /// <summary>The screen point in the middle of the tile (dx, dy) away from the player.</summary>
+        private static Point Tile(int dx, int dy)
+        {
+            return new Point(Game1._frameArea.Center.X + 32 * dx - 16, Game1._frameArea.Center.Y + 32 * dy - 16);
+        }
+
+        /// <summary>Reads what the game sent until a line holds the text.</summary>
+        private string Sent(string containing)
+        {
+            var skipped = new List<string>();
+            while (_fixture.SentLines.TryTake(out string line, TimeSpan.FromSeconds(5)))
+            {
+                if (line.Contains(containing))
+                    return line;
+                skipped.Add(line);
+            }
+            throw new Xunit.Sdk.XunitException($"nothing sent holding {containing}; sent: {string.Join(" | ", skipped)}");
+        }
+
+        private void Serve(string type, object payload, Func<bool> applied)
+        {
+            _fixture.PeerWriter.WriteLine(GameFixture.ServerLine(type, payload));
+            _fixture.RunFramesUntil(applied);
+        }
+    }
+}
