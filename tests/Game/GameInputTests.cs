@@ -3,6 +3,7 @@ using Alvatro.Tests.Support;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using TheGame;
+using TheGame.GameFolder;
 using TheGame.Protocol;
 using TheGame.UI;
 using Xunit;
@@ -187,6 +188,97 @@ namespace Alvatro.Tests.Game
             Click(UI.lootButtonRect.Center);
             Assert.NotEqual(before, _game.settings.LootButton);
             Assert.Equal(_game.settings.LootButton, TheGame.Client.GameSettings.Load().LootButton);
+        }
+
+        [Fact]
+        public void VendorSlotSevenSellsItsOwnItem()
+        {
+            var wares = Enumerable.Range(0, 8).Select(i => new NpcItemOption { ItemId = 2376, SpriteID = 2376, ItemName = "ware" + i, Price = 10 + i }).ToList();
+            _fixture.Run(() =>
+            {
+                UI.LoadNpcInteraction(new NpcInteraction { Typeofnpc = "Trader", Message = "Wares", Options = new List<string>(), ItemOptions = wares });
+                _game.RunOneFrame();
+            });
+            var slots = Get<Dictionary<VendorSlot, Rectangle>>(UI, "vendorItemRectangles");
+            Click(slots[VendorSlot.Seven].Location + new Point(65, 12));
+            Assert.Contains("ware6", Sent("npcResponse"));
+        }
+
+        [Fact]
+        public void QuestLogRemoveButtonAfterScrollingNamesTheQuestBesideIt()
+        {
+            var quests = Enumerable.Range(0, 9).Select(i => new Quest { QuestName = "Quest " + i, Description = "Hunt", TargetCreature = "Rat", RequiredAmount = 5 }).ToList();
+            _fixture.Run(() =>
+            {
+                UI.UpdateQuestLog(quests);
+                GameUI.DrawQuestLog = true;
+                Set(UI, "questLogScrollOffset", 1000f);
+                _game.RunOneFrame();
+            });
+            var removeButtons = Get<List<Rectangle>>(UI, "removeQuestButtonRectangles");
+            var rows = Get<List<(Rectangle QuestRect, Quest Quest)>>(UI, "questRectangles");
+            Assert.NotEqual("Quest 0", rows[0].Quest.QuestName);
+            Click(removeButtons[0].Center);
+            Assert.Equal(rows[0].Quest.QuestName, Get<string>(UI, "questToRemove"));
+            Set(UI, "showQuestRemoveConfirmation", false);
+        }
+
+        [Fact]
+        public void LootWindowIsClickedThroughTheListItIsDrawnFrom()
+        {
+            _fixture.Run(() => _game.settings.LootButton = "Left");
+            Serve("LootItems", new[] { new { Id = 2193, Name = "gold coin", Count = 9 } }, () => true);
+            Serve("UpdateContainer", new { Location = new { X = 101, Y = 101, Z = 7 }, Items = new[] { new { UniqueId = 77, otcontainerint = 1, ContainerItemsLoot = new[] { new { Id = 2268, Name = "rune", Count = 1 } } } } },
+                () => _game.networkManager.UpdateContainers.Any(c => c.Location.X == 101));
+            _fixture.Run(() =>
+            {
+                Set(UI, "lootContainerPosition", new Point(101, 101));
+                UI.Drawlootopen = true;
+                _game.RunOneFrame();
+            });
+            Click(UI.ItemRectangles[0].Center);
+            Assert.Contains("\"itemId\":2268", Sent("pickupItem"));
+        }
+
+        [Fact]
+        public void LootButtonLeftLootsWithTheLeftButton()
+        {
+            var isLootButtonPressed = typeof(GameUI).GetMethod("IsLootButtonPressed", BindingFlags.Instance | BindingFlags.NonPublic);
+            _game.settings.LootButton = "Left";
+            Assert.True((bool)isLootButtonPressed.Invoke(UI, new object[] { Mouse(Point.Zero, left: true) }));
+            _game.settings.LootButton = "Right";
+            Assert.False((bool)isLootButtonPressed.Invoke(UI, new object[] { Mouse(Point.Zero, left: true) }));
+        }
+
+        [Fact]
+        public void NewNpcTextStartsAtTheTop()
+        {
+            Set(UI, "_npcScroll", 120);
+            _fixture.Run(() => UI.LoadNpcInteraction(new NpcInteraction { Typeofnpc = "Trainer", Message = "Train with me.", Options = new List<string> { "Train" }, ItemOptions = new List<NpcItemOption>() }));
+            Assert.Equal(0, Get<int>(UI, "_npcScroll"));
+        }
+
+        [Fact]
+        public void ClosedEquipmentWindowNoLongerBlocksMapClicks()
+        {
+            _fixture.Run(() =>
+            {
+                GameUI.Drawequipment = true;
+                _game.RunOneFrame();
+            });
+            Point slot = Get<Dictionary<TheGame.Client.EquipmentSlot, Rectangle>>(UI, "equipmentSlotRectangles").Values.First().Center;
+            Assert.True(UI.IsOverBlockingGUI(slot));
+            GameUI.Drawequipment = false;
+            Assert.False(UI.IsOverBlockingGUI(slot));
+        }
+
+        [Fact]
+        public void PrivateChatOpenedOnAFriendKeepsTheFirstLetter()
+        {
+            _fixture.Run(() => _game.chatUI.OpenPrivateChatWith("Bob"));
+            Assert.True(TheGame.Client.PlayerInput.chatActive);
+            Assert.False(_game.chatUI.ignoreNextTextInput);
+            TheGame.Client.PlayerInput.chatActive = false;
         }
 
         internal static T Get<T>(object target, string name)
