@@ -118,7 +118,7 @@ namespace Alvatro.Tests.Game
 
             Assert.True(changed.Task.Wait(TimeSpan.FromSeconds(10)));
             Assert.False(changed.Task.Result);
-            Assert.False(_network.IsConnected);
+            Assert.True(SpinWait.SpinUntil(() => !_network.IsConnected, TimeSpan.FromSeconds(5)));
         }
 
         public void Dispose()

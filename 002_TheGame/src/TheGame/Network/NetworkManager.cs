@@ -141,9 +141,10 @@ namespace TheGame.Network
 
             if (client != _client)
                 return;
-            IsConnected = false;
-            loginRequestSent = false;
+            // Raised before IsConnected drops, so its handlers (the minimap save) run before Game1 clears the session.
             ConnectionStatusChanged?.Invoke(this, false);
+            loginRequestSent = false;
+            IsConnected = false;
         }
 
         private void OnGameThread(Action action)
