@@ -191,9 +191,9 @@ namespace Alvatro.Tests.Game
         }
 
         [Fact]
-        public void VendorSlotSevenSellsItsOwnItem()
+        public void LowerVendorSlotsSellTheirOwnItems()
         {
-            var wares = Enumerable.Range(0, 8).Select(i => new NpcItemOption { ItemId = 2376, SpriteID = 2376, ItemName = "ware" + i, Price = 10 + i }).ToList();
+            var wares = Enumerable.Range(0, 10).Select(i => new NpcItemOption { ItemId = 2376, SpriteID = 2376, ItemName = "ware" + i, Price = 10 + i }).ToList();
             _fixture.Run(() =>
             {
                 UI.LoadNpcInteraction(new NpcInteraction { Typeofnpc = "Trader", Message = "Wares", Options = new List<string>(), ItemOptions = wares });
@@ -202,6 +202,8 @@ namespace Alvatro.Tests.Game
             var slots = Get<Dictionary<VendorSlot, Rectangle>>(UI, "vendorItemRectangles");
             Click(slots[VendorSlot.Seven].Location + new Point(65, 12));
             Assert.Contains("ware6", Sent("npcResponse"));
+            Click(slots[VendorSlot.Nine].Location + new Point(65, 12));
+            Assert.Contains("ware8", Sent("npcResponse"));
         }
 
         [Fact]

@@ -25,8 +25,7 @@ namespace Alvatro.Tests.Support
         public Game1 Game { get; private set; }
         public GraphicsDevice GraphicsDevice => Game.GraphicsDevice;
 
-        /// <summary>The game's connection as the server sees it, after <see cref="LogIn"/>.</summary>
-        public StreamReader PeerReader { get; private set; }
+        /// <summary>The server's end of the game's connection, after <see cref="LogIn"/>.</summary>
         public StreamWriter PeerWriter { get; private set; }
         public string LoginLine { get; private set; }
 
@@ -107,14 +106,14 @@ namespace Alvatro.Tests.Support
             var accept = Server.AcceptTcpClientAsync();
             RunFramesUntil(() => accept.IsCompleted);
             var stream = accept.Result.GetStream();
-            PeerReader = new StreamReader(stream);
+            var peerReader = new StreamReader(stream);
             PeerWriter = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
             RunFramesUntil(() => Game.networkManager.loginRequestSent);
-            LoginLine = PeerReader.ReadLine();
+            LoginLine = peerReader.ReadLine();
             Task.Run(() =>
             {
                 string line;
-                while ((line = PeerReader.ReadLine()) != null)
+                while ((line = peerReader.ReadLine()) != null)
                     SentLines.Add(line);
             });
 

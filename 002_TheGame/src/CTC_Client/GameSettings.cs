@@ -9,7 +9,7 @@ namespace TheGame.Client
     /// <summary>The player's settings, kept as JSON in the user's application-data folder.</summary>
     public class GameSettings
     {
-        public static string FilePath => Path.Combine(
+        private static string FilePath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Alvatro", "settings.json");
 
         public string ServerHost { get; set; } = "127.0.0.1";

@@ -522,12 +522,12 @@ namespace TheGame.UI
                 {VendorSlot.Three, letterTexturePosition + new Vector2(42, 210)},
                 {VendorSlot.Five, letterTexturePosition + new Vector2(42, 270)},
                 {VendorSlot.Seven, letterTexturePosition + new Vector2(42, 330)},
-                {VendorSlot.Nine, letterTexturePosition + new Vector2(42, 360)},
+                {VendorSlot.Nine, letterTexturePosition + new Vector2(42, 390)},
                 {VendorSlot.Two, letterTexturePosition + new Vector2(225, 150)},
                 {VendorSlot.Four, letterTexturePosition + new Vector2(225, 210)},
                 {VendorSlot.Six, letterTexturePosition + new Vector2(225, 270)},
                 {VendorSlot.Eight, letterTexturePosition + new Vector2(225, 330)},
-                {VendorSlot.Ten, letterTexturePosition + new Vector2(225, 360)}
+                {VendorSlot.Ten, letterTexturePosition + new Vector2(225, 390)}
             };
             var optColor = isLetter ? XnaColor.Black : XnaColor.White;
 
