@@ -11,29 +11,10 @@ using Xunit;
 namespace Alvatro.Tests.Game
 {
     /// <summary>The input joins of the running game: PlayerInput and GameUI as Game1 wires them, the peer recording what is sent.</summary>
-    [Collection("Game")]
-    public class GameInputTests
+    public class GameInputTests : GameTest
     {
-        private readonly GameFixture _fixture;
-        private readonly Game1 _game;
-        private GameUI UI => _game.gameUI;
-
-        public GameInputTests(GameFixture fixture)
+        public GameInputTests(GameFixture fixture) : base(fixture)
         {
-            _fixture = fixture;
-            _game = fixture.Game;
-            fixture.LogIn();
-            fixture.Run(() =>
-            {
-                GameUI.DrawOpenSpellsbool = GameUI.Drawequipment = GameUI.DrawQuestLog = GameUI.DrawFriendsList = false;
-                UI.IsMenuOpen = false;
-                UI.showContextMenu = UI.showPartyContextMenu = false;
-                GameUI.DrawNpcinteraction = false;
-                UI.Drawlootopen = false;
-                UI.isMouseSettingsOpen = false;
-                _game.RunOneFrame();
-            });
-            Input(new KeyboardState(), new MouseState());
         }
 
         [Fact]
@@ -281,65 +262,6 @@ namespace Alvatro.Tests.Game
             Assert.True(TheGame.Client.PlayerInput.chatActive);
             Assert.False(_game.chatUI.ignoreNextTextInput);
             TheGame.Client.PlayerInput.chatActive = false;
-        }
-
-        internal static T Get<T>(object target, string name)
-        {
-            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-        }
-
-        internal static void Set(object target, string name, object value)
-        {
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
-        }
-
-        private void Input(KeyboardState keyboard, MouseState mouse)
-        {
-            _fixture.Run(() => _game.playerInput.Update(new GameTime(TimeSpan.FromMinutes(1), TimeSpan.FromMilliseconds(16)), keyboard, mouse));
-        }
-
-        private void Press(Keys key)
-        {
-            Input(new KeyboardState(key), new MouseState());
-            Input(new KeyboardState(), new MouseState());
-        }
-
-        private static MouseState Mouse(Point at, bool left = false, bool right = false)
-        {
-            return new MouseState(at.X, at.Y, 0, left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released,
-                right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released);
-        }
-
-        private void Click(Point at, bool right = false)
-        {
-            Input(new KeyboardState(), Mouse(at));
-            Input(new KeyboardState(), Mouse(at, !right, right));
-            Input(new KeyboardState(), Mouse(at));
-        }
-
-        /// <summary>The screen point in the middle of the tile (dx, dy) away from the player.</summary>
-        private static Point Tile(int dx, int dy)
-        {
-            return new Point(Game1._frameArea.Center.X + 32 * dx - 16, Game1._frameArea.Center.Y + 32 * dy - 16);
-        }
-
-        /// <summary>Reads what the game sent until a line holds the text.</summary>
-        private string Sent(string containing)
-        {
-            var skipped = new List<string>();
-            while (_fixture.SentLines.TryTake(out string line, TimeSpan.FromSeconds(5)))
-            {
-                if (line.Contains(containing))
-                    return line;
-                skipped.Add(line);
-            }
-            throw new Xunit.Sdk.XunitException($"nothing sent holding {containing}; sent: {string.Join(" | ", skipped)}");
-        }
-
-        private void Serve(string type, object payload, Func<bool> applied)
-        {
-            _fixture.PeerWriter.WriteLine(GameFixture.ServerLine(type, payload));
-            _fixture.RunFramesUntil(applied);
         }
     }
 }

@@ -96,12 +96,12 @@ namespace Alvatro.Tests.Support
         }
 
         /// <summary>
-        /// Once: accepts the game's connection, reads its login and answers with the player "Tester" at (100, 100, 7)
-        /// and a 9x7 grass map around it, then runs frames until the game holds them.
+        /// Unless the game is logged in: accepts the game's connection, reads its login and answers with the player
+        /// "Tester" at (100, 100, 7) and a 9x7 grass map around it, then runs frames until the game holds them.
         /// </summary>
         public void LogIn()
         {
-            if (LoginLine != null)
+            if (LoginLine != null && Run(() => Game.networkManager.IsConnected && Game.contentLoader._player != null))
                 return;
             var accept = Server.AcceptTcpClientAsync();
             RunFramesUntil(() => accept.IsCompleted);
