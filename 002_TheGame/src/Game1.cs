@@ -39,8 +39,8 @@ namespace TheGame
         {
             _graphics = new GraphicsDeviceManager(this)
             {
-                PreferredBackBufferWidth = 1280,
-                PreferredBackBufferHeight = 720
+                PreferredBackBufferWidth = 1920,
+                PreferredBackBufferHeight = 1080
             };
             Content.RootDirectory = Path.Combine(AppContext.BaseDirectory, "Content");
             IsMouseVisible = true;

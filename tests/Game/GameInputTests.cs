@@ -130,9 +130,9 @@ namespace Alvatro.Tests.Game
         {
             Point? onMinimap = _fixture.Run(() =>
             {
-                for (int x = 0; x < 1280; x += 2)
+                for (int x = 0; x < Game1._frameArea.Width; x += 2)
                 {
-                    for (int y = 0; y < 720; y += 2)
+                    for (int y = 0; y < Game1._frameArea.Height; y += 2)
                     {
                         if (UI.TryGetMinimapWalkTarget(new Point(x, y), out Point tile) && tile == new Point(100, 102))
                             return (Point?)new Point(x, y);

@@ -25,6 +25,9 @@ namespace Alvatro.Tests.Game
             Assert.Equal(100, game.contentLoader._player.PosX);
             _fixture.Run(() => game.RunOneFrame());
 
+            while (_fixture.SentLines.TryTake(out _))
+            {
+            }
             _fixture.Run(() => game.playerInput.Update(new GameTime(), new KeyboardState(Keys.Up), new MouseState()));
             _fixture.Run(() => game.playerInput.Update(new GameTime(), new KeyboardState(), new MouseState()));
             Assert.True(_fixture.SentLines.TryTake(out string sent, TimeSpan.FromSeconds(5)));

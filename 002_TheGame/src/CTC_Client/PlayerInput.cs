@@ -76,7 +76,7 @@ namespace TheGame.Client
 
             int wheel = mouse.ScrollWheelValue - _previousMouse.ScrollWheelValue;
             if (wheel != 0 && _chatUI.ContainsPoint(mouse.Position))
-                _chatUI.HandleScroll(Math.Sign(wheel));
+                _chatUI.HandleScroll(-Math.Sign(wheel));
 
             _previousKeyboard = keyboard;
             _previousMouse = mouse;

@@ -199,7 +199,7 @@ namespace TheGame.UI
 
             Vector2 openFrameWindowPos = new Vector2(equipmentWindowDrawPos.X - FrameTexture.Width * 0.075f * scale, equipmentWindowDrawPos.Y - 100f * scale);
 
-            if (Drawequipment == true)
+            if (Drawequipment == true && _networkManager.contentLoader._player != null)
             {
                 float windowWidth = scaledWidth;
                 float windowHeight = scaledHeight;

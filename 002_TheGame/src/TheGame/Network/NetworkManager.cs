@@ -102,7 +102,16 @@ namespace TheGame.Network
             UpdateContainers.Clear();
             OpenContainer.Clear();
             CurrentParty = null;
+            Renderer.targetid = 0;
             contentLoader?.ClearWorldState();
+        }
+
+        /// <summary>A creature that died or left: it is no longer the target, and its health is not kept for its return.</summary>
+        private void ForgetCreature(string creatureId)
+        {
+            healthTracker?.PruneCreature(creatureId);
+            if (Renderer.targetid.ToString() == creatureId)
+                Renderer.targetid = 0;
         }
 
         public void ClearPartyLocally()
@@ -182,12 +191,19 @@ namespace TheGame.Network
                             player.PosY = player.Y = creature.Location.Y;
                             player.PosZ = player.Z = creature.Location.Z;
                         }
-                        healthTracker?.CheckAndRecordHealthChange(creature.id, creature.HealthNow);
+                        if (contentLoader.GetCreature(creature.id) == null)
+                            ForgetCreature(creature.id);
+                        else
+                            healthTracker?.CheckAndRecordHealthChange(creature.id, creature.HealthNow);
                     });
                     break;
                 case "RemoveCreature":
                     string creatureId = JsonConvert.DeserializeObject<Creature>(data).id;
-                    OnGameThread(() => contentLoader.RemoveCreature(creatureId));
+                    OnGameThread(() =>
+                    {
+                        contentLoader.RemoveCreature(creatureId);
+                        ForgetCreature(creatureId);
+                    });
                     break;
                 case "PlayerData":
                     var playerData = JsonConvert.DeserializeObject<PlayerData>(data);

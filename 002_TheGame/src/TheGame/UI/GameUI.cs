@@ -273,7 +273,7 @@ namespace TheGame.UI
                             var item = lootItems[i];
                             _playerInput.SendPickupitemCommand(item.Location, item.Uid, item.Id, item.Count, item.otcontainerint);
                         }
-                        break;
+                        return;
                     }
                 }
             }
@@ -306,7 +306,7 @@ namespace TheGame.UI
                             var item = lootItems[i];
                             _playerInput.SendUseItemCommand(item.Id, item.Uid, item.otcontainerint);
                         }
-                        break;
+                        return;
                     }
                 }
             }

@@ -52,7 +52,7 @@ namespace TheGame.UI
         private Color _currentSystemMessageColor = Color.White;
 
         // Offset applied to the crosshair sprite relative to the mouse cursor.
-        Vector2 crosshairOffset = new Vector2(16, 16);
+        Vector2 crosshairOffset = Vector2.Zero;
         
         // Sprite cache
         private readonly Dictionary<int, CTC.GameSprite> _spriteCache = new();
