@@ -12,7 +12,11 @@ namespace GameServer
 
         public Character Player;
         public string NpcName;
+        public string NpcOption;
         public bool Closed;
+
+        // The creatures this client has been sent and not yet told to remove: those in its player's view.
+        public HashSet<Character> Known = new HashSet<Character>();
 
         public Session(TcpClient client)
         {

@@ -172,17 +172,14 @@ namespace GameServer
             s.Send("PlayerSpells", new { Spells = Spells() });
             s.Send("MapDescription", new { Tiles = View(p).Select(Tile) });
             s.Send("Containers", Containers());
-            foreach (var c in _creatures.Where(c => c.Health > 0 || c.IsPlayer))
-                s.Send("Creature", CreatureJson(c, p));
+            SendCreature(p);
+            Look(p);
             s.Send("Inventory", Inventory(p));
             s.Send("Equipment", Equipment(p));
             s.Send("ChatChannels", new[] { new { Id = 1, Name = "Default" }, new { Id = 2, Name = "Trade" } });
             s.Send("QuestLog", p.Quests);
             s.Send("FriendList", FriendList(p));
             Say(p, $"Welcome to Alvatro, {p.Name}!");
-
-            foreach (var other in Online().Where(c => c != p))
-                other.Session.Send("Creature", CreatureJson(p, other));
             SendFriendStatus(p);
         }
 
@@ -197,7 +194,9 @@ namespace GameServer
             p.InvitedBy = null;
             p.Session = null;
             _creatures.Remove(p);
-            ToAll("RemoveCreature", new { id = p.Id });
+            foreach (var viewer in Online())
+                if (viewer.Session.Known.Remove(p))
+                    viewer.Session.Send("RemoveCreature", new { id = p.Id });
             SendFriendStatus(p);
         }
 
@@ -279,10 +278,11 @@ namespace GameServer
             p.Session.Send("AddTiles", new { Tiles = after.Except(before).Select(Tile) });
             p.Session.Send("RemoveTiles", new { Tiles = before.Except(after).Select(v => new { Location = Loc(v.X, v.Y) }) });
             SendCreature(p);
+            Look(p);
 
             // Walking out of sight of the NPC one talks to closes the dialog.
             var npc = _creatures.FirstOrDefault(c => c.Name == p.Session.NpcName && !c.IsPlayer);
-            if (npc != null && (Math.Abs(npc.X - p.X) > ViewX || Math.Abs(npc.Y - p.Y) > ViewY))
+            if (npc != null && !InView(p, npc.X, npc.Y))
             {
                 p.Session.NpcName = null;
                 p.Session.SendLine(new { Type = "NpcClose" });
@@ -672,12 +672,22 @@ namespace GameServer
             }
         }
 
+        // The client's Back re-sends the option that led to the answer it is on: Spells twice goes back to the greeting.
         private void Train(Character p, string option)
         {
+            bool back = option == "Spells" && p.Session.NpcOption == "Spells";
+            p.Session.NpcOption = back ? null : option;
             string message = $"Hello, {p.Name}. You are level {p.Level}. What do you want to learn?";
-            if (option == "Spells")
+            var options = new[] { "Train", "Spells", "Exit" };
+            if (option == "Spells" && !back)
             {
-                message = string.Join(" ", SpellBook.Select(s => $"{s.Name} ({s.Words}): {s.Mana} mana, level {s.Level}."));
+                message = "These are the spells I teach. Open your spellbook (P) and drag a spell onto a slot of your action bar; "
+                    + "then click the slot or press its key to cast it.\n\n"
+                    + string.Join("\n\n", SpellBook.Select(s => $"{s.Name} ({s.Words}): {s.Description} It costs {s.Mana} mana, "
+                        + $"needs level {s.Level} and can be cast again after {s.CooldownMs / 1000} seconds."))
+                    + "\n\nFire Ball and Hunters Mark need a monster as target: left-click the monster first. Heal needs no target. "
+                    + "A slot turns grey while you lack the mana for its spell, and the cast bar shows how long a spell charges.";
+                options = new[] { "Back", "Exit" };
             }
             else if (option == "Train")
             {
@@ -685,7 +695,7 @@ namespace GameServer
                 SendExperience(p);
                 message = $"Good work! You now have {p.Experience} experience (level {p.Level}, {p.Experience % 100}%).";
             }
-            Interaction(p, "Trainer", message, new[] { "Train", "Spells", "Exit" }, null);
+            Interaction(p, "Trainer", message, options, null);
         }
 
         private void Friends(Character p, string action, string name, string description, string iconId)
@@ -846,7 +856,16 @@ namespace GameServer
                     ["Backpack3"] = new Thing(2382),
                     ["Backpack4"] = new Thing(2382)
                 },
-                Quests = new List<JObject> { Quest("First Steps", "Find your way around the village and talk to its people.", null, 1, 1, true, true) },
+                Quests = new List<JObject>
+                {
+                    Quest("First Steps", "Find your way around the village and talk to its people.", null, 1, 1, true, true),
+                    Quest("Demon Slayer", "Trainer Eric dares you to slay the demon east of the house.", "Demon", 0, 1, false, false),
+                    Quest("Pond Watch", "Trader Sam wants to know what lives in the pond north-east of the house.", null, 0, 1, false, false),
+                    Quest("The Lost Torch", "Someone dropped a torch south of the house. Find out whose it is.", null, 0, 1, false, false),
+                    Quest("Wall Patrol", "Walk along the village wall and tell Elder Mary of any gap you find.", null, 2, 4, false, false),
+                    Quest("Campfire Tales", "Sit by the campfire south-west of the house and hear the old tales.", null, 0, 3, false, false),
+                    Quest("Winter Pantry", "Bring five hams to the house before the winter comes.", null, 1, 5, false, false)
+                },
                 Friends = new List<JObject>(),
                 Cooldowns = new Dictionary<string, DateTime>()
             };
@@ -961,6 +980,8 @@ namespace GameServer
                         yield return (x, y);
         }
 
+        private static bool InView(Character viewer, int x, int y) => Math.Abs(x - viewer.X) <= ViewX && Math.Abs(y - viewer.Y) <= ViewY;
+
         private Character Target(string id) => _creatures.FirstOrDefault(c => c.Id == id && c.Health > 0);
 
         private List<Character> Online() => _creatures.Where(c => c.Session != null).ToList();
@@ -982,6 +1003,29 @@ namespace GameServer
         private void SendCreature(Character c)
         {
             foreach (var viewer in Online())
+                Show(viewer, c, true);
+        }
+
+        // After the viewer moved or logged in: the creatures that came into its view or left it.
+        private void Look(Character viewer)
+        {
+            foreach (var c in _creatures)
+                Show(viewer, c, false);
+        }
+
+        // A viewer hears of a creature while it is in view: Creature when it comes into view (or changed), RemoveCreature
+        // when it leaves; a monster that dies in view goes with its dead Creature.
+        private void Show(Character viewer, Character c, bool changed)
+        {
+            var known = viewer.Session.Known;
+            if (!InView(viewer, c.X, c.Y))
+            {
+                if (known.Remove(c))
+                    viewer.Session.Send("RemoveCreature", new { id = c.Id });
+                return;
+            }
+            bool news = (c.Health > 0 || c.IsPlayer) ? known.Add(c) : known.Remove(c);
+            if (news || changed)
                 viewer.Session.Send("Creature", CreatureJson(c, viewer));
         }
 
@@ -990,7 +1034,7 @@ namespace GameServer
         {
             foreach (var viewer in Online())
             {
-                var seen = positions.Distinct().Where(v => InWorld(v.X, v.Y) && Math.Abs(v.X - viewer.X) <= ViewX && Math.Abs(v.Y - viewer.Y) <= ViewY).ToList();
+                var seen = positions.Distinct().Where(v => InWorld(v.X, v.Y) && InView(viewer, v.X, v.Y)).ToList();
                 if (seen.Count > 0)
                     viewer.Session.Send("AddTiles", new { Tiles = seen.Select(Tile) });
             }
