@@ -1,6 +1,7 @@
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Newtonsoft.Json;
 using TheGame;
 using TheGame.UI;
 using Xunit;
@@ -93,6 +94,25 @@ namespace Alvatro.Tests.Support
         {
             _fixture.PeerWriter.WriteLine(GameFixture.ServerLine(type, payload));
             _fixture.RunFramesUntil(applied);
+        }
+
+        /// <summary>Sends a server line that is the JSON of a class with its own Type and runs frames until it is applied.</summary>
+        protected void ServeOwn(object line, Func<bool> applied)
+        {
+            _fixture.PeerWriter.WriteLine(JsonConvert.SerializeObject(line));
+            _fixture.RunFramesUntil(applied);
+        }
+
+        /// <summary>Holds the keys (none: releases them) in the list SDL's key events fill, and runs a frame: what Keyboard.GetState reads.</summary>
+        protected void Hold(params Keys[] keys)
+        {
+            var held = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            _fixture.Run(() =>
+            {
+                held.Clear();
+                held.AddRange(keys);
+                _game.RunOneFrame();
+            });
         }
     }
 }
