@@ -1,4 +1,3 @@
-using System.Linq.Expressions;
 using System.Reflection;
 using Alvatro.Tests.Support;
 using Microsoft.Xna.Framework;
@@ -180,9 +179,21 @@ namespace Alvatro.Tests.Game
             _fixture.Run(() => _game.RunOneFrame());
             var start = Get<Vector2>(UI, "friendsListWindowPosition");
             Point grip = start.ToPoint() + new Point(20, 15);
-            FrameWithMouse(grip, true);
-            FrameWithMouse(grip + new Point(-40, 30), true);
-            FrameWithMouse(grip + new Point(-40, 30), false);
+            try
+            {
+                LeftButton(grip, "down");
+                _fixture.Run(() => _game.RunOneFrame());
+                _fixture.Run(() =>
+                {
+                    Microsoft.Xna.Framework.Input.Mouse.SetPosition(grip.X - 40, grip.Y + 30);
+                    _game.RunOneFrame();
+                });
+            }
+            finally
+            {
+                LeftButton(grip + new Point(-40, 30), "up");
+            }
+            _fixture.Run(() => _game.RunOneFrame());
             Assert.Equal(start + new Vector2(-40, 30), Get<Vector2>(UI, "friendsListWindowPosition"));
             Set(UI, "friendsListWindowPosition", start);
         }
@@ -212,33 +223,6 @@ namespace Alvatro.Tests.Game
             _fixture.Run(() => _game.RunOneFrame());
             Click(Get<List<Rectangle>>(UI, "menuButtonRectangles")[menuButton].Center);
             _fixture.Run(() => _game.RunOneFrame());
-        }
-
-        /// <summary>Runs a frame in which SDL reports the pointer at the point and the left button down or up (what Mouse.GetState reads).</summary>
-        private void FrameWithMouse(Point at, bool left)
-        {
-            var query = typeof(Microsoft.Xna.Framework.Game).Assembly.GetType("Sdl+Mouse").GetField("GetGlobalState");
-            var x = Expression.Parameter(typeof(int).MakeByRefType());
-            var y = Expression.Parameter(typeof(int).MakeByRefType());
-            Rectangle window = _game.Window.ClientBounds;
-            var state = Expression.Block(
-                Expression.Assign(x, Expression.Constant(window.X + at.X)),
-                Expression.Assign(y, Expression.Constant(window.Y + at.Y)),
-                Expression.Convert(Expression.Constant(left ? 1 : 0), query.FieldType.GetMethod("Invoke").ReturnType));
-            var fake = Expression.Lambda(query.FieldType, state, x, y).Compile();
-            _fixture.Run(() =>
-            {
-                object real = query.GetValue(null);
-                query.SetValue(null, fake);
-                try
-                {
-                    _game.RunOneFrame();
-                }
-                finally
-                {
-                    query.SetValue(null, real);
-                }
-            });
         }
     }
 }

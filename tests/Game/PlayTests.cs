@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Reflection;
 using Alvatro.Tests.Support;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -183,22 +181,6 @@ namespace Alvatro.Tests.Game
         private static Point CrosshairCornerOver(int dx, int dy)
         {
             return Tile(dx, dy) - new Point(16, 16);
-        }
-
-        /// <summary>
-        /// Presses or releases the pointer's left button over a point of the window, for what the game polls through Mouse.GetState(),
-        /// then runs the platform's event loop as Game.Run does before each frame, so that the game sees it.
-        /// </summary>
-        private void LeftButton(Point at, string upOrDown)
-        {
-            _fixture.Run(() => Microsoft.Xna.Framework.Input.Mouse.SetPosition(at.X, at.Y));
-            using (var xdotool = Process.Start("xdotool", "mouse" + upOrDown + " 1"))
-                xdotool.WaitForExit();
-            _fixture.Run(() =>
-            {
-                var platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_game);
-                platform.GetType().GetMethod("SdlRunLoop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(platform, null);
-            });
         }
     }
 }

@@ -114,5 +114,21 @@ namespace Alvatro.Tests.Support
                 _game.RunOneFrame();
             });
         }
+
+        /// <summary>
+        /// Presses or releases the pointer's left button over a point of the window, for what the game polls through Mouse.GetState(),
+        /// then runs the platform's event loop as Game.Run does before each frame, so that the game sees it.
+        /// </summary>
+        protected void LeftButton(Point at, string upOrDown)
+        {
+            _fixture.Run(() => Microsoft.Xna.Framework.Input.Mouse.SetPosition(at.X, at.Y));
+            using (var xdotool = System.Diagnostics.Process.Start("xdotool", "mouse" + upOrDown + " 1"))
+                xdotool.WaitForExit();
+            _fixture.Run(() =>
+            {
+                var platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_game);
+                platform.GetType().GetMethod("SdlRunLoop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(platform, null);
+            });
+        }
     }
 }
