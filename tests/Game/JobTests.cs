@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Alvatro.Tests.Game
 {
-    /// <summary>One test for each job of issue 13, through the running game: input or the peer's lines in, what the job computes out.</summary>
+    /// <summary>The jobs of messages, walking, buffs, effects, rewards, chat, friends and the settings windows, through the running game: input or the peer's lines in, what the job computes out.</summary>
     public class JobTests : GameTest
     {
         public JobTests(GameFixture fixture) : base(fixture)
