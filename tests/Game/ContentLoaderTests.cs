@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Alvatro.Tests.Support;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Newtonsoft.Json;
 using TheGame.Client;
 using TheGame.GameFolder;
@@ -82,6 +83,50 @@ namespace Alvatro.Tests.Game
         }
 
         [Fact]
+        public void ALaterMapDescriptionWinsOverAnEarlierLargerOne()
+        {
+            var loader = NewLoader();
+            ThreadPool.SetMinThreads(4, 4); // a free pool thread for each text, as in a running game
+            var large = new List<Tile>();
+            for (int x = 0; x < 150; x++)
+            {
+                for (int y = 0; y < 150; y++)
+                    large.Add(Tile(x, y, 101, new { Id = 2376 }));
+            }
+            _fixture.Run(() =>
+            {
+                loader.QueueLoadTilesFromJson(JsonConvert.SerializeObject(new MapDescription { Tiles = large }));
+                loader.QueueLoadTilesFromJson(JsonConvert.SerializeObject(new MapDescription { Tiles = new List<Tile> { Tile(0, 0, 102), Tile(170, 170, 102) } }));
+            });
+            WaitUntil(loader, () => IdsAt(loader, 149, 149).Count == 2 && IdsAt(loader, 170, 170).Count == 1);
+            Assert.Equal(new[] { 102 }, IdsAt(loader, 0, 0));
+        }
+
+        [Fact]
+        public void TheTileBatchDrawsTheQuadsPastSixteenBitIndices()
+        {
+            Color pixel = _fixture.Run(() =>
+            {
+                var device = _fixture.GraphicsDevice;
+                using var target = new RenderTarget2D(device, 256, 65);
+                using var white = new Texture2D(device, 1, 1);
+                white.SetData(new[] { Color.White });
+                using var batch = new TileMeshBatch(device);
+                device.SetRenderTarget(target);
+                device.Clear(Color.Black);
+                batch.Begin(256, 65);
+                for (int i = 0; i <= 16384; i++)
+                    batch.AddQuad(white, new Rectangle(i % 256, i / 256, 1, 1), Color.White);
+                batch.Flush();
+                device.SetRenderTarget(null);
+                var data = new Color[256 * 65];
+                target.GetData(data);
+                return data[64 * 256];
+            });
+            Assert.Equal(Color.White, pixel);
+        }
+
+        [Fact]
         public void ClickQueriesReadTheTopOfTheStack()
         {
             var loader = NewLoader();
@@ -120,6 +165,9 @@ namespace Alvatro.Tests.Game
 
             _fixture.Run(() => loader.LoadCreactureFromJson("{\"id\":\"3001\",\"looktype\":21,\"IsDead\":true,\"Location\":{\"X\":6,\"Y\":6,\"Z\":7}}"));
             Assert.Empty(loader.CurrentCreatures);
+
+            _fixture.Run(() => loader.LoadCreactureFromJson("{\"id\":\"3002\",\"name\":\"Bat\",\"looktype\":21,\"HealthNow\":9,\"HealthMax\":9}"));
+            Assert.Equal("Bat", Assert.Single(loader.CurrentCreatures).name);
         }
 
         [Fact]

@@ -212,7 +212,7 @@ namespace Alvatro.Tests.Game
             _fixture.Run(() => _game.settings.LootButton = "Left");
             Serve("LootItems", new[] { new { Id = 2193, Name = "gold coin", Count = 9 } }, () => true);
             Serve("UpdateContainer", new { Location = new { X = 101, Y = 101, Z = 7 }, Items = new[] { new { UniqueId = 77, otcontainerint = 1, ContainerItemsLoot = new[] { new { Id = 2268, Name = "rune", Count = 1 } } } } },
-                () => _game.networkManager.UpdateContainers.Any(c => c.Location.X == 101));
+                () => _game.networkManager.UpdateContainers.Any(c => c.Items[0].UniqueId == 77));
             _fixture.Run(() =>
             {
                 Set(UI, "lootContainerPosition", new Point(101, 101));

@@ -3,6 +3,7 @@ using Alvatro.Tests.Support;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using TheGame.Client;
+using TheGame.Game;
 using TheGame.GameFolder;
 using TheGame.Protocol;
 using TheGame.UI;
@@ -107,6 +108,29 @@ namespace Alvatro.Tests.Game
             Serve("ChatMessage", new { ChannelId = 5, Sender = "Bob", Message = "selling rope" }, () => messages[5].Count == 1);
             Assert.Equal("Bob: selling rope", messages[5][0].Text);
             Assert.Empty(messages[1]);
+
+            _game.chatUI.ActiveChannelId = 5;
+            Enter();
+            Type("buying rope");
+            Enter();
+            Assert.Contains("\"ChannelId\":5,", Sent("buying rope"));
+        }
+
+        [Fact]
+        public void APressOnASpellbookIconAfterABlankEntryDragsThatSpell()
+        {
+            Serve("PlayerSpells", new { Spells = new[] { new { SpellName = "" }, new { SpellName = "Fire Ball" } } },
+                () => Get<List<Spell>>(UI, "_openSpells").Count == 2);
+            _fixture.Run(() =>
+            {
+                GameUI.DrawOpenSpellsbool = true;
+                _game.RunOneFrame();
+            });
+            Point icon = Get<List<Rectangle>>(UI, "_openSpellRects")[1].Center;
+            Input(new KeyboardState(), Mouse(icon, left: true));
+            Assert.True(Get<bool>(UI, "isDragging"));
+            Assert.Same(UI.spellIcons["Fire Ball"], Get<object>(UI, "draggedIcon"));
+            Set(UI, "isDragging", false);
         }
 
         [Fact]

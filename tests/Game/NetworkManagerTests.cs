@@ -109,6 +109,21 @@ namespace Alvatro.Tests.Game
         }
 
         [Fact]
+        public void CleanupDropsTheLinesTheEndedSessionLeftQueued()
+        {
+            _writer.WriteLine(GameFixture.ServerLine("Creature", new { id = "3001", name = "Rat", looktype = 21, Location = new { X = 11, Y = 10, Z = 7 }, HealthNow = 20, HealthMax = 20 }));
+            var queued = (System.Collections.ICollection)typeof(NetworkManager).GetField("_gameThreadActions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(_network);
+            Assert.True(SpinWait.SpinUntil(() => queued.Count == 1, TimeSpan.FromSeconds(5)));
+
+            _fixture.Run(() =>
+            {
+                _network.Cleanup();
+                _network.ProcessPendingActions();
+            });
+            Assert.Empty(_network.contentLoader.CurrentCreatures);
+        }
+
+        [Fact]
         public void ThePeerClosingRaisesConnectionStatusChangedFalse()
         {
             var changed = new TaskCompletionSource<bool>();

@@ -114,6 +114,19 @@ namespace Alvatro.Tests.Game
                     _game.RunOneFrame();
                 });
                 var window = Get<System.Collections.IList>(UI, "openBackpackWindows")[0];
+                // The window's close icon is drawn over the window (closeicon.png is red).
+                Assert.Equal(new Color(150, 50, 50), _fixture.Run(() =>
+                {
+                    var device = _fixture.GraphicsDevice;
+                    using var target = new Microsoft.Xna.Framework.Graphics.RenderTarget2D(device, device.Viewport.Width, device.Viewport.Height);
+                    device.SetRenderTarget(target);
+                    UI.DrawBackpackWindow(new GameTime());
+                    device.SetRenderTarget(null);
+                    var pixel = new Color[1];
+                    Point close = Get<Rectangle>(window, "CloseIconRect").Center;
+                    target.GetData(0, new Rectangle(close.X, close.Y, 1, 1), pixel, 0, 1);
+                    return pixel[0];
+                }));
                 Point item = Get<List<(Rectangle Rect, TheGame.GameFolder.InventoryItem Item)>>(window, "ItemRectangles")[0].Rect.Center;
                 Input(new KeyboardState(), Mouse(item, left: true));
                 Point drop = CrosshairCornerOver(1, 2);

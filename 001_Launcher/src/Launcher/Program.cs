@@ -27,6 +27,7 @@ internal class Program
             foreach (Process p in Process.GetProcessesByName("GameUpdater"))
             {
                 p.WaitForExit();
+                p.Dispose();
             }
 
             using HttpClient http = new HttpClient();
@@ -69,7 +70,7 @@ internal class Program
                 WorkingDirectory = installDir,
                 UseShellExecute = true
             };
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
 
             return 0;
         }

@@ -48,14 +48,13 @@ namespace TheGame.UI
                 lootItems = new List<Item>();
                 if (container != null)
                     lootItems = container.Items
-                   .SelectMany(ci => ci.ContainerItemsLoot)
-                   .Select(li => new Item
+                   .SelectMany(ci => ci.ContainerItemsLoot, (ci, li) => new Item
                    {
                        Id = li.Id,
                        Name = li.Name,
                        Count = li.Count,
-                       Uid = container.Items.First().UniqueId,
-                       otcontainerint = container.Items.First().otcontainerint
+                       Uid = ci.UniqueId,
+                       otcontainerint = ci.otcontainerint
                    })
                    .ToList();
             }
@@ -535,6 +534,8 @@ namespace TheGame.UI
                 if (npc.IsDead)
                     return false;
                 if (_networkManager.IsPlayer(npc))
+                    return false;
+                if (npc.Location?.Z != _networkManager.contentLoader._player?.PosZ)
                     return false;
                 var worldPos = new Vector2(npc.Location.X, npc.Location.Y);
                 return IsMouseInInteractionArea(mousePosition, worldPos, Game1._frameArea, Game1.scaleFactor);

@@ -452,9 +452,9 @@ namespace TheGame.UI
                 int closeH = (int)(closeTexture.Height * scale);
                 Vector2 closePos = new Vector2(pos.X + w - closeW - 26f * scale, pos.Y + PARTY_INVITE_DISPLAY_DURATION * scale);
                 openWin.CloseIconRect = new Rectangle((int)closePos.X, (int)closePos.Y, closeW, closeH);
-                spriteBatch.Draw(closeTexture, openWin.CloseIconRect, Color.White);
-
                 spriteBatch.Draw(tex, openWin.WindowRect, Color.White);
+
+                spriteBatch.Draw(closeTexture, openWin.CloseIconRect, Color.White);
 
                 var inventory = _networkManager.contentLoader._player?.Inventory;
                 if (inventory != null)

@@ -402,7 +402,7 @@ namespace TheGame.UI
 
                         // Calculate the position for this part of the sprite (offset by 32px based on grid position)
                         var partOrigin = new Vector2(x * 32, y * 32);
-                        var adjustedPosition = position + partOrigin - origin * scale;
+                        var adjustedPosition = position + (partOrigin - origin) * scale;
                         // Draw each part of the sprite with adjusted rotation and origin
                         spriteBatch.Draw(
                             image.Texture,
@@ -485,6 +485,7 @@ namespace TheGame.UI
 
                 if (string.IsNullOrWhiteSpace(spell?.SpellName))             // blank -> skip
                 {
+                    _openSpellRects.Add(Rectangle.Empty); // keeps rect i for spell i
                     continue;
                 }
 
@@ -562,7 +563,7 @@ namespace TheGame.UI
             // Size background
             float pad = 7;
             float w = lines.Max(l => smallFont.MeasureString(l).X) + pad * 2;
-            float h = lines.Sum(l => smallFont.MeasureString(l).Y) + pad * (lines.Count + 1);
+            float h = lines.Sum(l => smallFont.MeasureString(l).Y) + pad * 2;
 
             var bg = new Rectangle((int)pos.X, (int)pos.Y, (int)w, (int)h);
             spriteBatch.Draw(CreateRectangleTexture(bg.Width, bg.Height, Color.Black * 0.75f), bg, Color.White);

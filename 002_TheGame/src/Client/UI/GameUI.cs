@@ -514,7 +514,7 @@ private void DrawNpcItemOptionTooltip(NpcItemOption item, Vector2 position)
                     return $"id:{playerId}";
             }
 
-            return creature.id;
+            return $"name:{creature.id}";
         }
 
         return BuildPartyMemberKey(0, creature.name);

@@ -15,7 +15,7 @@ namespace TheGame.Protocol
         private DynamicVertexBuffer _vertexBuffer;
         private DynamicIndexBuffer _indexBuffer;
         private VertexPositionColorTexture[] _vertexData = Array.Empty<VertexPositionColorTexture>();
-        private short[] _indexData = Array.Empty<short>();
+        private int[] _indexData = Array.Empty<int>();
         private int _vertexCapacity;
         private int _indexCapacity;
         private int _vertexCount;
@@ -93,7 +93,7 @@ namespace TheGame.Protocol
 
             // Triangle 1: 0, 1, 2
             // Triangle 2: 1, 3, 2
-            short baseIndex = (short)_vertexCount;
+            int baseIndex = _vertexCount;
             _vertexData[_vertexCount++] = new VertexPositionColorTexture(
                 new Vector3(left, top, 0f), color, new Vector2(0f, 0f));
             _vertexData[_vertexCount++] = new VertexPositionColorTexture(
@@ -104,11 +104,11 @@ namespace TheGame.Protocol
                 new Vector3(right, bottom, 0f), color, new Vector2(1f, 1f));
 
             _indexData[_indexCount++] = baseIndex;
-            _indexData[_indexCount++] = (short)(baseIndex + 1);
-            _indexData[_indexCount++] = (short)(baseIndex + 2);
-            _indexData[_indexCount++] = (short)(baseIndex + 1);
-            _indexData[_indexCount++] = (short)(baseIndex + 3);
-            _indexData[_indexCount++] = (short)(baseIndex + 2);
+            _indexData[_indexCount++] = baseIndex + 1;
+            _indexData[_indexCount++] = baseIndex + 2;
+            _indexData[_indexCount++] = baseIndex + 1;
+            _indexData[_indexCount++] = baseIndex + 3;
+            _indexData[_indexCount++] = baseIndex + 2;
 
             DrawCommand command = _commands[commandIndex];
             command.VertexCount += 4;
@@ -178,7 +178,7 @@ namespace TheGame.Protocol
                 _indexCapacity = NextCapacity(indexCount);
                 _indexBuffer = new DynamicIndexBuffer(
                     _graphicsDevice,
-                    IndexElementSize.SixteenBits,
+                    IndexElementSize.ThirtyTwoBits,
                     _indexCapacity,
                     BufferUsage.WriteOnly);
                 Array.Resize(ref _indexData, _indexCapacity);

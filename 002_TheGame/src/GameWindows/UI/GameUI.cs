@@ -86,7 +86,7 @@ namespace TheGame.UI
 
             spriteBatch.Draw(orbBackTexture, positionXY, SetColor);
 
-            float fillPercent = current / max;
+            float fillPercent = max > 0 ? current / max : 0f;
             int fillHeight = (int)(orbFillTexture.Height * fillPercent);
             Rectangle sourceRectangle = new Rectangle(0,
                                                       orbFillTexture.Height - fillHeight,

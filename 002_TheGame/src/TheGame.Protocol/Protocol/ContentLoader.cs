@@ -45,6 +45,7 @@ namespace TheGame.Protocol
         private bool _lightTilesCacheDirty = true;
         private Dictionary<(int X, int Y, int Z), Color> _minimapColors = new Dictionary<(int, int, int), Color>();
         private readonly Dictionary<ushort, Color?> _itemMinimapColorCache = new Dictionary<ushort, Color?>();
+        private Task _mapBuildTask = Task.CompletedTask; // Map texts are built one at a time, in the order they came.
         private readonly object _minimapLoadLock = new object();
         private readonly Dictionary<(int X, int Y, int Z), List<Texture2D>> _effectTextureCache = new Dictionary<(int, int, int), List<Texture2D>>();
         private bool _minimapLoadedFromDisk = false;
@@ -150,7 +151,7 @@ namespace TheGame.Protocol
 
             // Deserialize JSON and resolve colors on the calling thread (socket receive thread) to avoid
             // blocking the game update thread. Only GPU texture creation must stay on the main thread.
-            _ = Task.Run(() =>
+            _mapBuildTask = _mapBuildTask.ContinueWith(_ =>
             {
                 try
                 {
@@ -159,8 +160,9 @@ namespace TheGame.Protocol
                     if (batch != null)
                         EnqueueMapDescriptionBatch(batch);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine($"Map description dropped: {ex.Message}");
                 }
             });
         }
@@ -346,7 +348,7 @@ namespace TheGame.Protocol
             if (string.IsNullOrWhiteSpace(jsonContent))
                 return;
 
-            _ = Task.Run(() =>
+            _mapBuildTask = _mapBuildTask.ContinueWith(_ =>
             {
                 try
                 {
@@ -354,8 +356,9 @@ namespace TheGame.Protocol
                     if (mapDescription != null)
                         AddTiles(mapDescription);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine($"Map refresh dropped: {ex.Message}");
                 }
             });
         }
@@ -1629,9 +1632,9 @@ namespace TheGame.Protocol
             var creatureList = new List<Creature> { creature };
             var creatureDescription = new CreatureDescription { Creatures = creatureList };
 
-            var posX = creature.Location.X;
-            var posY = creature.Location.Y;
-            var posZ = creature.Location.Z;
+            var posX = creature.Location?.X;
+            var posY = creature.Location?.Y;
+            var posZ = creature.Location?.Z;
             var healthNow = creature.HealthNow;
             var healthMax = creature.HealthMax;
             var playerName = creature.name;
@@ -1805,14 +1808,14 @@ namespace TheGame.Protocol
             }
 
             // Carrega textura do corpo da criatura se ainda não existe
-            if (creature.CorpseSpriteId > 0 && !CreatureTextures.ContainsKey(creature.CorpseSpriteId))
+            if (creature.CorpseSpriteId > 0 && !Textures.ContainsKey(creature.CorpseSpriteId))
             {
                 var spriteInfo = _gameData.GetItemSprite(creature.CorpseSpriteId);
                 if (spriteInfo != null && spriteInfo.Images != null && spriteInfo.Images.Any())
                 {
                     var image = spriteInfo.Images.First();
                     var texture = CreateTextureFromGameImage(_graphicsDevice, image);
-                    CreatureTextures[creature.CorpseSpriteId] = texture;
+                    Textures[creature.CorpseSpriteId] = texture;
                 }
             }
         }

@@ -56,7 +56,15 @@ namespace TheGame.Network
         public async Task ConnectAsync(string host, int port)
         {
             var client = new TcpClient();
-            await client.ConnectAsync(host, port);
+            try
+            {
+                await client.ConnectAsync(host, port);
+            }
+            catch (Exception)
+            {
+                client.Dispose();
+                throw;
+            }
             _client = client;
             _writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
             IsConnected = true;
@@ -96,6 +104,7 @@ namespace TheGame.Network
             _client = null;
             _writer = null;
             client?.Close();
+            _gameThreadActions.Clear();
             IsConnected = false;
             loginRequestSent = false;
             containers.Clear();
@@ -132,7 +141,7 @@ namespace TheGame.Network
             {
                 using var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
                 string line;
-                while ((line = await reader.ReadLineAsync()) != null)
+                while (client == _client && (line = await reader.ReadLineAsync()) != null)
                 {
                     try
                     {

@@ -160,8 +160,8 @@ namespace TheGame.Protocol
                     if (img.Texture == null) continue;
 
                     var dest = new Rectangle(
-                        (int)(Position.X - (x * 32 * scale)),
-                        (int)(Position.Y - (y * 32 * scale)),
+                        (int)(Position.X - ((x + 1) * 32 * scale)),
+                        (int)(Position.Y - ((y + 1) * 32 * scale)),
                         (int)(32 * scale),
                         (int)(32 * scale));
 

@@ -228,6 +228,7 @@ namespace TheGame.UI
                 {
                     assignedIcons.Remove(slotIndex - 1);   // 0‑based
                     assignedHotkeys.Remove(slotIndex - 1);
+                    assignedSpellNames.Remove(slotIndex - 1);
                     _settings.AssignedSpells[slotIndex] = "";
                 }
             }

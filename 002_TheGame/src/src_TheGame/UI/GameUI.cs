@@ -153,7 +153,7 @@ namespace TheGame.UI
                             int lineHeight = smallFont.LineSpacing;
                             float totalTextHeight = wrapped.Count * lineHeight;
                             float descAvailableHeight = panelHeight - (descStartY - panelY) - 15f;
-                            float viewportHeight = System.Math.Max(lineHeight, totalTextHeight * 0.3f);
+                            float viewportHeight = System.Math.Max(lineHeight, totalTextHeight * 0.15f);
                             float maximumScroll = System.Math.Max(0f, totalTextHeight - descAvailableHeight + viewportHeight);
                             questDescriptionScrollOffset -= scrollDelta / 2f;
                             questDescriptionScrollOffset = Math.Max(0f, Math.Min(questDescriptionScrollOffset, maximumScroll));
@@ -271,6 +271,8 @@ namespace TheGame.UI
                 if (msNpc.LeftButton == ButtonState.Released)
                     npcScrollbarDragging = false;
             }
+            // Wheel turns made away from these windows do not scroll them later
+            _prevScrollValue = Mouse.GetState().ScrollWheelValue;
 
             // Start dragging when left mouse is pressed over an open window
             MouseState mouseState2 = Mouse.GetState();

@@ -701,7 +701,7 @@ namespace TheGame.UI.Framework
             _networkManager.SendMessageAsync(new ChatMessage
             {
                 action = "chat",
-                ChannelId = 1,
+                ChannelId = pmTargetName == null ? activeChannelId : 1,
                 Sender = _networkManager.contentLoader._player.Name,
                 Message = messageText,
                 Recipient = pmTargetName
@@ -1115,7 +1115,9 @@ namespace TheGame.UI.Framework
                     var pmChannel = GetOrCreatePMChannel(pmTarget);
                     if (pmChannel != null)
                     {
-                        AppendMessageToChannel(pmChannel.Id, message.Sender, message.Message);
+                        // Shown in its tab when it was sent
+                        if (!channelMessages.TryGetValue(pmChannel.Id, out var shown) || !shown.Any(m => m.Text == $"{message.Sender}: {message.Message}"))
+                            AppendMessageToChannel(pmChannel.Id, message.Sender, message.Message);
                         recentPmMessages.Remove(lookupKey);
                         return;
                     }

@@ -34,7 +34,7 @@ namespace TheGame.UI
             int screenHeight = viewport.Height;
             if (!questLogWindowPositionSet)
             {
-                questLogWindowPosition = new Vector2(screenWidth / 2f - FrameTexture.Width / 2, screenHeight / 2f - FrameTexture.Height / 2);
+                questLogWindowPosition = new Vector2(screenWidth / 2f - (QuestlogFrameTexture?.Width ?? FrameTexture.Width) / 2, screenHeight / 2f - (QuestlogFrameTexture?.Height ?? FrameTexture.Height) / 2);
                 questLogWindowPositionSet = true;
             }
             Vector2 DefaultGameUI_FramePos_QuestLog = questLogWindowPosition;

@@ -557,7 +557,7 @@ namespace TheGame.UI
                 for (int y = 0; y < diameter; y++)
                 {
                     int index = x * diameter + y;
-                    if (x >= (radius - radius) && x < (radius + radius) && y >= (radius - radius) && y < (radius + radius))
+                    if ((x - radius) * (x - radius) + (y - radius) * (y - radius) < radius * radius)
                     {
                         data[index] = color;
                     }
