@@ -22,6 +22,14 @@ namespace Alvatro.Tests.Game
         {
             Press(Keys.Escape);
             Assert.True(UI.IsMenuOpen);
+            _fixture.Run(() => _game.RunOneFrame());
+            foreach (var (button, panel) in new[] { (2, "isGraphicsOptionsOpen"), (4, "isChatOptionsOpen") })
+            {
+                Click(Get<List<Rectangle>>(UI, "menuButtonRectangles")[button].Center);
+                Assert.True(Get<bool>(UI, panel) && !UI.IsMenuOpen);
+                Click(new Point(5, 5));
+                Assert.True(!Get<bool>(UI, panel) && UI.IsMenuOpen);
+            }
             Press(Keys.Escape);
             Assert.False(UI.IsMenuOpen);
         }

@@ -96,7 +96,9 @@ namespace TheGame.UI
             var player = _loader?._player;
             if (_loader == null || player == null) return;
 
-            var currentTiles = _loader._tiles?.ToList();
+            List<TileData> currentTiles;
+            lock (_loader.TilesLock)
+                currentTiles = _loader._tiles?.ToList();
 
             if (currentTiles == null || currentTiles.Count == 0) return;
 
@@ -248,7 +250,7 @@ namespace TheGame.UI
 
         private void OpenGraphicsOptions()
         {
-            isGraphicsOptionsOpen = false;
+            isGraphicsOptionsOpen = true;
             IsMenuOpen = false; // Close menu first
         }
 
@@ -260,7 +262,7 @@ namespace TheGame.UI
 
         private void OpenChatOptions()
         {
-            isChatOptionsOpen = false;
+            isChatOptionsOpen = true;
             IsMenuOpen = false; // Close menu first
         }
 

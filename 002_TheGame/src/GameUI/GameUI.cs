@@ -327,7 +327,7 @@ namespace TheGame.UI
                 float gapY = 30f;
                 float targetY = y + selfBlockHeight + gapY;
                 float targetW = ProfileFrame.Width * 0.5f;
-                float targetX = (vp.Width - SpellSlotsPerRow + targetW) / 2f;
+                float targetX = (vp.Width - targetW) / 2f;
                 const float scale = 0.50f;
                 DrawSingleCreatureProfileScaled(sb, targetToDraw, new Vector2(targetX, targetY), scale);
             }

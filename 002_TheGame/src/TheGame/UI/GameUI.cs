@@ -506,7 +506,10 @@ namespace TheGame.UI
                         int currentViewTop = renderManager?.LastVisibleFloor ?? playerFloor;
                         bool showAllFloors = renderManager?.ShowAllFloors ?? false;
                         bool transparentFloors = renderManager?.TransparentFloorsEnabled == true;
-                        foreach (var tile in _networkManager.contentLoader._tiles.ToList())
+                        List<TileData> tilesSnapshot;
+                        lock (_networkManager.contentLoader.TilesLock)
+                            tilesSnapshot = _networkManager.contentLoader._tiles.ToList();
+                        foreach (var tile in tilesSnapshot)
                         {
                             if (tile.X == clientMousePosition.X && tile.Y == clientMousePosition.Y &&
                                 (showAllFloors || transparentFloors || (tile.Z >= currentViewBottom && tile.Z <= currentViewTop)))
