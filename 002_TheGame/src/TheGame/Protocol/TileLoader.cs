@@ -9,8 +9,7 @@ namespace TheGame.Protocol
         public static Tile LoadTiles(string filePath)
         {
             string json = File.ReadAllText(filePath);
-            Tile tile = JsonSerializer.Deserialize<Tile>(json);
-            return tile;
+            return JsonSerializer.Deserialize<Tile>(json);
         }
     }
 }
