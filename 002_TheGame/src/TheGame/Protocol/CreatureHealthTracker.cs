@@ -24,9 +24,9 @@ namespace TheGame.Protocol
 
         public void UpdateTime(GameTime gameTime)
         {
-            var creaturesToRemove = _currentHealthChanges.Keys.ToList();
+            var creatureIds = _currentHealthChanges.Keys.ToList();
 
-            foreach (var creatureId in creaturesToRemove)
+            foreach (var creatureId in creatureIds)
             {
                 var change = _currentHealthChanges[creatureId];
                 change.TimeRemaining -= (float)gameTime.ElapsedGameTime.TotalSeconds;
