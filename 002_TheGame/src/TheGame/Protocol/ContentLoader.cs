@@ -230,8 +230,7 @@ namespace TheGame.Protocol
 
                     if (itemType != null)
                     {
-                        var minimapColor = ResolveMinimapColor(itemType, x, y, z, "ground");
-                        terrainMinimapColor = minimapColor;
+                        terrainMinimapColor = ResolveMinimapColor(itemType, x, y, z, "ground");
                     }
 
                     var tileType = "Ground";
@@ -1839,8 +1838,7 @@ namespace TheGame.Protocol
             if (_player == null)
                 return null;
 
-            var playerCreatureId = $"p{_player.PlayerId}";
-            return GetCreature(playerCreatureId);
+            return GetCreature($"p{_player.PlayerId}");
         }
 
         public bool IsLocalPlayerCreature(Creature creature)
