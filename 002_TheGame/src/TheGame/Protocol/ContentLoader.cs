@@ -1722,7 +1722,7 @@ namespace TheGame.Protocol
 
                 if (existingCreature != null)
                 {
-                    // ✅ Atualiza os dados da criatura existente
+                    // Atualiza os dados da criatura existente
                     existingCreature.Location = creature.Location;
                     existingCreature.IsDead = creature.IsDead;
                     if (creature.looktype > 0)
@@ -1770,7 +1770,7 @@ namespace TheGame.Protocol
                 }
                 else
                 {
-                    // ✅ Se não existir, inicializa a posição e adiciona nova criatura
+                    // Se não existir, inicializa a posição e adiciona nova criatura
                     if (creature.Location != null)
                     {
                         var pos = new Vector2(creature.Location.X, creature.Location.Y);
