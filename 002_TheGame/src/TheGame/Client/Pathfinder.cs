@@ -93,8 +93,8 @@ internal static class Pathfinder
         if (ew.Count == 0 || ns.Count == 0)
             return new Queue<CTC.Direction>(dirs);
 
-        var ewDir = ew[0];
-        var nsDir = ns[0];
+        var baseDir = ew[0];
+        var interDir = ns[0];
         // Canonicalise so the larger axis is the base of the trajectory —
         // the smaller axis becomes the interleaved steps.
         int baseCount = ew.Count;
@@ -102,25 +102,25 @@ internal static class Pathfinder
         if (baseCount < interCount)
         {
             (baseCount, interCount) = (interCount, baseCount);
-            (ewDir, nsDir) = (nsDir, ewDir);
+            (baseDir, interDir) = (interDir, baseDir);
         }
 
         // Spread the smaller axis' steps evenly over the larger one: after each
         // base step, add an interleaved step once its proportional share is due.
         var result = new List<CTC.Direction>(baseCount + interCount);
-        int baseDone = 0;
+        int interDone = 0;
         for (int i = 0; i < baseCount; i++)
         {
-            result.Add(ewDir);
-            if (baseDone < interCount
+            result.Add(baseDir);
+            if (interDone < interCount
                 && (float)(i + 1) / baseCount
-                   >= (float)(baseDone + 1) / interCount)
+                   >= (float)(interDone + 1) / interCount)
             {
-                result.Add(nsDir);
-                baseDone++;
+                result.Add(interDir);
+                interDone++;
             }
         }
-        while (baseDone < interCount) { result.Add(nsDir); baseDone++; }
+        while (interDone < interCount) { result.Add(interDir); interDone++; }
 
         // Safety: simulate the rebuilt path from the start. As in the search,
         // the last tile only has to exist and be free of other creatures.
