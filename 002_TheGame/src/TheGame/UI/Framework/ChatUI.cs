@@ -1004,12 +1004,11 @@ namespace TheGame.UI.Framework
                 {
                     int handlerHeight = scrollHandlerRect.Height;
                     int trackTop = scrollBarRect.Y;
-                    int drop = scrollBarRect.Bottom - handlerHeight;
+                    int maxHandlerY = scrollBarRect.Bottom - handlerHeight;
 
                     if (!mouseOverHandler)
                     {
-                        int targetY = Math.Clamp(mousePoint.Y - handlerHeight / 2, trackTop, drop);
-                        scrollHandlerRect.Y = targetY;
+                        scrollHandlerRect.Y = Math.Clamp(mousePoint.Y - handlerHeight / 2, trackTop, maxHandlerY);
                         UpdateScrollPositionFromHandler(totalHeight, viewportHeight);
                     }
 
@@ -1026,9 +1025,9 @@ namespace TheGame.UI.Framework
             {
                 int handlerHeight = scrollHandlerRect.Height;
                 int trackTop = scrollBarRect.Y;
-                int drop = scrollBarRect.Bottom - handlerHeight;
+                int maxHandlerY = scrollBarRect.Bottom - handlerHeight;
                 int newHandlerY = mousePoint.Y - scrollDragOffsetY;
-                newHandlerY = Math.Clamp(newHandlerY, trackTop, drop);
+                newHandlerY = Math.Clamp(newHandlerY, trackTop, maxHandlerY);
                 scrollHandlerRect.Y = newHandlerY;
                 UpdateScrollPositionFromHandler(totalHeight, viewportHeight);
             }
