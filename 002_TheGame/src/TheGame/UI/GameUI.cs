@@ -200,7 +200,7 @@ namespace TheGame.UI
         {
             if (ps.Spells == null) return;
 
-            // ▼ Detect new spells shortly before we overwrite the list
+            // Detect new spells shortly before we overwrite the list
             if (_openSpells.Count > 0)
             {
                 var previousSpellNames = new HashSet<string>(
@@ -357,8 +357,8 @@ namespace TheGame.UI
 
                 // Calculate position
                 Vector2 slotPosition = new Vector2(
-                    panelPosition.X + SpellSlotOffsetX + column * (spellSlotBorderTexture.Width + 5),
-                    panelPosition.Y + SpellSlotOffsetY + row * (spellSlotBorderTexture.Height + 5)
+                    panelPosition.X + SpellSlotOffsetX + column * (spellSlotBorderTexture.Width + SpellSlotPadding),
+                    panelPosition.Y + SpellSlotOffsetY + row * (spellSlotBorderTexture.Height + SpellSlotPadding)
                 );
                 spellSlotRectangles[i] = new Rectangle((int)slotPosition.X, (int)slotPosition.Y, spellSlotBorderTexture.Width, spellSlotBorderTexture.Height);
             }
