@@ -13,7 +13,7 @@ namespace TheGame.UI
 {
     public partial class GameUI
     {
-        public void HandleMouseClick(Point mousePosition, MouseState mouseState, PlayerInput testmethod, GameTime gameTime)
+        public void HandleMouseClick(Point mousePosition, MouseState mouseState, PlayerInput playerInput, GameTime gameTime)
         {
             Vector2 worldClickPosition = MousePosToWorldPos(mousePosition, Game1._frameArea, Game1.scaleFactor);
             Point clientMousePosition = new Point((int)worldClickPosition.X, (int)worldClickPosition.Y);
@@ -150,16 +150,16 @@ namespace TheGame.UI
                     {
                         VendorSlot slotType = kvp.Key;
 
-                        if (VendoritemSlots.TryGetValue(slotType, out VendorItem? itemID))
+                        if (VendoritemSlots.TryGetValue(slotType, out VendorItem? vendorItem))
                         {
-                            var resolvedItem = _networkManager.contentLoader._gameData?.GetItemType(itemID.Sid);
+                            var resolvedItem = _networkManager.contentLoader._gameData?.GetItemType(vendorItem.Sid);
                             if (resolvedItem?.IsStackable == true && shiftHeld)
                             {
-                                SendBuyItemToServer(itemID, SpellSlotsPerRow);
+                                SendBuyItemToServer(vendorItem, SpellSlotsPerRow);
                             }
                             else
                             {
-                                SendBuyItemToServer(itemID, 1);
+                                SendBuyItemToServer(vendorItem, 1);
                             }
                             break;
                         }
@@ -807,11 +807,11 @@ namespace TheGame.UI
                     var slotRect = spellSlotRectangles[i];
                     if (slotRect.Contains(mousePosition))
                     {
-                        if (assignedSpellNames.TryGetValue(i, out string? spellName) && !string.IsNullOrEmpty(spellName) && testmethod != null)
+                        if (assignedSpellNames.TryGetValue(i, out string? spellName) && !string.IsNullOrEmpty(spellName) && playerInput != null)
                         {
                             if (CanStartSpellCast(spellName))
                             {
-                                testmethod.CastSpellFromActionBar(spellName);
+                                playerInput.CastSpellFromActionBar(spellName);
                                 return;
                             }
                         }
