@@ -883,7 +883,7 @@ namespace TheGame.UI
                 int clickX = clientMousePosition.X;
                 int clickY = clientMousePosition.Y;
 
-                if (TrySendSpellBarPathfind(clickX, clickY, playerFloor, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
+                if (TryWalkToClickedTile(clickX, clickY, playerFloor, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
                 {
                     return;
                 }
@@ -895,7 +895,7 @@ namespace TheGame.UI
                     if (tile.Z == playerFloor)
                         continue;
 
-                    if (TrySendSpellBarPathfind(clickX, clickY, tile.Z, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
+                    if (TryWalkToClickedTile(clickX, clickY, tile.Z, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
                     {
                         return;
                     }

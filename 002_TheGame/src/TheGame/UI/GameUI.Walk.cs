@@ -10,7 +10,7 @@ namespace TheGame.UI
         private const int HunterMarkDurationMs = 10000;
 
         /// <summary>With Map Click on, walks to a clicked tile of a visible floor along a path from Pathfinder.</summary>
-        private bool TrySendSpellBarPathfind(int x, int y, int z, int firstVisibleFloor, int lastVisibleFloor, bool showAllFloors, bool transparentFloors)
+        private bool TryWalkToClickedTile(int x, int y, int z, int firstVisibleFloor, int lastVisibleFloor, bool showAllFloors, bool transparentFloors)
         {
             var player = _networkManager.contentLoader._player;
             if (!_settings.MapClickEnabled || player == null || z != player.PosZ)
