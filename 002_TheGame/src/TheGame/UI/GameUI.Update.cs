@@ -16,7 +16,7 @@ namespace TheGame.UI
         public void Update(GameTime gameTime)
         {
 			KeyboardState state = Keyboard.GetState();
-			float num = (float)gameTime.ElapsedGameTime.TotalSeconds;
+			float elapsedSeconds = (float)gameTime.ElapsedGameTime.TotalSeconds;
 
             // Handle Add Friend dialog input
             if (showAddFriendDialog && !PlayerInput.chatActive && !IsChangingAnyKeyBinding())
@@ -39,7 +39,7 @@ namespace TheGame.UI
                 bool isConnected = _networkManager?.IsConnected == true;
                 if (isConnected)
                 {
-                    _minimapSaveTimer += num;
+                    _minimapSaveTimer += elapsedSeconds;
                     if (_minimapSaveTimer >= MinimapSaveIntervalSeconds)
                     {
                         _networkManager.contentLoader.SaveMinimapToDisk(playerData.Name);
@@ -57,24 +57,24 @@ namespace TheGame.UI
             }
             if (isMovingItem)
             {
-                MouseState state2 = Mouse.GetState();
-                if (state2.LeftButton == ButtonState.Released)
+                MouseState mouseState = Mouse.GetState();
+                if (mouseState.LeftButton == ButtonState.Released)
                 {
-                    CompleteItemMove(state2.Position);
+                    CompleteItemMove(mouseState.Position);
                 }
             }
             if (isThrowingItem)
             {
-                MouseState state3 = Mouse.GetState();
-                if (state3.LeftButton == ButtonState.Released && !IsPointOverAnyOpenBackpack(state3.Position))
+                MouseState mouseState = Mouse.GetState();
+                if (mouseState.LeftButton == ButtonState.Released && !IsPointOverAnyOpenBackpack(mouseState.Position))
                 {
-                    CompleteThrowItem(state3.Position);
+                    CompleteThrowItem(mouseState.Position);
                 }
             }
             if (showDeathPopup)
             {
-                MouseState state4 = Mouse.GetState();
-                if (state4.LeftButton == ButtonState.Pressed && okButtonRect.Contains(state4.Position))
+                MouseState mouseState = Mouse.GetState();
+                if (mouseState.LeftButton == ButtonState.Pressed && okButtonRect.Contains(mouseState.Position))
                 {
                     showDeathPopup = false;
                     NetworkManager.characterlist = false;
@@ -87,20 +87,20 @@ namespace TheGame.UI
                     _networkManager.Cleanup();
                 }
             }
-            foreach (string item in _spellCooldowns.Keys.ToList())
+            foreach (string spellName in _spellCooldowns.Keys.ToList())
             {
-                SpellCooldownInfo value = _spellCooldowns[item];
-                value.RemainingMs -= num * 1000f;
-                if (value.RemainingMs <= 0f)
+                SpellCooldownInfo cooldown = _spellCooldowns[spellName];
+                cooldown.RemainingMs -= elapsedSeconds * 1000f;
+                if (cooldown.RemainingMs <= 0f)
                 {
-                    _spellCooldowns.Remove(item);
+                    _spellCooldowns.Remove(spellName);
                 }
             }
-            _offensiveExhaustRemainingMs = Math.Max(0f, _offensiveExhaustRemainingMs - num * 1000f);
-            _defensiveExhaustRemainingMs = Math.Max(0f, _defensiveExhaustRemainingMs - num * 1000f);
+            _offensiveExhaustRemainingMs = Math.Max(0f, _offensiveExhaustRemainingMs - elapsedSeconds * 1000f);
+            _defensiveExhaustRemainingMs = Math.Max(0f, _defensiveExhaustRemainingMs - elapsedSeconds * 1000f);
             if (isCastingSpell)
             {
-                currentCastingTime += num;
+                currentCastingTime += elapsedSeconds;
                 if (currentCastingTime >= totalCastingTime)
                 {
                     isCastingSpell = false;
@@ -281,11 +281,10 @@ namespace TheGame.UI
             {
                 if (Drawequipment && FrameTexture != null)
                 {
-                    float num2 = Game1.scaleFactor * 0.5f;
-                    Vector2 vector = equipmentWindowPosition;
-                    Vector2 vector2 = new Vector2(vector.X - FrameTexture.Width * 0.075f * num2, vector.Y - 100f * num2);
-                    Rectangle rectangle = new Rectangle((int)vector2.X, (int)vector2.Y, (int)((float)FrameTexture.Width * num2), 40);
-                    if (rectangle.Contains(point) && !closeIconRectangle_Equipment.Contains(point))
+                    float equipmentWindowScale = Game1.scaleFactor * 0.5f;
+                    Vector2 equipmentWindowTopLeft = new Vector2(equipmentWindowPosition.X - FrameTexture.Width * 0.075f * equipmentWindowScale, equipmentWindowPosition.Y - 100f * equipmentWindowScale);
+                    Rectangle equipmentTitleBar = new Rectangle((int)equipmentWindowTopLeft.X, (int)equipmentWindowTopLeft.Y, (int)((float)FrameTexture.Width * equipmentWindowScale), 40);
+                    if (equipmentTitleBar.Contains(point) && !closeIconRectangle_Equipment.Contains(point))
                     {
                         isDraggingEquipment = true;
                         windowDragOffset = new Vector2(point.X - equipmentWindowPosition.X, point.Y - equipmentWindowPosition.Y);
@@ -293,8 +292,8 @@ namespace TheGame.UI
                 }
                 if (DrawOpenSpellsbool && FrameTexture != null && !isDraggingEquipment)
                 {
-                    Rectangle rectangle2 = new Rectangle((int)spellBookWindowPosition.X, (int)spellBookWindowPosition.Y, FrameTexture.Width, 40);
-                    if (rectangle2.Contains(point) && !closeIconRectangle_SpellBook.Contains(point))
+                    Rectangle spellBookTitleBar = new Rectangle((int)spellBookWindowPosition.X, (int)spellBookWindowPosition.Y, FrameTexture.Width, 40);
+                    if (spellBookTitleBar.Contains(point) && !closeIconRectangle_SpellBook.Contains(point))
                     {
                         isDraggingSpellBook = true;
                         windowDragOffset = new Vector2(point.X - spellBookWindowPosition.X, point.Y - spellBookWindowPosition.Y);
@@ -302,8 +301,8 @@ namespace TheGame.UI
                 }
                 if (Drawlootopen && lootpanelTexture != null && !isDraggingEquipment && !isDraggingSpellBook)
                 {
-                    Rectangle rectangle3 = new Rectangle((int)lootWindowPosition.X, (int)lootWindowPosition.Y, lootpanelTexture.Width, 40);
-                    if (rectangle3.Contains(point) && !closeIconRectangle_Loot.Contains(point))
+                    Rectangle lootTitleBar = new Rectangle((int)lootWindowPosition.X, (int)lootWindowPosition.Y, lootpanelTexture.Width, 40);
+                    if (lootTitleBar.Contains(point) && !closeIconRectangle_Loot.Contains(point))
                     {
                         isDraggingLoot = true;
                         windowDragOffset = new Vector2(point.X - lootWindowPosition.X, point.Y - lootWindowPosition.Y);
@@ -329,8 +328,8 @@ namespace TheGame.UI
                 }
                 if (DrawNpcinteraction && FrameTexture != null && !isDraggingEquipment && !isDraggingSpellBook && !isDraggingLoot && !isDraggingInventory)
                 {
-                    Rectangle rectangle4 = new Rectangle((int)npcDialogWindowPosition.X, (int)npcDialogWindowPosition.Y, FrameTexture.Width, 40);
-                    if (rectangle4.Contains(point) && !closeIconRectangle_NpcInteraction.Contains(point))
+                    Rectangle npcDialogTitleBar = new Rectangle((int)npcDialogWindowPosition.X, (int)npcDialogWindowPosition.Y, FrameTexture.Width, 40);
+                    if (npcDialogTitleBar.Contains(point) && !closeIconRectangle_NpcInteraction.Contains(point))
                     {
                         isDraggingNpcDialog = true;
                         windowDragOffset = new Vector2(point.X - npcDialogWindowPosition.X, point.Y - npcDialogWindowPosition.Y);
@@ -620,13 +619,12 @@ namespace TheGame.UI
             previousMouseState = mouseState2;
             if (IsChangingAnyKeyBinding())
             {
-                Keys[] array = state.GetPressedKeys().Except(previousKeyState.GetPressedKeys()).ToArray();
-                if (array.Length != 0)
+                Keys[] newlyPressedKeys = state.GetPressedKeys().Except(previousKeyState.GetPressedKeys()).ToArray();
+                if (newlyPressedKeys.Length != 0)
                 {
-                    Keys candidate = array[0];
+                    Keys candidate = newlyPressedKeys[0];
                     Keys? key = GetCurrentKeyBeingChanged();
-                    bool flag = IsKeyAssigned(candidate, key);
-                    if (!flag)
+                    if (!IsKeyAssigned(candidate, key))
                     {
                         AssignSelectedKeyBinding(candidate);
                         _settings.Save();
