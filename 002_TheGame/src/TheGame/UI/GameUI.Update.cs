@@ -233,7 +233,7 @@ namespace TheGame.UI
 
                         // Update friends list scroll offset
                         friendsListScrollOffset -= scrollDelta / 2f;
-                        friendsListScrollOffset = Math.Max(0, Math.Min(friendsListScrollOffset, (float)maxScroll));
+                        friendsListScrollOffset = Math.Max(0, Math.Min(friendsListScrollOffset, maxScroll));
                     }
 
                     _prevScrollValue = currentScrollValue;
@@ -357,19 +357,18 @@ namespace TheGame.UI
                         float rightPanelWidth = questLogContainerSectionWidth2 - 20 - (rightPanelX - questLogWindowPosition.X);
                         float availableWidth2 = rightPanelWidth - 20;
                         var wrapped2 = WrapLines(smallFont, selectedQuest?.Description ?? "", availableWidth2);
-                        Microsoft.Xna.Framework.Vector2 titleSizes = smallFont.MeasureString(selectedQuest?.QuestName ?? "");
-                        float titleHeight2 = titleSizes.Y;
+                        float titleHeight2 = smallFont.MeasureString(selectedQuest?.QuestName ?? "").Y;
                         float descStartY2 = rightPanelY + 15f + titleHeight2 + 15f;
                         int lineHeight2 = smallFont.LineSpacing;
                         float totalTextHeight2 = wrapped2.Count * lineHeight2;
                         float descAvailableHeight2 = rightPanelHeight - (descStartY2 - rightPanelY) - 15f;
-                        float viewportHeight2 = (float)System.Math.Max(lineHeight2, totalTextHeight2 * 0.15f);
-                        float maxScroll2 = (float)System.Math.Max(0f, totalTextHeight2 - descAvailableHeight2 + (float)viewportHeight2);
+                        float viewportHeight2 = System.Math.Max(lineHeight2, totalTextHeight2 * 0.15f);
+                        float maxScroll2 = System.Math.Max(0f, totalTextHeight2 - descAvailableHeight2 + viewportHeight2);
                         int scrollbarHandleHeight2 = questLogScrollHandlerTexture?.Height ?? 12;
                         int maxThumbY2 = Math.Clamp(point.Y - scrollbarHandleHeight2 / 2, questDescriptionScrollBarRect.Y, questDescriptionScrollBarRect.Bottom - scrollbarHandleHeight2);
                         int availableScrollSpace2 = questDescriptionScrollBarRect.Height - scrollbarHandleHeight2;
                         float scrollPercentage = availableScrollSpace2 <= 0 ? 0f : (float)(maxThumbY2 - questDescriptionScrollBarRect.Y) / (float)availableScrollSpace2;
-                        questDescriptionScrollOffset = scrollPercentage * (float)maxScroll2;
+                        questDescriptionScrollOffset = scrollPercentage * maxScroll2;
                     }
                     // Check if clicking on scroll handler first
                     else if (questLogScrollHandlerRect.Width > 0 && questLogScrollHandlerRect.Contains(point))
@@ -413,7 +412,7 @@ namespace TheGame.UI
                         }
                         int sChildHeight = inProgressListHeight + completedListHeight;
                         var visibleHeight = questLogPanelHeight2;
-                        float maxScroll = System.Math.Max(0f, (float)(sChildHeight - visibleHeight));
+                        float maxScroll = System.Math.Max(0f, sChildHeight - visibleHeight);
                         int scrollbarHandleHeight = questLogScrollHandlerTexture?.Height ?? 12;
                         int maxThumbY = Math.Clamp(point.Y - scrollbarHandleHeight / 2, questLogScrollBarRect.Y, questLogScrollBarRect.Bottom - scrollbarHandleHeight);
 
@@ -503,16 +502,15 @@ namespace TheGame.UI
                     float rightPanelRight = questLogWindowPosition.X + questLogContainerSectionWidthForScroll - 20f;
                     float rightPanelWidth = rightPanelRight - rightPanelX2 - 20f;
                     var wrapped = WrapLines(smallFont, selectedQuest?.Description ?? "", rightPanelWidth);
-                    Microsoft.Xna.Framework.Vector2 titleSizes = smallFont.MeasureString(selectedQuest?.QuestName ?? "");
-                    float titleHeight = titleSizes.Y;
+                    float titleHeight = smallFont.MeasureString(selectedQuest?.QuestName ?? "").Y;
                     float descStartY = rightPanelY2 + 15f + titleHeight + 15f;
                     int lineHeight = smallFont.LineSpacing;
                     float totalTextHeight = wrapped.Count * lineHeight;
                     float descAvailableHeight = rightPanelHeight - (descStartY - rightPanelY2) - 15f;
 
                     // Calculate max scroll for description text
-                    float viewportHeight = (float)System.Math.Max(lineHeight, totalTextHeight * 0.15f);
-                    float maxScroll = (float)System.Math.Max(0f, (float)(totalTextHeight - descAvailableHeight + (float)viewportHeight));
+                    float viewportHeight = System.Math.Max(lineHeight, totalTextHeight * 0.15f);
+                    float maxScroll = System.Math.Max(0f, totalTextHeight - descAvailableHeight + viewportHeight);
 
                     // Calculate track and thumb positions
                     int descScrollHandlerHeight = questLogScrollHandlerTexture?.Height ?? 12;
@@ -561,7 +559,7 @@ namespace TheGame.UI
                     }
                     int sChildHeight = inProgressListHeight + completedListHeight;
                     var visibleHeight = questLogPanelHeight3;
-                    float maxScroll = System.Math.Max(0f, (float)(sChildHeight - visibleHeight));
+                    float maxScroll = System.Math.Max(0f, sChildHeight - visibleHeight);
 
                     // Calculate scroll offset based on drag delta
                     float dragDeltaY = point.Y - questLogScrollDragStartY;
