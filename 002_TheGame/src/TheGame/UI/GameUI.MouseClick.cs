@@ -830,13 +830,13 @@ namespace TheGame.UI
             // Use with crosshair (e.g. rope on tile)
             if (isUsingWith && mouseState.LeftButton == ButtonState.Pressed)
             {
-                Vector2 crosshairWorldPos = new Vector2(mousePosition.X, mousePosition.Y);
+                Vector2 crosshairScreenPos = new Vector2(mousePosition.X, mousePosition.Y);
                 if (crosshairTexture != null)
                 {
-                    crosshairWorldPos = new Vector2(mousePosition.X + crosshairTexture.Width / 2f, mousePosition.Y + crosshairTexture.Height / 2f);
+                    crosshairScreenPos = new Vector2(mousePosition.X + crosshairTexture.Width / 2f, mousePosition.Y + crosshairTexture.Height / 2f);
                 }
-                Point crosshairWorldPoint = new Point((int)(crosshairWorldPos.X + crosshairOffset.X), (int)(crosshairWorldPos.Y + crosshairOffset.Y));
-                Vector2 crosshairTilePosition = MousePosToWorldPos(crosshairWorldPoint, Game1._frameArea, Game1.scaleFactor);
+                Point crosshairScreenPoint = new Point((int)(crosshairScreenPos.X + crosshairOffset.X), (int)(crosshairScreenPos.Y + crosshairOffset.Y));
+                Vector2 crosshairTilePosition = MousePosToWorldPos(crosshairScreenPoint, Game1._frameArea, Game1.scaleFactor);
                 Point tileClickPosition = new Point((int)System.Math.Floor(crosshairTilePosition.X), (int)System.Math.Floor(crosshairTilePosition.Y));
 
                 if (_useWithFromMap != null)
