@@ -13,7 +13,7 @@ namespace TheGame.UI
 {
     public partial class GameUI
     {
-        public void HandleMouseClick(Point mousePosition, MouseState mouseState, PlayerInput testmethod, GameTime gameTime)
+        public void HandleMouseClick(Point mousePosition, MouseState mouseState, PlayerInput playerInput, GameTime gameTime)
         {
             Vector2 worldClickPosition = MousePosToWorldPos(mousePosition, Game1._frameArea, Game1.scaleFactor);
             Point clientMousePosition = new Point((int)worldClickPosition.X, (int)worldClickPosition.Y);
@@ -150,16 +150,16 @@ namespace TheGame.UI
                     {
                         VendorSlot slotType = kvp.Key;
 
-                        if (VendoritemSlots.TryGetValue(slotType, out VendorItem? itemID))
+                        if (VendoritemSlots.TryGetValue(slotType, out VendorItem? vendorItem))
                         {
-                            var resolvedItem = _networkManager.contentLoader._gameData?.GetItemType(itemID.Sid);
+                            var resolvedItem = _networkManager.contentLoader._gameData?.GetItemType(vendorItem.Sid);
                             if (resolvedItem?.IsStackable == true && shiftHeld)
                             {
-                                SendBuyItemToServer(itemID, SpellSlotsPerRow);
+                                SendBuyItemToServer(vendorItem, SpellSlotsPerRow);
                             }
                             else
                             {
-                                SendBuyItemToServer(itemID, 1);
+                                SendBuyItemToServer(vendorItem, 1);
                             }
                             break;
                         }
@@ -807,11 +807,11 @@ namespace TheGame.UI
                     var slotRect = spellSlotRectangles[i];
                     if (slotRect.Contains(mousePosition))
                     {
-                        if (assignedSpellNames.TryGetValue(i, out string? spellName) && !string.IsNullOrEmpty(spellName) && testmethod != null)
+                        if (assignedSpellNames.TryGetValue(i, out string? spellName) && !string.IsNullOrEmpty(spellName) && playerInput != null)
                         {
                             if (CanStartSpellCast(spellName))
                             {
-                                testmethod.CastSpellFromActionBar(spellName);
+                                playerInput.CastSpellFromActionBar(spellName);
                                 return;
                             }
                         }
@@ -830,13 +830,13 @@ namespace TheGame.UI
             // Use with crosshair (e.g. rope on tile)
             if (isUsingWith && mouseState.LeftButton == ButtonState.Pressed)
             {
-                Vector2 crosshairWorldPos = new Vector2(mousePosition.X, mousePosition.Y);
+                Vector2 crosshairScreenPos = new Vector2(mousePosition.X, mousePosition.Y);
                 if (crosshairTexture != null)
                 {
-                    crosshairWorldPos = new Vector2(mousePosition.X + crosshairTexture.Width / 2f, mousePosition.Y + crosshairTexture.Height / 2f);
+                    crosshairScreenPos = new Vector2(mousePosition.X + crosshairTexture.Width / 2f, mousePosition.Y + crosshairTexture.Height / 2f);
                 }
-                Point crosshairWorldPoint = new Point((int)(crosshairWorldPos.X + crosshairOffset.X), (int)(crosshairWorldPos.Y + crosshairOffset.Y));
-                Vector2 crosshairTilePosition = MousePosToWorldPos(crosshairWorldPoint, Game1._frameArea, Game1.scaleFactor);
+                Point crosshairScreenPoint = new Point((int)(crosshairScreenPos.X + crosshairOffset.X), (int)(crosshairScreenPos.Y + crosshairOffset.Y));
+                Vector2 crosshairTilePosition = MousePosToWorldPos(crosshairScreenPoint, Game1._frameArea, Game1.scaleFactor);
                 Point tileClickPosition = new Point((int)System.Math.Floor(crosshairTilePosition.X), (int)System.Math.Floor(crosshairTilePosition.Y));
 
                 if (_useWithFromMap != null)
@@ -883,7 +883,7 @@ namespace TheGame.UI
                 int clickX = clientMousePosition.X;
                 int clickY = clientMousePosition.Y;
 
-                if (TrySendSpellBarPathfind(clickX, clickY, playerFloor, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
+                if (TryWalkToClickedTile(clickX, clickY, playerFloor, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
                 {
                     return;
                 }
@@ -895,7 +895,7 @@ namespace TheGame.UI
                     if (tile.Z == playerFloor)
                         continue;
 
-                    if (TrySendSpellBarPathfind(clickX, clickY, tile.Z, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
+                    if (TryWalkToClickedTile(clickX, clickY, tile.Z, firstVisibleFloor, lastVisibleFloor, showAllFloors, transparentFloors))
                     {
                         return;
                     }
