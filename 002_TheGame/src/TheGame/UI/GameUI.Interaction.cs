@@ -473,8 +473,8 @@ namespace TheGame.UI
         public Rectangle GetInteractionClickRect(Vector2 worldPosition, Rectangle frameArea, float scale)
         {
             var screenPos = _networkManager.contentLoader.Renderer.WorldToScreenPosition(worldPosition, frameArea, scale);
-            int offsetX = -32;
-            int offsetY = -15;
+            int offsetX = InteractionClickOffsetX;
+            int offsetY = InteractionClickOffsetY;
             return new Rectangle(
                 (int)(screenPos.X - InteractionClickAreaSize / 2f + offsetX),
                 (int)(screenPos.Y - InteractionClickAreaSize / 2f + offsetY),
