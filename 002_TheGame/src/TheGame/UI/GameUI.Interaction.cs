@@ -507,23 +507,23 @@ namespace TheGame.UI
 
             Creature? best = null;
             float bestDist = float.MaxValue;
-            foreach (var nInterface in list.ToList())
+            foreach (var creature in list.ToList())
             {
-                if (nInterface?.Location == null || nInterface.Location.Z != floorZ)
+                if (creature?.Location == null || creature.Location.Z != floorZ)
                     continue;
-                if (filter != null && !filter(nInterface))
+                if (filter != null && !filter(creature))
                     continue;
-                if (!IsMouseInInteractionArea(mousePosition, nInterface.CurrentPosition, Game1._frameArea, Game1.scaleFactor))
+                if (!IsMouseInInteractionArea(mousePosition, creature.CurrentPosition, Game1._frameArea, Game1.scaleFactor))
                     continue;
 
-                var click = GetInteractionClickDisplayRect(nInterface.CurrentPosition, Game1._frameArea, Game1.scaleFactor);
+                var click = GetInteractionClickDisplayRect(creature.CurrentPosition, Game1._frameArea, Game1.scaleFactor);
                 float d = Vector2.Distance(
                     new Vector2(click.Center.X, click.Center.Y),
                     new Vector2(mousePosition.X, mousePosition.Y));
                 if (d < bestDist)
                 {
                     bestDist = d;
-                    best = nInterface;
+                    best = creature;
                 }
             }
             return best;
