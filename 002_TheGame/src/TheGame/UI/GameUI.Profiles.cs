@@ -36,9 +36,9 @@ namespace TheGame.UI
 
             foreach (var member in members)
             {
-                int manaMarginX = SpellSlotsPerRow + 70;
-                int manaMarginy = -20;
-                Vector2 manaPosition = pos + new Vector2(manaMarginX, manaMarginy);
+                int nameMarginX = SpellSlotsPerRow + 70;
+                int nameMarginY = -20;
+                Vector2 namePosition = pos + new Vector2(nameMarginX, nameMarginY);
                 Creature memberToDraw = _networkManager.contentLoader.GetCreature(member.id);
                 if (memberToDraw == null)
                 {
@@ -56,16 +56,16 @@ namespace TheGame.UI
                         memberToDraw.VocationId = member.VocationId;
                     }
                 }
-                Texture2D gmbTexture = LoadProfilePitcher(memberToDraw);
-                Rectangle gmbRect = new Rectangle((int)pos.X + 6, (int)pos.Y + 4, 64, 64);
-                sb.Draw(gmbTexture, gmbRect, Color.White);
+                Texture2D avatarTexture = LoadProfilePitcher(memberToDraw);
+                Rectangle avatarRect = new Rectangle((int)pos.X + 6, (int)pos.Y + 4, 64, 64);
+                sb.Draw(avatarTexture, avatarRect, Color.White);
 
                 sb.Draw(ProfileFrame, pos, Color.White);
-                sb.DrawString(StandardFont, member.name, manaPosition, Color.Yellow);
+                sb.DrawString(StandardFont, member.name, namePosition, Color.Yellow);
                 if (member.Level == 0) // PARTY MEMBERS DON'T HAVE LEVEL STATS, SO THE PLAYER'S LEVEL IS DRAWN.
-                    sb.DrawString(smallFont, $"{_networkManager.contentLoader._player.Level.Value}", manaPosition + new Vector2(-20, 60), Color.White);
+                    sb.DrawString(smallFont, $"{_networkManager.contentLoader._player.Level.Value}", namePosition + new Vector2(-20, 60), Color.White);
                 else
-                    sb.DrawString(smallFont, $"{member.Level}", manaPosition + new Vector2(-20, 60), Color.White);
+                    sb.DrawString(smallFont, $"{member.Level}", namePosition + new Vector2(-20, 60), Color.White);
 
                 const int healthMarginX = SpellSlotsPerRow + 70;
                 const int healthMarginY = SpellSlotsPerRow;
@@ -175,9 +175,9 @@ namespace TheGame.UI
         {
             if (ProfileFrame == null) return;
 
-            const int healthMarginX = 20;
-            const int healthMarginY = SpellSlotsPerRow;
-            Vector2 textPos = pos + new Vector2(healthMarginX, healthMarginY);
+            const int nameMarginX = 20;
+            const int nameMarginY = SpellSlotsPerRow;
+            Vector2 textPos = pos + new Vector2(nameMarginX, nameMarginY);
 
             // Draw avatar
             Texture2D avatarTexture = LoadProfilePitcher(creature);
@@ -233,10 +233,10 @@ namespace TheGame.UI
         {
             if (ProfileFrame == null || scale <= 0f) return;
 
-            const int healthMarginX = 80;
-            const int healthMarginY = -20;
-            const int manaMarginX = 80;
-            const int manaMarginY = SpellSlotsPerRow;
+            const int nameMarginX = 80;
+            const int nameMarginY = -20;
+            const int barMarginX = 80;
+            const int barMarginY = SpellSlotsPerRow;
             int barWidth = ProfileFrame.Width - 100;
             const int barHeight = SpellSlotsPerRow;
             const int progressHeight = SpellSlotsPerRow;
@@ -254,7 +254,7 @@ namespace TheGame.UI
             sb.Draw(avatarTexture, avatarRect, Color.White);
             sb.Draw(ProfileFrame, frameRect, Color.White);
 
-            Vector2 textPos = pos + new Vector2(healthMarginX * scale, healthMarginY * scale);
+            Vector2 textPos = pos + new Vector2(nameMarginX * scale, nameMarginY * scale);
             if (smallFont != null)
                 sb.DrawString(smallFont, creature.name ?? "?", textPos, Color.Yellow);
             if (creature.Level > 0 && smallFont != null)
@@ -269,7 +269,7 @@ namespace TheGame.UI
             int sp = (int)(spacing * scale);
 
             float healthRatio = creature.HealthPercent / 100f;
-            Rectangle hpBarRect = new((int)pos.X + (int)(manaMarginX * scale), (int)pos.Y + (int)(manaMarginY * scale), bw, barH);
+            Rectangle hpBarRect = new((int)pos.X + (int)(barMarginX * scale), (int)pos.Y + (int)(barMarginY * scale), bw, barH);
             Rectangle hpProgressRect = new(hpBarRect.X + 1, hpBarRect.Y + 1, (int)((bw - 2) * healthRatio), progH);
             sb.Draw(pinkPixel, hpBarRect, Color.Black * 0.5f);
             sb.Draw(pinkPixel, hpProgressRect, Color.DarkRed);
