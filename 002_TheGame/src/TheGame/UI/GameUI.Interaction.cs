@@ -410,8 +410,7 @@ namespace TheGame.UI
 
         internal int GetPartyContextMenuHeight()
         {
-            var options = GetPartyContextOptions();
-            return options.Count * FriendContextLineHeight;
+            return GetPartyContextOptions().Count * FriendContextLineHeight;
         }
 
         private void DrawPartyContextMenu()

@@ -712,8 +712,7 @@ private void DrawNpcItemOptionTooltip(NpcItemOption item, Vector2 position)
 
     public Texture2D LoadProfilePitcher(string vocation)
     {
-        Creature creature = new Creature { Vocation = vocation };
-        return LoadProfilePitcher(creature);
+        return LoadProfilePitcher(new Creature { Vocation = vocation });
     }
 }
 }

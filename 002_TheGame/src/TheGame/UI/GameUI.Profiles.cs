@@ -220,7 +220,7 @@ namespace TheGame.UI
             }
             else
             {
-                float manaRatio = showManaMax > 0 ? (float)showMana / (float)showManaMax : 0f;
+                float manaRatio = showManaMax > 0 ? (float)showMana / showManaMax : 0f;
                 Rectangle manaBarRect = new Rectangle(hpBarRect.X, hpBarRect.Y + barHeight + spacing, barWidth, barHeight);
                 Rectangle manaProgressRect = new Rectangle(manaBarRect.X + 1, manaBarRect.Y + 1, (int)((barWidth - 2) * manaRatio), progressHeight);
                 sb.Draw(pinkPixel, manaBarRect, Color.Black * 0.5f);
@@ -275,7 +275,7 @@ namespace TheGame.UI
             sb.Draw(pinkPixel, hpProgressRect, Color.DarkRed);
 
             GetProfileMana(creature, out int showMana, out int showManaMax);
-            float manaRatio = showManaMax > 0 ? (float)showMana / (float)showManaMax : 0f;
+            float manaRatio = showManaMax > 0 ? (float)showMana / showManaMax : 0f;
             Rectangle manaBarRect = new(hpBarRect.X, hpBarRect.Y + barH + sp, bw, barH);
             Rectangle manaProgressRect = new(manaBarRect.X + 1, manaBarRect.Y + 1, (int)((bw - 2) * manaRatio), progH);
             sb.Draw(pinkPixel, manaBarRect, Color.Black * 0.5f);
