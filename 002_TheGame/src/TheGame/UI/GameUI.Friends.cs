@@ -129,7 +129,7 @@ namespace TheGame.UI
         {
             showAddFriendDialog = true;
             if (addFriendNameField == null)
-                addFriendNameField = new tibiamonoopengl.UI.Framework.TextInputField(spriteBatch.GraphicsDevice, 0, 0, 200, FriendContextLineHeight);
+                addFriendNameField = new tibiamonoopengl.UI.Framework.TextInputField(spriteBatch.GraphicsDevice, 0, 0, 200, 30);
 
             addFriendNameField.ClearText();
             addFriendNameField.SetFocus(true);
@@ -221,7 +221,7 @@ namespace TheGame.UI
 
             if (editFriendDescriptionField == null)
             {
-                editFriendDescriptionField = new tibiamonoopengl.UI.Framework.TextInputField(spriteBatch.GraphicsDevice, 0, 0, 220, FriendContextLineHeight);
+                editFriendDescriptionField = new tibiamonoopengl.UI.Framework.TextInputField(spriteBatch.GraphicsDevice, 0, 0, 220, 30);
             }
 
             editFriendDescriptionField.ClearText();
@@ -481,7 +481,7 @@ namespace TheGame.UI
 
             int fieldWidth = 220;
             int fieldX = popupRect.X + (popupRect.Width - fieldWidth) / 2;
-            const int fieldHeight = FriendContextLineHeight;
+            const int fieldHeight = 30;
             int fieldY = labelY + StandardFont.LineSpacing + 8;
             if (editFriendDescriptionField == null)
             {
@@ -629,7 +629,7 @@ namespace TheGame.UI
 
             int fieldWidth = 220;
             int fieldX = popupRect.X + (popupRect.Width - fieldWidth) / 2;
-            int fieldHeight = FriendContextLineHeight;
+            int fieldHeight = 30;
             int fieldY = popupRect.Y + 85;
             if (addFriendNameField == null)
             {

@@ -623,7 +623,7 @@ namespace TheGame.UI
             gd.ScissorRectangle = oldScissor;
             if (totalH > viewport.Height)
             {
-                int barW = SpellSlotsPerRow;
+                int barW = 10;
                 Rectangle track = new(
                     viewport.Right - barW,     // x
                     viewport.Y,                 // y

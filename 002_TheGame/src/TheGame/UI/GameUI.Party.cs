@@ -51,7 +51,7 @@ private void DrawNpcItemOptionTooltip(NpcItemOption item, Vector2 position)
             maxWidth = size.X;
     }
 
-    int padding = SpellSlotsPerRow;
+    int padding = 10;
     float gap = padding / 2f;
 
     float tooltipWidth = maxWidth + padding * 2;
@@ -596,8 +596,8 @@ private void DrawNpcItemOptionTooltip(NpcItemOption item, Vector2 position)
 
 
             int buttonWidth = 200;
-            int buttonHeight = InteractionClickAreaSize;
-            int buttonSpacingY = SpellSlotsPerRow;
+            int buttonHeight = 50;
+            int buttonSpacingY = 10;
 
 
             int topMargin = 20;
@@ -624,7 +624,7 @@ private void DrawNpcItemOptionTooltip(NpcItemOption item, Vector2 position)
                 );
 
                 spriteBatch.DrawString(StandardFont, menuOptions[i],
-                    new Vector2(buttonRect.X + SpellSlotsPerRow, buttonRect.Y + SpellSlotsPerRow), Color.White);
+                    new Vector2(buttonRect.X + 10, buttonRect.Y + 10), Color.White);
 
                 menuButtonRectangles.Add(buttonRect);
             }

@@ -36,7 +36,7 @@ namespace TheGame.UI
 
             foreach (var member in members)
             {
-                int nameMarginX = SpellSlotsPerRow + 70;
+                int nameMarginX = 80;
                 int nameMarginY = -20;
                 Vector2 namePosition = pos + new Vector2(nameMarginX, nameMarginY);
                 Creature memberToDraw = _networkManager.contentLoader.GetCreature(member.id);
@@ -67,11 +67,11 @@ namespace TheGame.UI
                 else
                     sb.DrawString(smallFont, $"{member.Level}", namePosition + new Vector2(-20, 60), Color.White);
 
-                const int healthMarginX = SpellSlotsPerRow + 70;
-                const int healthMarginY = SpellSlotsPerRow;
+                const int healthMarginX = 80;
+                const int healthMarginY = 10;
                 int barWidth = ProfileFrame.Width - 100;
-                int barHeight = SpellSlotsPerRow;
-                int progressHeight = SpellSlotsPerRow;
+                int barHeight = 10;
+                int progressHeight = 10;
                 int spacing = 5;
 
                 float healthWidth = member.HealthPercent / 100f;
@@ -176,7 +176,7 @@ namespace TheGame.UI
             if (ProfileFrame == null) return;
 
             const int nameMarginX = 20;
-            const int nameMarginY = SpellSlotsPerRow;
+            const int nameMarginY = 10;
             Vector2 textPos = pos + new Vector2(nameMarginX, nameMarginY);
 
             // Draw avatar
@@ -199,8 +199,8 @@ namespace TheGame.UI
             const int barMarginX = 20;
             const int barMarginY = 45;
             int barWidth = ProfileFrame.Width - 100;
-            const int barHeight = SpellSlotsPerRow;
-            const int progressHeight = SpellSlotsPerRow;
+            const int barHeight = 10;
+            const int progressHeight = 10;
             const int spacing = 5;
 
             float healthRatio = creature.HealthPercent / 100f;
@@ -236,10 +236,10 @@ namespace TheGame.UI
             const int nameMarginX = 80;
             const int nameMarginY = -20;
             const int barMarginX = 80;
-            const int barMarginY = SpellSlotsPerRow;
+            const int barMarginY = 10;
             int barWidth = ProfileFrame.Width - 100;
-            const int barHeight = SpellSlotsPerRow;
-            const int progressHeight = SpellSlotsPerRow;
+            const int barHeight = 10;
+            const int progressHeight = 10;
             const int spacing = 5;
 
             int w = (int)(ProfileFrame.Width * scale);
@@ -323,7 +323,7 @@ namespace TheGame.UI
             if (targetToDraw != null && smallFont != null)
             {
                 // Below health/mana block; slightly smaller than self frame
-                int selfBlockHeight = ProfileFrame.Height - FriendContextLineHeight;
+                int selfBlockHeight = ProfileFrame.Height - 30;
                 float gapY = 30f;
                 float targetY = y + selfBlockHeight + gapY;
                 float targetW = ProfileFrame.Width * 0.5f;
