@@ -410,8 +410,7 @@ namespace TheGame.UI
 
         internal int GetPartyContextMenuHeight()
         {
-            var options = GetPartyContextOptions();
-            return options.Count * FriendContextLineHeight;
+            return GetPartyContextOptions().Count * FriendContextLineHeight;
         }
 
         private void DrawPartyContextMenu()
@@ -473,8 +472,8 @@ namespace TheGame.UI
         public Rectangle GetInteractionClickRect(Vector2 worldPosition, Rectangle frameArea, float scale)
         {
             var screenPos = _networkManager.contentLoader.Renderer.WorldToScreenPosition(worldPosition, frameArea, scale);
-            int offsetX = -32;
-            int offsetY = -15;
+            int offsetX = InteractionClickOffsetX;
+            int offsetY = InteractionClickOffsetY;
             return new Rectangle(
                 (int)(screenPos.X - InteractionClickAreaSize / 2f + offsetX),
                 (int)(screenPos.Y - InteractionClickAreaSize / 2f + offsetY),
@@ -507,23 +506,23 @@ namespace TheGame.UI
 
             Creature? best = null;
             float bestDist = float.MaxValue;
-            foreach (var nInterface in list.ToList())
+            foreach (var creature in list.ToList())
             {
-                if (nInterface?.Location == null || nInterface.Location.Z != floorZ)
+                if (creature?.Location == null || creature.Location.Z != floorZ)
                     continue;
-                if (filter != null && !filter(nInterface))
+                if (filter != null && !filter(creature))
                     continue;
-                if (!IsMouseInInteractionArea(mousePosition, nInterface.CurrentPosition, Game1._frameArea, Game1.scaleFactor))
+                if (!IsMouseInInteractionArea(mousePosition, creature.CurrentPosition, Game1._frameArea, Game1.scaleFactor))
                     continue;
 
-                var click = GetInteractionClickDisplayRect(nInterface.CurrentPosition, Game1._frameArea, Game1.scaleFactor);
+                var click = GetInteractionClickDisplayRect(creature.CurrentPosition, Game1._frameArea, Game1.scaleFactor);
                 float d = Vector2.Distance(
                     new Vector2(click.Center.X, click.Center.Y),
                     new Vector2(mousePosition.X, mousePosition.Y));
                 if (d < bestDist)
                 {
                     bestDist = d;
-                    best = nInterface;
+                    best = creature;
                 }
             }
             return best;
@@ -624,7 +623,7 @@ namespace TheGame.UI
             gd.ScissorRectangle = oldScissor;
             if (totalH > viewport.Height)
             {
-                int barW = SpellSlotsPerRow;
+                int barW = 10;
                 Rectangle track = new(
                     viewport.Right - barW,     // x
                     viewport.Y,                 // y
