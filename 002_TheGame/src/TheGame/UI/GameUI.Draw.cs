@@ -38,9 +38,9 @@ namespace TheGame.UI
                 {
                     // POZICE NPC (ve světě)
                     var worldPosition = new Vector2(npc.Location.X, npc.Location.Y);
-                    // 3. Převod na střed obrazovky pro vykreslení
+                    // Převod na střed obrazovky pro vykreslení
                     var screenCenter = _networkManager.contentLoader.Renderer.WorldToScreenPosition(worldPosition, frameArea, scale);
-                    // 4. DEFINICE INTERAKČNÍ ZÓNY (Obdélník, na který je možné kliknout)
+                    // DEFINICE INTERAKČNÍ ZÓNY (Obdélník, na který je možné kliknout)
                     var npcClickArea = new Rectangle(
                         (int)(screenCenter.X - interactionClickAreaSize / 2) + clickOffsetX,
                         (int)(screenCenter.Y - interactionClickAreaSize / 2) + clickOffsetY,
@@ -80,11 +80,11 @@ namespace TheGame.UI
             var worldOffset = new Vector2(worldPosition.X * tileSize, worldPosition.Y * tileSize);
             return screenCenter + worldOffset * scale;
         }
-        private void DrawOrb(Vector2 orbPosition, Texture2D orbBackTexture, Texture2D orbFillTexture, Texture2D orbShadowTexture, Texture2D orbHighlightTexture, Texture2D orbBorderTexture, float current, float max, Color SetColor)
+        private void DrawOrb(Vector2 orbPosition, Texture2D orbBackTexture, Texture2D orbFillTexture, Texture2D orbShadowTexture, Texture2D orbHighlightTexture, Texture2D orbBorderTexture, float current, float max, Color orbColor)
         {
             var positionXY = new Vector2(orbPosition.X + PARTY_INVITE_DISPLAY_DURATION, orbPosition.Y + PARTY_INVITE_DISPLAY_DURATION);
 
-            spriteBatch.Draw(orbBackTexture, positionXY, SetColor);
+            spriteBatch.Draw(orbBackTexture, positionXY, orbColor);
 
             float fillPercent = max > 0 ? current / max : 0f;
             int fillHeight = (int)(orbFillTexture.Height * fillPercent);
@@ -95,7 +95,7 @@ namespace TheGame.UI
             Vector2 fillPosition = new Vector2(positionXY.X,
                                                positionXY.Y + orbFillTexture.Height - fillHeight);
 
-            spriteBatch.Draw(orbFillTexture, fillPosition, sourceRectangle, SetColor);
+            spriteBatch.Draw(orbFillTexture, fillPosition, sourceRectangle, orbColor);
             spriteBatch.Draw(orbShadowTexture, positionXY, Color.White * (1 - fillPercent));
             spriteBatch.Draw(orbHighlightTexture, positionXY, Color.White);
 
@@ -123,7 +123,7 @@ namespace TheGame.UI
                 int viewportHeight = spriteBatch.GraphicsDevice.Viewport.Height;
 
                 int progressWidth = (int)(barWidth * progress);
-                var test4 = new Vector2(
+                var barPosition = new Vector2(
                             (viewportWidth - barWidth) / 2,
                             (viewportHeight - newuipanel.Height) - barHeight
                            );
@@ -131,9 +131,9 @@ namespace TheGame.UI
                 spriteBatch.Begin();
 
                 // Draw the filled portion of the progress bar
-                spriteBatch.Draw(FillOrangebarTexture, new Rectangle((int)test4.X, (int)test4.Y, progressWidth, barHeight), Color.White);
+                spriteBatch.Draw(FillOrangebarTexture, new Rectangle((int)barPosition.X, (int)barPosition.Y, progressWidth, barHeight), Color.White);
 
-                spriteBatch.Draw(barTexture, new Rectangle((int)test4.X, (int)test4.Y, barWidth, barHeight), Color.Gray);
+                spriteBatch.Draw(barTexture, new Rectangle((int)barPosition.X, (int)barPosition.Y, barWidth, barHeight), Color.Gray);
                
                 spriteBatch.End();
 
@@ -544,8 +544,7 @@ namespace TheGame.UI
                 lines.Add(baseDescription);
             }
 
-            ushort sidToCheck = equipment.Sid;
-            string fallbackDescription = _networkManager.contentLoader._gameData.GetItemType(sidToCheck)?.Description;
+            string fallbackDescription = _networkManager.contentLoader._gameData.GetItemType(equipment.Sid)?.Description;
             if (!string.IsNullOrWhiteSpace(fallbackDescription) && !string.Equals(fallbackDescription, baseDescription, StringComparison.Ordinal))
             {
                 lines.Add(fallbackDescription);
