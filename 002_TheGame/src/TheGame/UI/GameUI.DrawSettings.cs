@@ -403,9 +403,9 @@ namespace TheGame.UI
                 return mouseState.LeftButton == ButtonState.Pressed;
             }
         }
-        private bool IsOverEquipmentSlot(Point mouseState)
+        private bool IsOverEquipmentSlot(Point mousePosition)
         {
-            var mouse = new Vector2(mouseState.X, mouseState.Y);
+            var mouse = new Vector2(mousePosition.X, mousePosition.Y);
             foreach (var slot in equipmentSlotPositions)
             {
                 var slotPos = slot.Value;
@@ -417,9 +417,9 @@ namespace TheGame.UI
             }
             return false;
         }
-        private bool IsOverContainer(Point mouseState)
+        private bool IsOverContainer(Point mousePosition)
         {
-            var mouse = new Vector2(mouseState.X, mouseState.Y);
+            var mouse = new Vector2(mousePosition.X, mousePosition.Y);
             foreach (var rect in _networkManager.OpenContainer)
             {
                 if (mouse.X >= rect.X && mouse.X <= rect.X + rect.Width &&
@@ -592,12 +592,12 @@ namespace TheGame.UI
         }
         private void HandlebackpackInteraction(Point mousePosition, Point intWorldPosition, GameTime gameTime)
         {
-            foreach (var tile in equipmentSlotPositions)
+            foreach (var slot in equipmentSlotPositions)
             {
                 if (openBackpackWindows.Count == 0 &&
-                    (Math.Abs(tile.Value.X - mousePosition.X) <= tolerance &&
-                     Math.Abs(tile.Value.Y - mousePosition.Y) <= tolerance) &&
-                     tile.Value.X != 0 && tile.Value.Y != 0)
+                    (Math.Abs(slot.Value.X - mousePosition.X) <= tolerance &&
+                     Math.Abs(slot.Value.Y - mousePosition.Y) <= tolerance) &&
+                     slot.Value.X != 0 && slot.Value.Y != 0)
                 {
                     ToggleBackpackWindow(0);
                     return;
