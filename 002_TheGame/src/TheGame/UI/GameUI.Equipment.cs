@@ -443,21 +443,19 @@ namespace TheGame.UI
             int screenHeight = viewport.Height;
 
             // Calculate the position to center the frame
-            var position = new Vector2(
+            return new Vector2(
                 screenWidth / 2f - FrameTexture.Width / 2,
                 screenHeight / 2f - FrameTexture.Height / 2
             );
-
-            return position;
         }
 
 
         public void DrawOpenSpells()
         {
-            // 1) Only draw when flag is enabled
+            // Only draw when flag is enabled
             if (!DrawOpenSpellsbool) return;
 
-            // 2) Compute frame position (centred on first draw)
+            // Compute frame position (centred on first draw)
             var vp = spriteBatch.GraphicsDevice.Viewport;
             if (!spellBookWindowPositionSet)
             {
@@ -468,10 +466,10 @@ namespace TheGame.UI
             }
             var pos = spellBookWindowPosition;
 
-            // 3) Draw the standard draggable window frame
+            // Draw the standard draggable window frame
             DrawOpenFrame(true, pos, ref closeIconRectangle_SpellBook, "SpellBook", 1f);
 
-            // 4) Grid draw (3 per row)
+            // Grid draw (3 per row)
             spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null);
 
             var bgPos = new Vector2(pos.X + 9, pos.Y + 11);
@@ -514,7 +512,7 @@ namespace TheGame.UI
 
             spriteBatch.End();  
 
-            // 5) Tooltip for the slot under the mouse
+            // Tooltip for the slot under the mouse
             var mousePt = Mouse.GetState().Position;
             _hoveredOpenSpellIndex = _openSpellRects.FindIndex(r => r.Contains(mousePt));
 
