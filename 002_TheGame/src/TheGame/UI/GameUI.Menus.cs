@@ -600,7 +600,7 @@ namespace TheGame.UI
             int windowHeight = 240;
             Vector2 windowPosition = new Vector2((screenWidth - windowWidth) / 2, (screenHeight - windowHeight) / 2);
 
-            // Unified: one grey rect = window layer
+            // One grey rect = window layer
             spriteBatch.Draw(CreateRectangleTexture(windowWidth, windowHeight, Color.DarkGray), new Rectangle((int)windowPosition.X, (int)windowPosition.Y, windowWidth, windowHeight), Color.White);
             spriteBatch.DrawString(StandardFont, "Mouse Settings", new Vector2(windowPosition.X + 10f, windowPosition.Y + 10f), Color.White);
 
