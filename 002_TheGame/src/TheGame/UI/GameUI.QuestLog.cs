@@ -504,9 +504,9 @@ namespace TheGame.UI
         /// <summary>
         /// Draws the open frame with a title text overlay
         /// </summary>
-        public void DrawOpenFrame(bool DrawOpenFramebool, Vector2 framePosition, ref Rectangle closeIconRect, string CrystalTextBox, float scale = 1f)
+        public void DrawOpenFrame(bool isOpen, Vector2 framePosition, ref Rectangle closeIconRect, string title, float scale = 1f)
         {
-            if (!DrawOpenFramebool)
+            if (!isOpen)
                 return;
 
             spriteBatch.Begin(SpriteSortMode.Deferred, default, default, default, default, default, default);
@@ -515,22 +515,22 @@ namespace TheGame.UI
             spriteBatch.Draw(FrameTexture, framePosition, null, Color.White, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
 
             // Draw the title text in the top-center of the frame
-            string crystalText = CrystalTextBox ?? "";
-            Vector2 bubbleTextSize = smallFont.MeasureString(crystalText);
+            string titleText = title ?? "";
+            Vector2 titleSize = smallFont.MeasureString(titleText);
 
             float frameWidth = FrameTexture.Width * scale;
 
             // Center horizontally within the frame
-            float centeredX = framePosition.X + (frameWidth - bubbleTextSize.X) * 0.5f;
+            float centeredX = framePosition.X + (frameWidth - titleSize.X) * 0.5f;
 
             // Place within the top bar area (0-36 layout px range mapped by scale)
             float topBarY = framePosition.Y + 0f * scale;
             float topBarHeight = 36f * scale;
-            float centeredY = topBarY + (topBarHeight - bubbleTextSize.Y) * 0.5f;
+            float centeredY = topBarY + (topBarHeight - titleSize.Y) * 0.5f;
 
             // Shadow + main text
-            spriteBatch.DrawString(smallFont, crystalText, new Vector2(centeredX + 1, centeredY + 1), Color.Black * 0.5f);
-            spriteBatch.DrawString(smallFont, crystalText, new Vector2(centeredX, centeredY), Color.White);
+            spriteBatch.DrawString(smallFont, titleText, new Vector2(centeredX + 1, centeredY + 1), Color.Black * 0.5f);
+            spriteBatch.DrawString(smallFont, titleText, new Vector2(centeredX, centeredY), Color.White);
 
             // Position the close icon
             float closeIconWidth = closeTexture.Width * scale;
@@ -552,9 +552,9 @@ namespace TheGame.UI
         /// <summary>
         /// Draws the open quest log frame with a title text overlay
         /// </summary>
-        public void DrawOpenQuestLogFrame(bool DrawOpenFramebool, Vector2 framePosition, ref Rectangle closeIconRect, string CrystalTextBox, float scale = 1f)
+        public void DrawOpenQuestLogFrame(bool isOpen, Vector2 framePosition, ref Rectangle closeIconRect, string title, float scale = 1f)
         {
-            if (!DrawOpenFramebool)
+            if (!isOpen)
                 return;
 
             spriteBatch.Begin(SpriteSortMode.Deferred, default, default, default, default, default, default);
@@ -563,22 +563,22 @@ namespace TheGame.UI
             spriteBatch.Draw(QuestlogFrameTexture, framePosition, null, Color.White, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
 
             // Draw the title text in the top-center of the frame
-            string crystalText = CrystalTextBox ?? "";
-            Vector2 bubbleTextSize = smallFont.MeasureString(crystalText);
+            string titleText = title ?? "";
+            Vector2 titleSize = smallFont.MeasureString(titleText);
 
             float frameWidth = QuestlogFrameTexture.Width * scale;
 
             // Center horizontally within the frame
-            float centeredX = framePosition.X + (frameWidth - bubbleTextSize.X) * 0.5f;
+            float centeredX = framePosition.X + (frameWidth - titleSize.X) * 0.5f;
 
             // Place within the top bar area (0-36 layout px range mapped by scale)
             float topBarY = framePosition.Y + 0f * scale;
             float topBarHeight = 36f * scale;
-            float centeredY = topBarY + (topBarHeight - bubbleTextSize.Y) * 0.5f;
+            float centeredY = topBarY + (topBarHeight - titleSize.Y) * 0.5f;
 
             // Shadow + main text
-            spriteBatch.DrawString(smallFont, crystalText, new Vector2(centeredX + 1, centeredY + 1), Color.Black * 0.5f);
-            spriteBatch.DrawString(smallFont, crystalText, new Vector2(centeredX, centeredY), Color.White);
+            spriteBatch.DrawString(smallFont, titleText, new Vector2(centeredX + 1, centeredY + 1), Color.Black * 0.5f);
+            spriteBatch.DrawString(smallFont, titleText, new Vector2(centeredX, centeredY), Color.White);
 
             // Position the close icon
             float closeIconWidth = closeTexture.Width * scale;
