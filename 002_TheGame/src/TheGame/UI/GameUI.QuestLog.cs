@@ -37,10 +37,10 @@ namespace TheGame.UI
                 questLogWindowPosition = new Vector2(screenWidth / 2f - (QuestlogFrameTexture?.Width ?? FrameTexture.Width) / 2, screenHeight / 2f - (QuestlogFrameTexture?.Height ?? FrameTexture.Height) / 2);
                 questLogWindowPositionSet = true;
             }
-            Vector2 DefaultGameUI_FramePos_QuestLog = questLogWindowPosition;
+            Vector2 questLogFramePos = questLogWindowPosition;
 
             // Draw context frame using the variableized position
-            DrawOpenQuestLogFrame(DrawQuestLog, DefaultGameUI_FramePos_QuestLog, ref closeIconRectangle_QuestLog, "Quest Log", 1f);
+            DrawOpenQuestLogFrame(DrawQuestLog, questLogFramePos, ref closeIconRectangle_QuestLog, "Quest Log", 1f);
 
             spriteBatch.Begin(SpriteSortMode.Deferred, default, default, default, default, default, default); // Begin drawing for context options
 
@@ -56,18 +56,18 @@ namespace TheGame.UI
             int frameWidth = QuestlogFrameTexture?.Width ?? FrameTexture.Width;
             
             // Define frame boundaries
-            float frameTop = DefaultGameUI_FramePos_QuestLog.Y + 60;
-            float frameBottom = DefaultGameUI_FramePos_QuestLog.Y + frameHeight - 20;
+            float frameTop = questLogFramePos.Y + 60;
+            float frameBottom = questLogFramePos.Y + frameHeight - 20;
             float frameContentHeight = frameBottom - frameTop;
 
             // Divider between the quest list and the description at 40% of the frame width
-            float dividerX = DefaultGameUI_FramePos_QuestLog.X + frameWidth * 0.4f;
+            float dividerX = questLogFramePos.X + frameWidth * 0.4f;
 
             // Calculate left and right column boundaries around the divider
-            float mainFrameLeft = DefaultGameUI_FramePos_QuestLog.X + 20;
+            float mainFrameLeft = questLogFramePos.X + 20;
             float leftColumnRightEdge = dividerX - 10;
             float rightColumnLeftEdge = dividerX + 10;
-            float mainFrameRight = DefaultGameUI_FramePos_QuestLog.X + frameWidth - 20;
+            float mainFrameRight = questLogFramePos.X + frameWidth - 20;
             float leftColumnWidth = leftColumnRightEdge - mainFrameLeft;
             float rightColumnWidth = mainFrameRight - rightColumnLeftEdge;
 
@@ -262,7 +262,7 @@ namespace TheGame.UI
                 string noQuestsText = "No quests";
                 Vector2 textSize = StandardFont.MeasureString(noQuestsText);
                 Vector2 centeredPos = new Vector2(
-                    DefaultGameUI_FramePos_QuestLog.X + (frameWidth - textSize.X) / 1.33f,
+                    questLogFramePos.X + (frameWidth - textSize.X) / 1.33f,
                     frameTop * 1.1f
                 );
                 spriteBatch.DrawString(StandardFont, noQuestsText, centeredPos, Color.Black);
@@ -307,8 +307,7 @@ namespace TheGame.UI
 
                 // Calculate handler position based on scroll offset
                 int minScrollBarY = scrollBarStartY;
-                int effectiveHandlerHeight = handlerHeight;
-                int maxScrollBarY = scrollBarStartY + scrollBarVisibleHeight - effectiveHandlerHeight;
+                int maxScrollBarY = scrollBarStartY + scrollBarVisibleHeight - handlerHeight;
                 float scrollPercent = scrollDistance > 0 ? (questLogScrollOffset / scrollDistance) : 0f;
                 scrollPercent = Math.Max(0f, Math.Min(1f, scrollPercent));
                 int handlerY = minScrollBarY + (int)((maxScrollBarY - minScrollBarY) * scrollPercent);
@@ -330,7 +329,7 @@ namespace TheGame.UI
             {
                 // Position description panel in the right column of the quest log frame
                 float descriptionRightColumnLeft = rightColumnLeftEdge;
-                float description2FrameWidth = rightColumnWidth;
+                float descriptionFrameWidth = rightColumnWidth;
 
                 string questNameForDescription = selectedQuest.QuestName;
 
@@ -348,7 +347,7 @@ namespace TheGame.UI
                 float descriptionStartY = questNameY + questNameSize.Y + 25f;
 
                 // Calculate text area width (initial estimate, will adjust if scrollbar is needed)
-                float descriptionTextWidth = description2FrameWidth - 50f - 20f; // Initial estimate
+                float descriptionTextWidth = descriptionFrameWidth - 50f - 20f; // Initial estimate
 
                 // Word wrap the description text
                 List<string> descriptionLines = WrapLines(smallFont, descriptionText, descriptionTextWidth);
@@ -363,7 +362,7 @@ namespace TheGame.UI
                 // Recalculate text wrapping if scrollbar is needed (reduce width for scrollbar)
                 if (descriptionNeedsScroll)
                 {
-                    descriptionTextWidth = description2FrameWidth - scrollbarWidth - 50f - 20f;
+                    descriptionTextWidth = descriptionFrameWidth - scrollbarWidth - 50f - 20f;
                     descriptionLines = WrapLines(smallFont, descriptionText, descriptionTextWidth);
                     totalDescriptionHeight = descriptionLines.Count * lineHeight;
                 }
@@ -375,7 +374,7 @@ namespace TheGame.UI
 
                 // Set scissor rectangle for clipping description text (account for scrollbar if needed)
                 // Adjust width to avoid overlap with scrollbar
-                int descriptionAreaWidth = descriptionNeedsScroll ? (int)(description2FrameWidth - scrollbarWidth) : (int)description2FrameWidth;
+                int descriptionAreaWidth = descriptionNeedsScroll ? (int)(descriptionFrameWidth - scrollbarWidth) : (int)descriptionFrameWidth;
                 Rectangle descriptionScissorRect = new Rectangle(
                     (int)descriptionRightColumnLeft,
                     (int)descriptionStartY,
@@ -436,7 +435,7 @@ namespace TheGame.UI
                     int descHandlerHeight = questLogScrollHandlerTexture.Height;
 
                     // Position scrollbar at the far right of the right column
-                    int descScrollBarX = (int)(descriptionRightColumnLeft + description2FrameWidth - scrollbarWidth);
+                    int descScrollBarX = (int)(descriptionRightColumnLeft + descriptionFrameWidth - scrollbarWidth);
                     int descScrollBarStartY = (int)descriptionStartY;
                     int descScrollBarVisibleHeight = (int)visibleDescriptionHeight;
 
@@ -466,8 +465,7 @@ namespace TheGame.UI
 
                     // Calculate handler position based on scroll offset
                     int descMinScrollBarY = descScrollBarStartY;
-                    int descEffectiveHandlerHeight = descHandlerHeight;
-                    int descMaxScrollBarY = descScrollBarStartY + descScrollBarVisibleHeight - descEffectiveHandlerHeight;
+                    int descMaxScrollBarY = descScrollBarStartY + descScrollBarVisibleHeight - descHandlerHeight;
                     float descScrollPercent = maxDescriptionScrollOffset > 0 ? (questDescriptionScrollOffset / maxDescriptionScrollOffset) : 0f;
                     descScrollPercent = Math.Max(0f, Math.Min(1f, descScrollPercent));
                     int descHandlerY = descMinScrollBarY + (int)((descMaxScrollBarY - descMinScrollBarY) * descScrollPercent);
