@@ -37,7 +37,7 @@ namespace TheGame.UI
 
             
             
-            Vector2 closeTexturePosition = new Vector2(position.X , position.Y );
+            Vector2 framePosition = new Vector2(position.X , position.Y );
             
             Vector2 letterTexturePosition = new Vector2(position.X  + 10, position.Y  + 35);
 
@@ -47,7 +47,7 @@ namespace TheGame.UI
                 if (_NpcInteraction != null && _NpcInteraction.Typeofnpc == "Trainer")
                 {
                     
-                    DrawOpenFrame(DrawNpcinteraction, closeTexturePosition, ref closeIconRectangle_NpcInteraction,
+                    DrawOpenFrame(DrawNpcinteraction, framePosition, ref closeIconRectangle_NpcInteraction,
                         _activeNpcName);
 
                     
@@ -59,10 +59,10 @@ namespace TheGame.UI
 
                     
                     Rectangle textArea = new Rectangle(
-                        (int)letterTexturePosition.X + (int)(20),
-                        (int)letterTexturePosition.Y + (int)(50),
-                        LetterTexture.Width - (int)(40 + 20),
-                        LetterTexture.Height -  (int)(140));
+                        (int)letterTexturePosition.X + 20,
+                        (int)letterTexturePosition.Y + 50,
+                        LetterTexture.Width - (40 + 20),
+                        LetterTexture.Height -  140);
 
                     string npcText = _NpcInteraction.Message ?? string.Empty;
 
@@ -140,7 +140,7 @@ namespace TheGame.UI
                 if (_NpcInteraction != null && _NpcInteraction.Typeofnpc == "QuestGiver")
                 {
                     
-                    DrawOpenFrame(DrawNpcinteraction, closeTexturePosition, ref closeIconRectangle_NpcInteraction,
+                    DrawOpenFrame(DrawNpcinteraction, framePosition, ref closeIconRectangle_NpcInteraction,
                         _activeNpcName);
                     
                     {
@@ -150,10 +150,10 @@ namespace TheGame.UI
                     }
 
                     Rectangle textArea = new Rectangle(
-                        (int)letterTexturePosition.X + (int)(20),
-                        (int)letterTexturePosition.Y + (int)(50),
-                        LetterTexture.Width - (int)(40 + 20),
-                        LetterTexture.Height -  (int)(140));
+                        (int)letterTexturePosition.X + 20,
+                        (int)letterTexturePosition.Y + 50,
+                        LetterTexture.Width - (40 + 20),
+                        LetterTexture.Height -  140);
 
                     string npcText = _NpcInteraction.Message ?? string.Empty;
                     var wrappedLines = WrapLines(smallFont, npcText, textArea.Width - 12);
@@ -493,8 +493,7 @@ namespace TheGame.UI
                 (_NpcInteraction.Options.Count == 0 || _NpcInteraction.ItemOptions.Any());
             if (showBalance)
             {
-                int bal = currentBal;
-                string balStr = bal.ToString();
+                string balStr = currentBal.ToString();
                 
                 float blockW = 205f; 
                 float blockH = 57.6f; 
