@@ -548,7 +548,7 @@ namespace TheGame.UI
             if (_circleTextureCache.TryGetValue(key, out var cached))
                 return cached;
 
-            int diameter = (int)(radius * 2);
+            int diameter = radius * 2;
             Texture2D texture = new Texture2D(spriteBatch!.GraphicsDevice!, diameter, diameter);
             Color[] data = new Color[diameter * diameter];
 
