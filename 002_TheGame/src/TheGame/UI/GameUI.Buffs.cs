@@ -39,14 +39,14 @@ namespace TheGame.UI
                         int tooltipPadding = 20;
                         int tooltipWidth = (int)Math.Max(nameTextSize.X, descTextSize.X) + tooltipPadding * 2;
                         int tooltipHeight = (int)(nameTextSize.Y + descTextSize.Y) + tooltipPadding * 3;
-                        Vector2 tooltipPos = new Vector2(mousePosition.X + 60, mousePosition.Y + SpellSlotsPerRow);
+                        Vector2 tooltipPos = new Vector2(mousePosition.X + 60, mousePosition.Y + 10);
                         if (tooltipPos.X + tooltipWidth > viewportWidth)
                         {
-                            tooltipPos.X = viewportWidth - tooltipWidth - SpellSlotsPerRow;
+                            tooltipPos.X = viewportWidth - tooltipWidth - 10;
                         }
                         if (tooltipPos.Y + tooltipHeight > viewportHeight)
                         {
-                            tooltipPos.Y = viewportHeight - tooltipHeight - SpellSlotsPerRow;
+                            tooltipPos.Y = viewportHeight - tooltipHeight - 10;
                         }
                         vendorTooltipPosition = tooltipPos;
                         isHoveringOverVendorItem = true;
@@ -234,7 +234,7 @@ namespace TheGame.UI
                 string cooldownText;
                 if (secondsLeft >= 60)
                 {
-                    int minutesLeft = (int)Math.Ceiling(secondsLeft / (double)MinimapSaveIntervalSeconds);
+                    int minutesLeft = (int)Math.Ceiling(secondsLeft / 60.0);
                     cooldownText = $"{minutesLeft}M";
                 }
                 else
@@ -295,13 +295,13 @@ namespace TheGame.UI
                 string title = buff.SpellName ?? "";
                 Vector2 titleSize = StandardFont.MeasureString(title);
                 Vector2 bodySize = StandardFont.MeasureString(buff.Description);
-                int tooltipPadding = SpellSlotsPerRow;
+                int tooltipPadding = 10;
                 int tooltipWidth = (int)Math.Max(titleSize.X, bodySize.X) + tooltipPadding * 2;
                 int tooltipHeight = (int)(titleSize.Y + bodySize.Y) + tooltipPadding * 3;
 
-                Vector2 tooltipPos = new Vector2(mouse.X + SpellSlotsPerRow, buff.IconRect.Bottom + 6);
+                Vector2 tooltipPos = new Vector2(mouse.X + 10, buff.IconRect.Bottom + 6);
                 if (tooltipPos.X + tooltipWidth > viewportWidth)
-                    tooltipPos.X = viewportWidth - tooltipWidth - SpellSlotsPerRow;
+                    tooltipPos.X = viewportWidth - tooltipWidth - 10;
                 if (tooltipPos.Y + tooltipHeight > viewportHeight)
                     tooltipPos.Y = buff.IconRect.Y - tooltipHeight - 6;
 

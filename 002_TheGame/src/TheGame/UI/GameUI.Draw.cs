@@ -12,8 +12,8 @@ namespace TheGame.UI
     {
         private void DrawSpellIcons()
         {
-            int x = SpellSlotsPerRow;
-            int y = SpellSlotsPerRow;
+            int x = 10;
+            int y = 10;
             foreach (var icon in spellIcons.Values)
             {
                 spriteBatch.Draw(icon, new Vector2(x, y), Color.White);
@@ -82,7 +82,7 @@ namespace TheGame.UI
         }
         private void DrawOrb(Vector2 orbPosition, Texture2D orbBackTexture, Texture2D orbFillTexture, Texture2D orbShadowTexture, Texture2D orbHighlightTexture, Texture2D orbBorderTexture, float current, float max, Color orbColor)
         {
-            var positionXY = new Vector2(orbPosition.X + PARTY_INVITE_DISPLAY_DURATION, orbPosition.Y + PARTY_INVITE_DISPLAY_DURATION);
+            var positionXY = new Vector2(orbPosition.X + 10f, orbPosition.Y + 10f);
 
             spriteBatch.Draw(orbBackTexture, positionXY, orbColor);
 
@@ -451,7 +451,7 @@ namespace TheGame.UI
                     _hoveredActionbarSlot = i;
 
                     // Draw tooltip at a position relative to the mouse
-                    Vector2 tooltipPosition = mousePosition.ToVector2() + new Vector2(PARTY_INVITE_DISPLAY_DURATION, PARTY_INVITE_DISPLAY_DURATION);
+                    Vector2 tooltipPosition = mousePosition.ToVector2() + new Vector2(10f, 10f);
                     DrawSpellTooltip(spell, tooltipPosition);
 
                     break; // Stop checking once we've found a hovered spell

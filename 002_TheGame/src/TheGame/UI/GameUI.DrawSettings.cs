@@ -57,7 +57,7 @@ namespace TheGame.UI
             int rowHeight = 34;
             int rowSpacing = 8;
             int keyBoxWidth = 110;
-            int labelInset = SpellSlotsPerRow;
+            int labelInset = 10;
 
             Color keyTextColor = new Color(255, 232, 184);
             Color idleRowColor = new Color(20, 20, 26, 225);
@@ -76,7 +76,7 @@ namespace TheGame.UI
                     rowRect.Right - keyBoxWidth - 8,
                     rowRect.Y + 5,
                     keyBoxWidth,
-                    rowHeight - SpellSlotsPerRow);
+                    rowHeight - 10);
 
                 spriteBatch.Draw(CreateRectangleTexture(rowRect.Width, rowRect.Height, isSelected ? activeRowColor : idleRowColor), rowRect, Color.White);
                 spriteBatch.Draw(CreateRectangleTexture(rowRect.Width, 1, outlineColor), new Rectangle(rowRect.X, rowRect.Bottom - 1, rowRect.Width, 1), Color.White);
@@ -110,7 +110,7 @@ namespace TheGame.UI
                 isChangingMoveRightKey || isChangingMoveRightKeySecondary)
             {
                 string promptText = "Press a key...";
-                Vector2 promptPosition = new Vector2(windowPosition.X + 22, moveRightKeySecondaryRect.Bottom + SpellSlotsPerRow);
+                Vector2 promptPosition = new Vector2(windowPosition.X + 22, moveRightKeySecondaryRect.Bottom + 10);
                 spriteBatch.DrawString(StandardFont, promptText, promptPosition, Color.Yellow);
             }
 
@@ -154,8 +154,8 @@ namespace TheGame.UI
 
             // Header
             spriteBatch.DrawString(StandardFont, "Hotkeys Settings", new Vector2(windowPosition.X + 10, windowPosition.Y + 10), Color.White);
-            int yOffset = InteractionClickAreaSize;
-            int lineHeight = FriendContextLineHeight;
+            int yOffset = 50;
+            int lineHeight = 30;
 
             // Helper to format key text
             string FormatKey(Keys key) => key.ToString();
@@ -615,9 +615,9 @@ namespace TheGame.UI
                 (screenWidth / 2f) - (SpellFrameTexture.Width / 2),
                 (screenHeight / 2f) - (SpellFrameTexture.Height / 2));
 
-            int slotPadding = SpellSlotsPerRow;
-            int slotWidth = FriendContextLineHeight;
-            int slotHeight = FriendContextLineHeight;
+            int slotPadding = 10;
+            int slotWidth = 30;
+            int slotHeight = 30;
             int slotSpacing = 25;
             int columns = 3;
 

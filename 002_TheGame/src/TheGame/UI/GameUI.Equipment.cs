@@ -23,7 +23,7 @@ namespace TheGame.UI
                 return;
             }
 
-            var sin = MathF.Sin((float)gameTime.TotalGameTime.TotalSeconds * PARTY_INVITE_DISPLAY_DURATION);
+            var sin = MathF.Sin((float)gameTime.TotalGameTime.TotalSeconds * 10f);
             if (sin < 0f)
             {
                 return;
@@ -129,7 +129,7 @@ namespace TheGame.UI
             {
                 var pos = kvp.Value;
                 var rect = new Rectangle((int)pos.X, (int)pos.Y, slotSize, slotSize);
-                var interactableRect = new Rectangle((int)pos.X + 5, (int)pos.Y, slotSize + InteractionMouseYAdjust, slotSize + InteractionMouseYAdjust);
+                var interactableRect = new Rectangle((int)pos.X + 5, (int)pos.Y, slotSize + 15, slotSize + 15);
                 backpackRectangles.Add(interactableRect);
                 spriteBatch.Draw(CreateRectangleTexture(slotSize, slotSize, Color.Transparent), rect, Color.White);
                 

@@ -21,7 +21,7 @@ namespace TheGame.UI
             string itemDescription = vendorItem.Description ?? "";
             Vector2 nameSize = StandardFont.MeasureString(itemName);
             Vector2 descriptionSize = StandardFont.MeasureString(itemDescription);
-            int padding = SpellSlotsPerRow;
+            int padding = 10;
             int tooltipWidth = (int)Math.Max(nameSize.X, descriptionSize.X) + padding * 2;
             int tooltipHeight = (int)(nameSize.Y + descriptionSize.Y) + padding * 3;
             Rectangle backgroundRect = new Rectangle((int)position.X, (int)position.Y, tooltipWidth, tooltipHeight);
@@ -60,14 +60,14 @@ namespace TheGame.UI
                     string itemDescription = item.Description ?? "";
                     Vector2 nameSize = StandardFont.MeasureString(itemName);
                     Vector2 descriptionSize = StandardFont.MeasureString(itemDescription);
-                    int padding = SpellSlotsPerRow;
+                    int padding = 10;
                     int tooltipWidth = (int)Math.Max(nameSize.X, descriptionSize.X) + padding * 2;
                     int tooltipHeight = (int)(nameSize.Y + descriptionSize.Y) + padding * 3;
-                    Vector2 tooltipPos = new Vector2(mousePosition.X + SpellSlotsPerRow, mousePosition.Y + SpellSlotsPerRow);
+                    Vector2 tooltipPos = new Vector2(mousePosition.X + 10, mousePosition.Y + 10);
                     if (tooltipPos.X + tooltipWidth > screenWidth)
-                        tooltipPos.X = screenWidth - tooltipWidth - SpellSlotsPerRow;
+                        tooltipPos.X = screenWidth - tooltipWidth - 10;
                     if (tooltipPos.Y + tooltipHeight > screenHeight)
-                        tooltipPos.Y = screenHeight - tooltipHeight - SpellSlotsPerRow;
+                        tooltipPos.Y = screenHeight - tooltipHeight - 10;
 
                     tooltipPosition = tooltipPos;
                     isHoveringOverEquipmentSlot = true;
@@ -364,7 +364,7 @@ namespace TheGame.UI
         /// <summary>Cascade from bottom-right: each new open is placed up and left (base, then stack above).</summary>
         private void LayoutOpenBackpackWindows(int screenWidth, int screenHeight)
         {
-            int right = screenWidth - SpellSlotsPerRow;
+            int right = screenWidth - 10;
             int bottom = screenHeight - 150;
             var sizes = new Dictionary<int, (int W, int H)>();
             foreach (var w in openBackpackWindows)
@@ -450,7 +450,7 @@ namespace TheGame.UI
                 spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null, null);
                 int closeW = (int)(closeTexture.Width * scale);
                 int closeH = (int)(closeTexture.Height * scale);
-                Vector2 closePos = new Vector2(pos.X + w - closeW - 26f * scale, pos.Y + PARTY_INVITE_DISPLAY_DURATION * scale);
+                Vector2 closePos = new Vector2(pos.X + w - closeW - 26f * scale, pos.Y + 10f * scale);
                 openWin.CloseIconRect = new Rectangle((int)closePos.X, (int)closePos.Y, closeW, closeH);
                 spriteBatch.Draw(tex, openWin.WindowRect, Color.White);
 
@@ -513,7 +513,7 @@ namespace TheGame.UI
 
             // Backpacks-Rahmen liegt rechts vom Rahmen, 170px unter dessen Oberkante.
             const int backpacksTopOffsetPx = 170;
-            float backpacksFrameX = framePosition.X + PARTY_INVITE_DISPLAY_DURATION;
+            float backpacksFrameX = framePosition.X + 10f;
             float backpacksFrameY = framePosition.Y + backpacksTopOffsetPx;
             backpacksPosition = new Vector2(
                 backpacksFrameX + orbBorderTexture.Width,

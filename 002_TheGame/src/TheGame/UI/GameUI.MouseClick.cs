@@ -155,7 +155,7 @@ namespace TheGame.UI
                             var resolvedItem = _networkManager.contentLoader._gameData?.GetItemType(vendorItem.Sid);
                             if (resolvedItem?.IsStackable == true && shiftHeld)
                             {
-                                SendBuyItemToServer(vendorItem, SpellSlotsPerRow);
+                                SendBuyItemToServer(vendorItem, 10);
                             }
                             else
                             {

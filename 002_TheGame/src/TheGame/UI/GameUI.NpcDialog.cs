@@ -435,7 +435,7 @@ namespace TheGame.UI
                 (float)screenWidth / 2 - Modaltexture.Width / 2f,
                 (float)screenHeight / 2 - Modaltexture.Height / 2f);
 
-            Vector2 letterTexturePosition = new Vector2(position.X + PARTY_INVITE_DISPLAY_DURATION, position.Y + 35);
+            Vector2 letterTexturePosition = new Vector2(position.X + 10f, position.Y + 35);
             
 
             if(removewindow == false)

@@ -74,7 +74,7 @@ namespace TheGame.UI
             // Calculate total list height to determine if a scrollbar is needed
             int tempEntryHeight = 80;
             int tempLineHeight = smallFont.LineSpacing;
-            int tempButtonHeight = FriendContextLineHeight;
+            int tempButtonHeight = 30;
             int tempProgressBarHeight = (tempLineHeight * 2) + 8;
             int tempFormattedListHeight = activeQuests.Count > 0 ? (activeQuests.Count - 1) * tempEntryHeight + tempProgressBarHeight : 0;
             if (completedQuests.Count > 0)
@@ -125,7 +125,7 @@ namespace TheGame.UI
                     spriteBatch.DrawString(smallFont, progressText, new Vector2(currentPos.X, entryStartY + smallFont.LineSpacing), Color.Yellow);
 
                     // Draw progress bar first
-                    int barWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - PARTY_INVITE_DISPLAY_DURATION) : (int)(leftColumnWidth - PARTY_INVITE_DISPLAY_DURATION); // Account for scrollbar width
+                    int barWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - 10f) : (int)(leftColumnWidth - 10f); // Account for scrollbar width
 
 
                     int barHeight = 8;
@@ -148,7 +148,7 @@ namespace TheGame.UI
 
                     // Draw remove quest button next to the quest entry
                     int removeButtonSize = 20;
-                    int removeButtonX = (needsScroll ? (int)(leftColumnRightEdge - tempScrollbarWidth) - removeButtonSize - 10 : (int)(leftColumnRightEdge - removeButtonSize - PARTY_INVITE_DISPLAY_DURATION)) + 50;
+                    int removeButtonX = (needsScroll ? (int)(leftColumnRightEdge - tempScrollbarWidth) - removeButtonSize - 10 : (int)(leftColumnRightEdge - removeButtonSize - 10f)) + 50;
                     float removeButtonY = entryStartY;
                     Rectangle removeQuestButtonRect = new Rectangle(removeButtonX, (int)removeButtonY, removeButtonSize, removeButtonSize);
                     removeQuestButtonRectangles.Add(removeQuestButtonRect);
@@ -182,8 +182,8 @@ namespace TheGame.UI
                 float buttonStartY = currentY;
                 string toggleButtonText = showCompletedQuests ? "- Completed Quest" : "+ Completed Quest";
                 Vector2 textSize = smallFont.MeasureString(toggleButtonText);
-                int buttonWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - PARTY_INVITE_DISPLAY_DURATION) : (int)Math.Min(textSize.X + 20, leftColumnWidth - PARTY_INVITE_DISPLAY_DURATION);
-                int buttonHeight = FriendContextLineHeight;
+                int buttonWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - 10f) : (int)Math.Min(textSize.X + 20, leftColumnWidth - 10f);
+                int buttonHeight = 30;
                 float buttonX = currentPos.X;
 
                 // Only draw if visible
@@ -233,7 +233,7 @@ namespace TheGame.UI
                             spriteBatch.DrawString(smallFont, progressText, new Vector2(currentPos.X, entryStartY + smallFont.LineSpacing), Color.Green);
 
                             // Account for scrollbar width when calculating bar width
-                            int barWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - PARTY_INVITE_DISPLAY_DURATION) : (int)(leftColumnWidth - PARTY_INVITE_DISPLAY_DURATION);
+                            int barWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - 10f) : (int)(leftColumnWidth - 10f);
                             int barHeight = 8;
                             float barX = currentPos.X;
                             float barY = entryStartY + smallFont.LineSpacing * 2;
@@ -248,7 +248,7 @@ namespace TheGame.UI
                             spriteBatch.Draw(CreateRectangleTexture(fillWidth, barHeight, Color.Green), progressBarFill, Color.White);
 
                             // Track clickable area for completed quests - account for scrollbar
-                            int completedQuestWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - PARTY_INVITE_DISPLAY_DURATION) : (int)(leftColumnWidth - PARTY_INVITE_DISPLAY_DURATION);
+                            int completedQuestWidth = needsScroll ? (int)(leftColumnWidth - tempScrollbarWidth - 10f) : (int)(leftColumnWidth - 10f);
                             Rectangle clickableRect = new Rectangle((int)currentPos.X, (int)entryStartY, completedQuestWidth, entryHeight);
                             questRectangles.Add((clickableRect, quest));
                         }

@@ -135,7 +135,7 @@ namespace TheGame.UI
                         float rightPanelWidth = questLogContainerSectionWidth - 20 - (rightPanelX - windowPosition.X);
                         Rectangle questDescriptionPanelBounds = new Rectangle(
                             (int)(rightPanelX),
-                            (int)(windowPosition.Y + MinimapSaveIntervalSeconds),
+                            (int)(windowPosition.Y + 60f),
                             (int)(rightPanelWidth),
                             questLogContainerSectionHeight - 80 // Remaining height
                         );
@@ -143,7 +143,7 @@ namespace TheGame.UI
                         if (selectedQuest != null && !string.IsNullOrEmpty(selectedQuest.Description) && questDescriptionPanelBounds.Contains(mousePosition))
                         {
                             // Calculate description scroll bounds for quest log
-                            float panelY = windowPosition.Y + MinimapSaveIntervalSeconds;
+                            float panelY = windowPosition.Y + 60f;
                             float panelHeight = windowPosition.Y + questLogContainerSectionHeight - 20f - panelY;
                             float panelWidth = rightPanelWidth;
                             float availableWidth = panelWidth - 20;
@@ -161,7 +161,7 @@ namespace TheGame.UI
                         else
                         {
                             // Update quest lists scroll offset
-                            float questLogPanelY = windowPosition.Y + MinimapSaveIntervalSeconds;
+                            float questLogPanelY = windowPosition.Y + 60f;
                             float questLogPanelHeight = windowPosition.Y + questLogContainerSectionHeight - 20f - questLogPanelY;
 
                             var inProgressQuests = quests.Where(q => !q.IsCompleted).ToList();
@@ -176,8 +176,8 @@ namespace TheGame.UI
                             int completedListHeight = 0;
                             if (completedQuests.Count > 0)
                             {
-                                int completedHeaderHeight = FriendContextLineHeight;
-                                int headerToListSpacing = SpellSlotsPerRow;
+                                int completedHeaderHeight = 30;
+                                int headerToListSpacing = 10;
                                 completedListHeight += completedHeaderHeight + headerToListSpacing;
 
                                 if (showCompletedQuests)
@@ -249,7 +249,7 @@ namespace TheGame.UI
                 int scrollDelta = currentScrollValue - _prevScrollValue;
                 if (scrollDelta != 0 && npcScrollViewport != Rectangle.Empty)
                 {
-                    npcScrollOffset -= (int)(scrollDelta * WindowButtonExtraLiftRatio);
+                    npcScrollOffset -= (int)(scrollDelta * 0.25f);
                     int maxScroll = System.Math.Max(0, npcTotalContentHeight - npcScrollViewport.Height);
                     npcScrollOffset = System.Math.Clamp(npcScrollOffset, 0, maxScroll);
                 }
@@ -351,7 +351,7 @@ namespace TheGame.UI
                         // Calculate position based on click Y relative to scrollbar bounds
                         int questLogContainerSectionHeight2 = QuestlogFrameTexture?.Height ?? FrameTexture.Height;
                         int questLogContainerSectionWidth2 = QuestlogFrameTexture?.Width ?? FrameTexture.Width;
-                        float rightPanelY = questLogWindowPosition.Y + MinimapSaveIntervalSeconds;
+                        float rightPanelY = questLogWindowPosition.Y + 60f;
                         float rightPanelHeight = questLogWindowPosition.Y + questLogContainerSectionHeight2 - 20f - rightPanelY;
                         float rightPanelX = questLogWindowPosition.X + (questLogContainerSectionWidth2 * 0.4f) + 15f;
                         float rightPanelWidth = questLogContainerSectionWidth2 - 20 - (rightPanelX - questLogWindowPosition.X);
@@ -382,7 +382,7 @@ namespace TheGame.UI
                     {
                         // Calculate position based on click Y relative to scrollbar bounds
                         int questLogContainerSectionHeight3 = QuestlogFrameTexture?.Height ?? FrameTexture.Height;
-                        float questLogPanelY2 = questLogWindowPosition.Y + MinimapSaveIntervalSeconds;
+                        float questLogPanelY2 = questLogWindowPosition.Y + 60f;
                         float questLogPanelHeight2 = questLogWindowPosition.Y + questLogContainerSectionHeight3 - 20f - questLogPanelY2;
 
                         var inProgressQuests = quests.Where(q => !q.IsCompleted).ToList();
@@ -397,8 +397,8 @@ namespace TheGame.UI
                         int completedListHeight = 0;
                         if (completedQuests.Count > 0)
                         {
-                            int completedHeaderHeight = FriendContextLineHeight;
-                            int headerToListSpacing = SpellSlotsPerRow;
+                            int completedHeaderHeight = 30;
+                            int headerToListSpacing = 10;
                             completedListHeight += completedHeaderHeight + headerToListSpacing;
 
                             if (showCompletedQuests)
@@ -496,7 +496,7 @@ namespace TheGame.UI
                     // Update quest description scroll based on scroll handler drag
                     int questLogContainerSectionHeightForScroll = QuestlogFrameTexture?.Height ?? FrameTexture.Height;
                     int questLogContainerSectionWidthForScroll = QuestlogFrameTexture?.Width ?? FrameTexture.Width;
-                    float rightPanelY2 = questLogWindowPosition.Y + MinimapSaveIntervalSeconds;
+                    float rightPanelY2 = questLogWindowPosition.Y + 60f;
                     float rightPanelHeight = questLogWindowPosition.Y + questLogContainerSectionHeightForScroll - 20f - rightPanelY2;
                     float rightPanelX2 = questLogWindowPosition.X + (questLogContainerSectionWidthForScroll * 0.4f) + 15f;
                     float rightPanelRight = questLogWindowPosition.X + questLogContainerSectionWidthForScroll - 20f;
@@ -529,7 +529,7 @@ namespace TheGame.UI
                 {
                     // Update quest lists scroll offset based on scroll handler drag
                     int questLogContainerSectionHeight4 = QuestlogFrameTexture?.Height ?? FrameTexture.Height;
-                    float questLogPanelY3 = questLogWindowPosition.Y + MinimapSaveIntervalSeconds;
+                    float questLogPanelY3 = questLogWindowPosition.Y + 60f;
                     float questLogPanelHeight3 = questLogWindowPosition.Y + questLogContainerSectionHeight4 - 20f - questLogPanelY3;
 
                     var inProgressQuests = quests.Where(q => !q.IsCompleted).ToList();
@@ -544,8 +544,8 @@ namespace TheGame.UI
                     int completedListHeight = 0;
                     if (completedQuests.Count > 0)
                     {
-                        int completedHeaderHeight = FriendContextLineHeight;
-                        int headerToListSpacing = SpellSlotsPerRow;
+                        int completedHeaderHeight = 30;
+                        int headerToListSpacing = 10;
                         completedListHeight += completedHeaderHeight + headerToListSpacing;
 
                         if (showCompletedQuests)

@@ -478,7 +478,7 @@ namespace TheGame.UI
                 Vector2 promptSize = smallFont.MeasureString(prompt);
 
                 Vector2 position = new Vector2((viewportWidth - inputBoxTexture.Width) / 2, (viewportHeight - inputBoxTexture.Height) / 2);
-                Vector2 textPosition = new Vector2(position.X + (((inputBoxTexture.Width - promptSize.X) - PARTY_INVITE_DISPLAY_DURATION)) / 2, position.Y + ((inputBoxTexture.Height - promptSize.Y) / 2f));
+                Vector2 textPosition = new Vector2(position.X + (((inputBoxTexture.Width - promptSize.X) - 10f)) / 2, position.Y + ((inputBoxTexture.Height - promptSize.Y) / 2f));
 
                 // Draw a box or background for the input
                 spriteBatch.Draw(inputBoxTexture, position, Color.White);

@@ -216,7 +216,7 @@ namespace TheGame.UI
             }
 
             var pixels = new Color[MinimapPixelSize * MinimapPixelSize];
-            float centerPixel = BaseTilesVisible;
+            float centerPixel = MinimapPixelSize / 2f;
             float circleRadius = centerPixel - 2f;
 
             for (int py = 0; py < MinimapPixelSize; py++)

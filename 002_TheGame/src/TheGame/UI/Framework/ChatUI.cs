@@ -822,7 +822,7 @@ namespace TheGame.UI.Framework
 
         public Rectangle GetTitleBarRect()
         {
-            return new Rectangle(chatWindowX, chatWindowY - ScrollBarOffsetX + ChatHorizontalPadding, 440, 35);
+            return new Rectangle(chatWindowX, chatWindowY - 20, 440, 35);
         }
 
         public bool ContainsPoint(Point p)
