@@ -263,7 +263,7 @@ namespace TheGame.UI
                 // Draw the hotkeys assigned to this slot
                 DrawAssignedHotkeys(spriteBatch, slotRect, i);
             }
-            if (pinkPixel is not null)
+            if (whitePixel is not null)
             {
                 // Dark overlay for spells with insufficient mana
                 Color lockedOverlay = new Color(0, 0, 0, 200);
@@ -274,7 +274,7 @@ namespace TheGame.UI
                     if (string.IsNullOrEmpty(sName)) continue;
 
                     if (!HasEnoughManaForSpell(sName))
-                        spriteBatch.Draw(pinkPixel, spellSlotRectangles[i], lockedOverlay);
+                        spriteBatch.Draw(whitePixel, spellSlotRectangles[i], lockedOverlay);
                 }
             }
 
@@ -345,7 +345,7 @@ namespace TheGame.UI
             Color overlayColor = new Color(0, 0, 0, 200);
 
             // VYRAZNÉ PŘEKRYTÍ: Vykreslí se nejprve černý celoplošný obdélník přes celou ikonu 
-            spriteBatch.Draw(pinkPixel, slotRect, overlayColor);
+            spriteBatch.Draw(whitePixel, slotRect, overlayColor);
 
             // Výpočet zadní (světlé) části ciferníku hodin kolem jejího středu
             float remainingProgress = 1f - cooldownProgress;
@@ -395,7 +395,7 @@ namespace TheGame.UI
                         bandBounds = Rectangle.Intersect(bandBounds, slotRect);
                         if (!bandBounds.IsEmpty)
                         {
-                            spriteBatch.Draw(pinkPixel, bandBounds, overlayColor);
+                            spriteBatch.Draw(whitePixel, bandBounds, overlayColor);
                         }
                     }
                 }

@@ -127,7 +127,7 @@ namespace TheGame.UI
         /// tall lists: e.g. buy vendors with many item types.
         private int _npcScroll;
         private int     _prevWheel;
-        private Texture2D _px;                            /// replace Texture2D.White with 1x1 pink
+        private Texture2D _px;                            // 1x1 white pixel
 
         /// NPC / purchase dialog scrollbar drag state.
         /// the user grabs the thumb and drags it to scroll the dialog 1:1.
@@ -315,7 +315,7 @@ namespace TheGame.UI
         internal Texture2D orbHighlightTexture;
         internal Texture2D orbShadowTexture;
         private Vector2 panelPosition;
-        private Texture2D pinkPixel;
+        private Texture2D whitePixel;
         internal PlayerData player;
         private KeyboardState previousKeyState;
         internal Texture2D redBorderTexture;

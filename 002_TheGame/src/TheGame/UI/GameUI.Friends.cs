@@ -710,7 +710,7 @@ namespace TheGame.UI
             );
 
             Color barColor = new Color(67, 14, 58);
-            spriteBatch.Draw(pinkPixel, gainRect, barColor);
+            spriteBatch.Draw(whitePixel, gainRect, barColor);
         }
 
         #endregion

@@ -78,14 +78,14 @@ namespace TheGame.UI
 
                 Rectangle barRect = new((int)pos.X + healthMarginX, (int)pos.Y + healthMarginY, barWidth, barHeight);
                 Rectangle progressRect = new(barRect.X + 1, barRect.Y + 1, (int)((barWidth - 2) * healthWidth), progressHeight);
-                sb.Draw(pinkPixel, barRect, Color.Black * 0.5f); // background
-                sb.Draw(pinkPixel, progressRect, Color.DarkRed); // foreground
+                sb.Draw(whitePixel, barRect, Color.Black * 0.5f); // background
+                sb.Draw(whitePixel, progressRect, Color.DarkRed); // foreground
 
                 float manaRatio = (float)member.ManaNow / Math.Max(1, member.ManaMax);
                 Rectangle manaBarRect = new(barRect.X, barRect.Y + barHeight + spacing, barWidth, barHeight);
                 Rectangle manaProgressRect = new(manaBarRect.X + 1, manaBarRect.Y + 1, (int)((barWidth - 2) * manaRatio), progressHeight);
-                sb.Draw(pinkPixel, manaBarRect, Color.Black * 0.5f);
-                sb.Draw(pinkPixel, manaProgressRect, Color.DarkBlue);
+                sb.Draw(whitePixel, manaBarRect, Color.Black * 0.5f);
+                sb.Draw(whitePixel, manaProgressRect, Color.DarkBlue);
 
                 // Increase pos.Y before next iteration
                 pos.Y += profileHeight;
@@ -206,8 +206,8 @@ namespace TheGame.UI
             float healthRatio = creature.HealthPercent / 100f;
             Rectangle hpBarRect = new((int)pos.X + barMarginX, (int)pos.Y + barMarginY, barWidth, barHeight);
             Rectangle hpProgressRect = new(hpBarRect.X + 1, hpBarRect.Y + 1, (int)((barWidth - 2) * healthRatio), progressHeight);
-            sb.Draw(pinkPixel, hpBarRect, Color.Black * 0.5f);
-            sb.Draw(pinkPixel, hpProgressRect, Color.DarkRed);
+            sb.Draw(whitePixel, hpBarRect, Color.Black * 0.5f);
+            sb.Draw(whitePixel, hpProgressRect, Color.DarkRed);
 
             GetProfileMana(creature, out int showMana, out int showManaMax);
             if (creature.IsPet)
@@ -215,16 +215,16 @@ namespace TheGame.UI
                 float xpRatio = MathHelper.Clamp(creature.ExperiencePercent / 100f, 0f, 1f);
                 Rectangle xpBarRect = new(hpBarRect.X, hpBarRect.Y + barHeight + spacing, barWidth, barHeight);
                 Rectangle xpProgressRect = new(xpBarRect.X + 1, xpBarRect.Y + 1, (int)((barWidth - 2) * xpRatio), progressHeight);
-                sb.Draw(pinkPixel, xpBarRect, Color.Black * 0.5f);
-                sb.Draw(pinkPixel, xpProgressRect, Color.Goldenrod);
+                sb.Draw(whitePixel, xpBarRect, Color.Black * 0.5f);
+                sb.Draw(whitePixel, xpProgressRect, Color.Goldenrod);
             }
             else
             {
                 float manaRatio = showManaMax > 0 ? (float)showMana / showManaMax : 0f;
                 Rectangle manaBarRect = new Rectangle(hpBarRect.X, hpBarRect.Y + barHeight + spacing, barWidth, barHeight);
                 Rectangle manaProgressRect = new Rectangle(manaBarRect.X + 1, manaBarRect.Y + 1, (int)((barWidth - 2) * manaRatio), progressHeight);
-                sb.Draw(pinkPixel, manaBarRect, Color.Black * 0.5f);
-                sb.Draw(pinkPixel, manaProgressRect, Color.DarkBlue);
+                sb.Draw(whitePixel, manaBarRect, Color.Black * 0.5f);
+                sb.Draw(whitePixel, manaProgressRect, Color.DarkBlue);
             }
         }
 
@@ -271,15 +271,15 @@ namespace TheGame.UI
             float healthRatio = creature.HealthPercent / 100f;
             Rectangle hpBarRect = new((int)pos.X + (int)(barMarginX * scale), (int)pos.Y + (int)(barMarginY * scale), bw, barH);
             Rectangle hpProgressRect = new(hpBarRect.X + 1, hpBarRect.Y + 1, (int)((bw - 2) * healthRatio), progH);
-            sb.Draw(pinkPixel, hpBarRect, Color.Black * 0.5f);
-            sb.Draw(pinkPixel, hpProgressRect, Color.DarkRed);
+            sb.Draw(whitePixel, hpBarRect, Color.Black * 0.5f);
+            sb.Draw(whitePixel, hpProgressRect, Color.DarkRed);
 
             GetProfileMana(creature, out int showMana, out int showManaMax);
             float manaRatio = showManaMax > 0 ? (float)showMana / showManaMax : 0f;
             Rectangle manaBarRect = new(hpBarRect.X, hpBarRect.Y + barH + sp, bw, barH);
             Rectangle manaProgressRect = new(manaBarRect.X + 1, manaBarRect.Y + 1, (int)((bw - 2) * manaRatio), progH);
-            sb.Draw(pinkPixel, manaBarRect, Color.Black * 0.5f);
-            sb.Draw(pinkPixel, manaProgressRect, Color.DarkBlue);
+            sb.Draw(whitePixel, manaBarRect, Color.Black * 0.5f);
+            sb.Draw(whitePixel, manaProgressRect, Color.DarkBlue);
         }
 
         private static readonly string[] FriendIconIds = { "noto--chicken", "noto--crescent-moon", "noto--drop-of-blood", "noto--eyes", "noto--heart-suit" };

@@ -306,8 +306,8 @@ namespace TheGame.UI
             LoadEquipmentSprites(_networkManager.contentLoader);
 
             // Load the global 1x1 white pixel texture (both names for compatibility)
-            pinkPixel = new Texture2D(spriteBatch.GraphicsDevice, 1, 1);
-            pinkPixel.SetData(new Color[] { Color.White });
+            whitePixel = new Texture2D(spriteBatch.GraphicsDevice, 1, 1);
+            whitePixel.SetData(new Color[] { Color.White });
             _px = new Texture2D(spriteBatch.GraphicsDevice, 1, 1);
             _px.SetData(new Color[] { Color.White });
 
