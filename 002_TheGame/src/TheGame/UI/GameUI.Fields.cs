@@ -319,7 +319,7 @@ namespace TheGame.UI
         internal PlayerData player;
         private KeyboardState previousKeyState;
         internal Texture2D redBorderTexture;
-        private bool removewindow;
+        private bool showVendorWindow;
         internal bool showContextMenu;
         internal bool showFireBallIcon;
 

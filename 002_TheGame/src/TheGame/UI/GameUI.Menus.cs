@@ -226,7 +226,7 @@ namespace TheGame.UI
             if (_NpcInteraction.Typeofnpc == "Trader")
             {
                 Viewport viewport = spriteBatch.GraphicsDevice.Viewport;
-                var vendorTex = removewindow
+                var vendorTex = showVendorWindow
                     ? VendorTexture
                     : LetterTexture;
                 if (vendorTex == null)
@@ -239,7 +239,7 @@ namespace TheGame.UI
                 Vector2 contentTopLeft = panelTopLeft + contentPadding;
                 contentRect = new Rectangle((int)contentTopLeft.X, (int)contentTopLeft.Y, vendorTex.Width, vendorTex.Height);
 
-                if (!removewindow && FrameTexture != null)
+                if (!showVendorWindow && FrameTexture != null)
                     windowRect = new Rectangle((int)panelTopLeft.X, (int)panelTopLeft.Y, FrameTexture.Width, FrameTexture.Height);
             }
             else
@@ -331,7 +331,7 @@ namespace TheGame.UI
             isHoveringOverVendorItem = false;
             IsMenuOpen = false;
             isMouseSettingsOpen = false;
-            removewindow = false;
+            showVendorWindow = false;
             showContextMenu = false;
             showPartyContextMenu = false;
             showFireBallIcon = false;

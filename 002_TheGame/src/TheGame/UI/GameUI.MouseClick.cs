@@ -567,11 +567,11 @@ namespace TheGame.UI
                 }
             }
 
-            if (DrawNpcinteraction && removewindow && mouseState.LeftButton == ButtonState.Pressed && closeIconRectangle_VendorItems.Contains(mousePosition))
+            if (DrawNpcinteraction && showVendorWindow && mouseState.LeftButton == ButtonState.Pressed && closeIconRectangle_VendorItems.Contains(mousePosition))
             {
                 SuppressClickToMoveAfterCloseButtonHandled();
                 CloseNpcInteraction();
-                removewindow = false;
+                showVendorWindow = false;
                 return;
             }
             if (DrawNpcinteraction && mouseState.LeftButton == ButtonState.Pressed && closeIconRectangle_NpcInteraction.Contains(mousePosition))

@@ -429,8 +429,8 @@ namespace TheGame.UI
             var viewport = spriteBatch.GraphicsDevice.Viewport;
             int screenWidth = viewport.Width;
             int screenHeight = viewport.Height;
-            removewindow = _NpcInteraction.Options.Count == 0 ? true : false;
-            Texture2D Modaltexture = removewindow ? VendorTexture : LetterTexture;
+            showVendorWindow = _NpcInteraction.Options.Count == 0 ? true : false;
+            Texture2D Modaltexture = showVendorWindow ? VendorTexture : LetterTexture;
             Vector2 position = new Vector2(
                 (float)screenWidth / 2 - Modaltexture.Width / 2f,
                 (float)screenHeight / 2 - Modaltexture.Height / 2f);
@@ -438,19 +438,19 @@ namespace TheGame.UI
             Vector2 letterTexturePosition = new Vector2(position.X + 10f, position.Y + 35);
             
 
-            if(removewindow == false)
+            if(showVendorWindow == false)
             DrawOpenFrame(DrawNpcinteraction, position, ref closeIconRectangle_NpcInteraction,
                         _activeNpcName);
 
             spriteBatch.Begin();
             bool isLetter = false;
-            if (removewindow == false)
+            if (showVendorWindow == false)
             {
                 spriteBatch.Draw(LetterTexture, letterTexturePosition, XnaColor.White);
                 isLetter = true;
             }
             else 
-            if ( removewindow == true && _NpcInteraction.Options.Count == 0)
+            if ( showVendorWindow == true && _NpcInteraction.Options.Count == 0)
             {
                 spriteBatch.Draw(VendorTexture, letterTexturePosition, XnaColor.White);
                 Vector2 closeTexturePosition = new Vector2(letterTexturePosition.X + VendorTexture.Width - closeTexture.Width- (10), 
@@ -552,7 +552,7 @@ namespace TheGame.UI
             
             if (_NpcInteraction.ItemOptions.Any())
             {
-                removewindow = true;
+                showVendorWindow = true;
                 _NpcInteraction.Options.Clear();
                 int idx = 0;
                 int maxItems = VendorSlotPositions.Count;
