@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in data: writes the placeholder 002_TheGame/Data/Tibia.dat and Tibia.spr (Tibia 7.40 format) that the
+# Stand-in data: writes the placeholder TheGame/Data/Tibia.dat and Tibia.spr (Tibia 7.40 format) that the
 # CTC replacement reads (run: python3 stubs/CTC/make_data.py). Blank art: flat one-colour squares.
 # The stand-in server uses exactly these ids.
 # Items (the dat holds 100..2398; an id not listed is a blank object with no flags):
@@ -29,7 +29,7 @@
 import os
 import struct
 
-OUT = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', '..', '002_TheGame', 'Data')
+OUT = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', '..', 'TheGame', 'Data')
 
 sprites = []
 sprite_ids = {}
